@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class Formation
+{
+    public Formation()
+    {
+    }
+}

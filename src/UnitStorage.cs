@@ -1,0 +1,71 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+
+/// <summary>
+/// Keeps the faction's living units. A unit leaves only through its death callback, so the list
+/// follows cbOnDeath.
+/// </summary>
+public class UnitStorage
+{
+	private Faction faction;
+
+	private List<Unit> units;
+
+	public UnitStorage(Faction faction)
+	{
+		this.faction = faction;
+		this.units = new List<Unit>();
+		World.me.cbUnitCreated += this.OnUnitCreated;
+	}
+
+	private void OnUnitCreated(Unit u)
+	{
+		if (u.Faction == this.faction)
+		{
+			u.cbOnDeath = (Action<Unit>)Delegate.Combine(u.cbOnDeath, new Action<Unit>(this.OnUnitDeath));
+			this.units.Add(u);
+		}
+	}
+
+	private void OnUnitDeath(Unit u)
+	{
+		this.units.Remove(u);
+	}
+
+	public int Count()
+	{
+		return this.units.Count;
+	}
+
+	public int Count(Func<Unit, bool> predicate)
+	{
+		return this.units.Count(predicate);
+	}
+
+	public Unit[] Where(Func<Unit, bool> predicate)
+	{
+		return this.units.Where(predicate).ToArray<Unit>();
+	}
+
+	public Unit FirstOrDefault(Func<Unit, bool> predicate)
+	{
+		return this.units.FirstOrDefault(predicate);
+	}
+
+	public void Iterate(Action<Unit> action)
+	{
+		int i = 0;
+		while (i < this.units.Count)
+		{
+			// The index only advances when the action did not change the list size. If the action
+			// removes the current unit, the next unit slides into slot i and is not skipped.
+			int count = this.units.Count;
+			action(this.units[i]);
+			if (this.units.Count == count)
+			{
+				i++;
+			}
+		}
+	}
+}
