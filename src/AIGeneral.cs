@@ -371,7 +371,7 @@ public class AIGeneral : MonoBehaviour
         {
             myBarracks = b;
         }
-        else if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.Garrison)
+        else if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.None)
         {
             // Own garrisons are watched for a change of owner so that captured ones can be queued
             // for recapture.
@@ -390,7 +390,7 @@ public class AIGeneral : MonoBehaviour
         {
             myBarracks = null;
         }
-        else if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.Garrison)
+        else if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.None)
         {
             b.cbOnFactionChange -= captureBack;
             if (recaptureGarrisons.Contains(b))
@@ -889,7 +889,7 @@ public class AIGeneral : MonoBehaviour
                     // whichever garrison is visited last.
                     me.myBuildings.Iterate(delegate (Building b)
                     {
-                        if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.Garrison)
+                        if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.None)
                         {
                             Garrison g;
                             if (b.TryGetComponent<Garrison>(out g))
@@ -1209,7 +1209,7 @@ public class AIGeneral : MonoBehaviour
         float bestDist = 0;
         currentlyAttacking.myBuildings.Iterate(delegate (Building b)
         {
-            if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.Garrison)
+            if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.None)
             {
                 float dist = Mathf.Pow(b.center.PosX - armyCenter.x, 2) + Mathf.Pow(b.center.PosY - armyCenter.y, 2);
                 if (capturingGarrison == null || dist < bestDist)

@@ -561,7 +561,7 @@ public class AIMayor : MonoBehaviour
                 List<Tile> addedRoads = new List<Tile>();
                 for (int i = 0; i < border.Length; i++) // For all borders
                 {
-                    if (border[i].type <= PathmapType.Walkin_Maintainable) // that are walkin
+                    if (border[i].type <= Border.Type.BuilderSlot) // that are walkin
                     {
                         // Each walk-in border tile adds its walkable cardinal neighbours once.
                         // addedRoads removes duplicates shared by adjacent borders.
@@ -1087,7 +1087,7 @@ public class AIMayor : MonoBehaviour
         List<Tile> others = new List<Tile>();
         for (int i = 0; i < border.Length; i++) // For all borders
         {
-            if (border[i].type <= PathmapType.Walkin_Maintainable) // that are walkin
+            if (border[i].type <= Border.Type.BuilderSlot) // that are walkin
             {
                 Tile outside = border[i].tile(b.tile.X, b.tile.Y, b.rotated);
                 // The first walk-in border on the starting network is the anchor. Other borders on

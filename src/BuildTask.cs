@@ -64,12 +64,12 @@ public class BuildTask
             {
                 Tile tile = null;
 
-                if (i < spots.Count && proto.IsPlacementValid(spots[i], me))
+                if (i < spots.Count && proto.IsPlacementValid(spots[i], me, false))
                 {
                     tile = spots[i];
                     rotated = false;
                 }
-                if (i < spotsRot.Count && tile == null && proto.IsPlacementValid(spotsRot[i], me))
+                if (i < spotsRot.Count && tile == null && proto.IsPlacementValid(spotsRot[i], me, true))
                 {
                     tile = spotsRot[i];
                     rotated = true;

@@ -1632,7 +1632,7 @@ public class Building : Structure
     {
         for (int i = 0; i < inhabitants.Count; i++)
 		{
-            if (inhabitants[i].State == State.AtHome && inhabitants[i].tile == tile)
+            if (inhabitants[i].State == State.Slacking && inhabitants[i].tile == tile)
                 return inhabitants[i];
         }
 
@@ -2561,7 +2561,7 @@ public class Building : Structure
 			(faction != null && faction.myPlans.GetPlansAt(on.X, on.Y) != null) ||
 			(on.doodad != null && on.doodad.IsWalkable() == false && classification != BuildingClass.Mine) ||
 			(faction != null && World.me.gameTick > 0 && faction.type == FactionType.Human && World.me.fogManager.IsMasked(on.X, on.Y, faction.Id)) ||
-            (classification != BuildingClass.Decoration && on.Type == TileType.Marshland || on.Type == TileType.Shallows || on.Type >= TileType.CoreSea || on.IsWaterEdge()))
+            (classification != BuildingClass.Decoration && on.Type == TileType.Marshland || on.Type == TileType.Shallows || on.Type >= TileType.ShallowWater || on.IsWaterEdge()))
 			return false;
 
 		return true;
@@ -2716,7 +2716,7 @@ public class Building : Structure
 	}
 
 	public bool IsHousing()
-	{ return classification >= BuildingClass.HouseBasic && classification <= BuildingClass.HouseMagic; }
+	{ return classification >= BuildingClass.House1 && classification <= BuildingClass.House4; }
 
 	public bool IsCultural()
 	{ return classification == BuildingClass.Entertainer || classification == BuildingClass.Opressor; }

@@ -376,8 +376,8 @@ public class BuildingGraphics : ObjectGraphics {
         return false;
     }
     bool ShowsWareGraphics(Building me) {
-        // Relies on the enum order: only classes after Logistics can show wares.
-        return (me.classification > BuildingClass.Logistics && !me.IsHousing() && me.classification != BuildingClass.Mine && !me.IsCultural() && me.classification != BuildingClass.Decoration);
+        // Relies on the enum order: only classes after Storehouse can show wares.
+        return (me.classification > BuildingClass.Storehouse && !me.IsHousing() && me.classification != BuildingClass.Mine && !me.IsCultural() && me.classification != BuildingClass.Decoration);
         //housing does it in UpdateSprite
     }
     void OnCompleted(Building me) {
@@ -406,9 +406,9 @@ public class BuildingGraphics : ObjectGraphics {
                 if (me.classification == BuildingClass.AnimalFarm && w != Ware.Grain && w != Ware.Water) { //aka sowshed shouldn't get any hide/meat/wool graphics
                     return;
                 }
-                // Relies on the Ware enum order: only wares up to PersonalGear, plus grapes and
+                // Relies on the Ware enum order: only wares up to Water, plus grapes and
                 // apples, get a pile graphic.
-                if (w <= Ware.PersonalGear || w == Ware.Grapes || w == Ware.Apples) { //stuff that we need
+                if (w <= Ware.Water || w == Ware.Grapes || w == Ware.Apples) { //stuff that we need
                     GameObject obj = new GameObject("Ware");
                     obj.transform.SetParent(gameObject.transform, false);
                     // Children of a manually flipped parent already inherit the flip.

@@ -42,8 +42,8 @@ public class BuildingStorage
 		}
 		// The faction-change and destroy hooks are attached to every building, even ones belonging
 		// to other factions, so a capture can still be noticed.
-		b.cbOnFactionChange = (Action<Building, Faction>)Delegate.Combine(b.cbOnFactionChange, new Action<Building, Faction>(this.OnFactionChanged));
-		b.cbOnDestroy = (Action<Building>)Delegate.Combine(b.cbOnDestroy, new Action<Building>(this.OnBuildingDestroyed));
+		b.cbOnFactionChange += this.OnFactionChanged;
+		b.cbOnDestroy += this.OnBuildingDestroyed;
 	}
 
 	private void OnBuildingCompleted(Building b)
@@ -62,10 +62,8 @@ public class BuildingStorage
 		{
 			b.cbOnComplete -= this.OnBuildingCompleted;
 		}
-		// Delegate.Remove works with a new delegate instance because delegates compare equal by
-		// target and method.
-		b.cbOnFactionChange = (Action<Building, Faction>)Delegate.Remove(b.cbOnFactionChange, new Action<Building, Faction>(this.OnFactionChanged));
-		b.cbOnDestroy = (Action<Building>)Delegate.Remove(b.cbOnDestroy, new Action<Building>(this.OnBuildingDestroyed));
+		b.cbOnFactionChange -= this.OnFactionChanged;
+		b.cbOnDestroy -= this.OnBuildingDestroyed;
 	}
 
 	/// <summary>

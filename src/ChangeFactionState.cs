@@ -13,6 +13,6 @@ public class ChangeFactionState : Order
     protected override void Process()
     {
         // The reason text is fixed English, chosen by the outcome.
-        Faction.AllFactions[factionId].ChangeState(victorious: victorious, reason: victorious ? "You are victorious." : "You have been defeated.");
+        Faction.AllFactions[factionId].ChangeState(victorious: victorious, message: victorious ? "You are victorious." : "You have been defeated.");
     }
 }

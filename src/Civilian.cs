@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using static Unit;
-using static Unit.Message;
 using UnityEngine;
 
 /// <summary>

@@ -62,6 +62,9 @@ public static class Constants {
 	public const int BuildRate = 64;
 	//The speed at which buildings are prepared.
 	public const int PrepareRate = 48;
+	//Unit animation names: "" is idle; "Walk", "Work" and "WorkAlt" as the rest of the code writes them.
+	public const string IdleAnimation = "", WalkAnimation = "Walk", PrepareAnimation = "Prepare";
+	public const string WorkAnimation = "Work", WorkAlternateAnimation = "WorkAlt";
 	//A worker looks for jobs every X ticks.
 	public static short WorkerLookupTime = 120;
 	//A worker waits *at least* X ticks before slacking & seeking a new job.

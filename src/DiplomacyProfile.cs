@@ -73,7 +73,7 @@ public class DiplomacyProfile : MonoBehaviour
         for (int i = 0; i < interactions.Length; i++)
         {
             // While the other faction has a pending interaction, no option can be picked.
-            if (otherFaction.currentInteraction != InteractionType.None)
+            if (otherFaction.currentInteraction != InteractionType.NONE)
             {
                 interactions[i].interactable = false;
             }

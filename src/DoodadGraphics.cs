@@ -198,7 +198,7 @@ public class DoodadGraphics : ObjectGraphics
 		}
 		else if (me.IsMountain()) 
 		{
-			if (me.ore == ORE_VEIN_TYPE.NONE)
+			if (me.ore == Ware.NONE)
 			{
 				spriteRenderer.sprite = SpriteStore.getSprite(string.Format("{0}_{1}", me.Type, me.variation));
 			}

@@ -238,8 +238,7 @@ public class EditorController : MonoBehaviour
 		foreach (UnitPrototype p in Prototypes.unitPrototypes.Values) {
 			if (!p.placeableInEditor) continue;
 
-			// A type with no '_' counts as neutral. Checks further on read parts [1] and [2] and
-			// need that many parts to exist.
+			// A type with no '_' counts as neutral; otherwise the civilization is the first part.
 			string[] type = p.Type.Split('_');
 
 			if (type.Length == 1) {
@@ -248,10 +247,10 @@ public class EditorController : MonoBehaviour
 			else if (type[0] == "HUMAN") {
 				InstantiateCreateUnitButton(p.Type, cat_humans);
 			}
-			else if (type[1] == "ORC") {
+			else if (type[0] == "ORC") {
 				InstantiateCreateUnitButton(p.Type, cat_orcs);
 			}
-			else if (type[2] == "GOBLIN") {
+			else if (type[0] == "GOBLIN") {
 				InstantiateCreateUnitButton(p.Type, cat_goblins);
 			}
 		}
@@ -403,8 +402,8 @@ public class EditorController : MonoBehaviour
 		// Prevent current faction from making two capitols/same cultural buildings
 		foreach (string proType in uiCtrl.placeableObjects.Keys)
 			if (uiCtrl.placeableObjects[proType] && Prototypes.buildingPrototypes.TryGetValue(proType, out BuildingPrototype proBld))
-				if (proBld.classification == BuildingClassification.Capitol || proBld.IsCultural())
-					if (proBld.classification == BuildingClassification.Capitol && Faction.LocalFaction.myBuildings.Capitol != null
+				if (proBld.classification == BuildingClass.Capitol || proBld.IsCultural())
+					if (proBld.classification == BuildingClass.Capitol && Faction.LocalFaction.myBuildings.Capitol != null
 						|| proBld.IsCultural() && Faction.LocalFaction.myBuildings.FirstOrDefault(b => b.classification == proBld.classification) != null)
 					{
 						uiCtrl.placeableObjects[proType].interactable = false;

@@ -202,7 +202,7 @@ public class Event {
 		}
 
 		public bool EnableChoice(Faction faction) {
-			if (requiredWare != Ware.None) {
+			if (requiredWare != Ware.NONE) {
 				Building capitol = faction.myBuildings.Capitol;
 				if (capitol == null || capitol.GetWareCount(requiredWare) < cost) return false;
 			}
@@ -212,7 +212,7 @@ public class Event {
 					// Diplomacy_cost is gated by owning a Gallows of the faction's civilization,
 					// not by a character trait.
 					return (faction.myBuildings.FirstOrDefault(b => b.Type == faction.civilization + "_Gallows") != null);
-				case Character.Trait.Function.None:
+				case Character.Trait.Function.NONE:
 					return true;
 				default:
 					return faction.character.HasTrait(requiredTrait);
@@ -223,7 +223,7 @@ public class Event {
 		public void Trigger(Faction faction, List<Tile> tiles, string[] stringValues, Unit[] units) {
 			// The ware cost is taken from the capitol without rechecking the count, so
 			// EnableChoice should be checked first.
-			if (requiredWare != Ware.None) {
+			if (requiredWare != Ware.NONE) {
 				if (faction.myBuildings.Capitol == null) {
 					return;
 				}
@@ -335,7 +335,7 @@ public class Event {
 					}
 				}
 
-				List<Tile> path = null;
+				Queue<Tile> path = null;
 				while (destinations.Count > 0) {
 					Tile nextDestination = destinations.Dequeue();
 					Pathfinder p = new Pathfinder(thief.tile, nextDestination, PathingMode.Normal);

@@ -327,7 +327,7 @@ public class Faction : MonoBehaviour {
 
             if (research == Research.Storage_Room) {
                 myBuildings.Iterate(delegate (Building b) {
-                    if (b.classification <= BuildingClass.Fort) {
+                    if (b.classification <= BuildingClass.Storehouse) {
                         // Recomputed from the prototype value rather than added on, so repeat
                         // research does not compound. Example: base 50, level 2, research value 10
                         // gives 70.
@@ -730,7 +730,7 @@ public class Faction : MonoBehaviour {
     public void RecieveDiplomaticMessage(Faction from, InteractionType type) {
         // Only one incoming interaction can be pending. Later messages are dropped and cost the
         // sender nothing.
-        if(currentInteraction != InteractionType.None) {
+        if(currentInteraction != InteractionType.NONE) {
             return;
         }
         // The knowledge cost is charged to the sender, and the Knowledge setter clamps the result
@@ -892,7 +892,7 @@ public class Faction : MonoBehaviour {
         string siege = civilization + "_Siege_Parts_Creator";
         wareDistribution = new Dictionary<Ware, Dictionary<string, byte>>() {
             {
-                Ware.Wood, new Dictionary<string, byte>(){
+                Ware.Timber, new Dictionary<string, byte>(){
                     {civilization + "_Furniture_Creator", (byte)5},
                     { t1,(byte)5},
                     { siege,(byte)4}
@@ -902,20 +902,20 @@ public class Faction : MonoBehaviour {
                 Ware.Grain, foodChain
             },
             {
-                Ware.Cloth_Scraps, new Dictionary<string, byte>(){
+                Ware.Flax, new Dictionary<string, byte>(){
                     {civilization + "_Fabric_Creator", (byte)5},
                     {civilization + "_Paper_Creator", (byte)5}
                 }
             },
             {
-                Ware.Machinery, new Dictionary<string, byte>(){
+                Ware.Fabric, new Dictionary<string, byte>(){
                     { civilization + "_Clothing_Creator",(byte)5},
                     { t1,(byte)5},
                     { t2,(byte)3}
                 }
             },
             {
-                Ware.Ore, new Dictionary<string, byte>(){
+                Ware.Charcoal, new Dictionary<string, byte>(){
                     { civilization + "_Iron_Creator",(byte)5},
                     { t2,(byte)4},
                     { siege,(byte)3},
@@ -923,7 +923,7 @@ public class Faction : MonoBehaviour {
                 }
             },
             {
-                Ware.Ore_Plate, new Dictionary<string, byte>(){
+                Ware.Iron_Ingots, new Dictionary<string, byte>(){
                     { t2,(byte)4},
                     { siege,(byte)3}
                 }

@@ -1,4 +1,3 @@
-using Valritec.Map;
 
 /// <summary>  
 /// Contains information about a faction to be stored in the headers.  

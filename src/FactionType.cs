@@ -10,5 +10,6 @@ public enum FactionType
 	AI_Easy, // controled by AI on easy settings
 	AI_Normal, // AI ''
 	AI_Hard, // AI ''
-	Neutral // Always the first faction (0), controls decorations and similar - will be ignored by victory and defeat conditions
+	Neutral, // Always the first faction (0), controls decorations and similar - will be ignored by victory and defeat conditions
+	Citizen, Barbarian, Bandit // appended (map headers store the type by number); named by Unit.cs
 }

@@ -91,7 +91,7 @@ public static class FileManager
                         // with older saved games no longer matches it.
                         Campaign.currCampaign.id = Guid.NewGuid().ToString();
 
-                        SaveEncrypted("E:\\Torbetia\\Assets\\Resources\\Campaigns\\" + Campaign.currCampaign.displayName.getValue(defaultValue: 0) + ".bytes", JsonConvert.SerializeObject(Campaign.currCampaign));
+                        SaveEncrypted("E:\\Torbetia\\Assets\\Resources\\Campaigns\\" + Campaign.currCampaign.displayName.getValue(index: 0) + ".bytes", JsonConvert.SerializeObject(Campaign.currCampaign));
                     }
                     else
                     {

@@ -275,7 +275,7 @@ public class Garrison : b_Component
             {
                 // Garrisons and unwalkable objects on lost land keep their faction and are not set
                 // on fire.
-                if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.Unwalkable) continue;
+                if (b.classification == BuildingClass.BuildableGarrison || b.classification == BuildingClass.None) continue;
 
                 if (b.classification != BuildingClass.Well && b.classification != BuildingClass.Decoration)
                 {

@@ -645,9 +645,9 @@ public class Hand : NetworkBehaviour {
 
 		if (leftMouseClick){
 			PlaceBuilding();
-			// Cultural, timber-framed and unit-training buildings are placed one per selection.
+			// Cultural, capitol and unit-training buildings are placed one per selection.
 			// Other types stay in building mode for repeated placement.
-			if (pBuilding.IsCultural() || pBuilding.classification==BuildingClass.TimberFramed || pBuilding.HasComponent<UnitTrainer>()){
+			if (pBuilding.IsCultural() || pBuilding.classification==BuildingClass.Capitol || pBuilding.HasComponent<UnitTrainer>()){
 				uiCtrl.ClearTilemap();
 				CancelOrder();
 				return;
@@ -804,7 +804,7 @@ public class Hand : NetworkBehaviour {
 
 				if (leftMouseRelease) {
 					// If we released the mouse, then place a rectangle
-					if (tileworkSpots.Length==1 && Faction.LocalFaction.myPlans.TryGetPlans(originalTile.X, originalTile.Y, out Structure s) && s.classification>=BuildingClass.Wall){
+					if (tileworkSpots.Length==1 && Faction.LocalFaction.myPlans.TryGetPlans(originalTile.X, originalTile.Y, out Structure s) && s.classification>=BuildingClass.Road){
 						CancelTilework(originalTile);
 					} else {
 						for (int i=0; i<tileworkSpots.Length; i++) {
@@ -899,7 +899,7 @@ public class Hand : NetworkBehaviour {
 
 			// eliminate a wall plan at the end.
 			Structure s=Faction.LocalFaction.myPlans.GetPlansAt(currTile.X, currTile.Y);
-			if (s!=null && s.classification>=BuildingClass.Wall && !s.AllowsBuildAdjacency(null)){
+			if (s!=null && s.classification>=BuildingClass.Road && !s.AllowsBuildAdjacency((Building)null)){
 				CancelTilework(currTile);
 			}
 			uiCtrl.ClearTilemap();
@@ -1111,7 +1111,7 @@ public class Hand : NetworkBehaviour {
 
 	#region UnsortedOrders
 	virtual protected void SetRallyPoint(Tile tile){
-		if (selectedBuilding.HasComponent<UnitTrainer>() || selectedBuilding.classification<=BuildingClass.Decorative){
+		if (selectedBuilding.HasComponent<UnitTrainer>() || selectedBuilding.classification<=BuildingClass.Storehouse){
 			new Order_SetRallyPoint(World.me.gameTick, Faction.localFactionId, selectedBuilding, tile).TryProcess();
 		}
 	}
@@ -1682,7 +1682,7 @@ public class Hand : NetworkBehaviour {
 		if (tile.doodad?.IsSelectable()==true) {
 			return true;
 		}
-		if (faction.myPlans?.GetPlansAt(tile.X, tile.Y)!=null && faction.myPlans.GetPlansAt(tile.X, tile.Y).classification < BuildingClass.Wall){
+		if (faction.myPlans?.GetPlansAt(tile.X, tile.Y)!=null && faction.myPlans.GetPlansAt(tile.X, tile.Y).classification < BuildingClass.Road){
 			return true;
 		}
 

@@ -170,7 +170,7 @@ public class HandEditor : Hand
         for(int i = 0; i < tiles.Length; ++i) {
             if(tiles[i] == null) continue;
 
-            if(Signpost.IsPlacementValid(tiles[i])) {
+            if(Signpost.IsPlacementValid(tiles[i], false)) {
                 uiCtrl.PreviewTile(tiles[i], TileID.Select);
             } else {
                 valid = false;
@@ -562,7 +562,7 @@ public class HandEditor : Hand
         if(ware == Ware.Coins) amount *= 50;
         if(pointerId == -2) amount *= -1;
 
-        if(selectedBuilding?.classification <= BuildingClass.LargeBuilding) { // Not doodads, not resources
+        if(selectedBuilding?.classification <= BuildingClass.Fleshworks) { // Not doodads, not resources
             selectedBuilding.AddWare(ware, amount);
         } else if(selectedDoodad?.Type == "Treasure") {
             (selectedDoodad as Treasure).ChangeWareAmount(ware, amount);
@@ -582,7 +582,7 @@ public class HandEditor : Hand
         selectedDoodad.ore = type;
         // With no ore type, nothing can be available, so the amount is set to 0. Picking a real
         // ore while the amount is 0 raises it to 1, so the mountain is not left empty.
-        if(type == Ware.None) {
+        if(type == Ware.NONE) {
             selectedDoodad.available = 0;
         } else if(selectedDoodad.available == 0) {
             selectedDoodad.available = 1;

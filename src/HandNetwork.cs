@@ -154,7 +154,7 @@ public class HandNetwork : Hand
         World.me.eventManager.MakeChoice(Faction.AllFactions[playerId], i);
     }
 
-    protected override void InteractWith(int targetId, MedivhInteraction.InteractionType type)
+    protected override void InteractWith(int targetId, InteractionType type)
     {
         CmdInteractWith(Faction.localFactionId, targetId, (int)type);
     }
@@ -314,7 +314,7 @@ public class HandNetwork : Hand
             return;
         }
 
-        if (s.classification < Layers.Tilework_layer)
+        if (s.classification < BuildingClass.Road)
         {
             return;
         }
@@ -542,7 +542,7 @@ public class HandNetwork : Hand
 
         if (World.me.idManager.TryGet(buildingIndex, out Building b) && b.TryGetComponent<UnitTrainer>(out UnitTrainer ut))
         {
-            Unit u = ut.GetUnitFromQueue(queuePosition);
+            string u = ut.GetUnitFromQueue(queuePosition);
 
             if (u == null)
             {
@@ -581,7 +581,7 @@ public class HandNetwork : Hand
 
         if (World.me.idManager.TryGet(buildingIndex, out Building b))
         {
-            if (b.classification > Layers.Buildings_layer)
+            if (b.classification > BuildingClass.Storehouse)
             {
                 return;
             }
@@ -610,7 +610,7 @@ public class HandNetwork : Hand
 
         if (World.me.idManager.TryGet(buildingIndex, out Building b))
         {
-            if (b.classification > Layers.Buildings_layer)
+            if (b.classification > BuildingClass.Storehouse)
             {
                 return;
             }

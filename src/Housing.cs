@@ -66,7 +66,7 @@ public class Housing : b_Component
             }
         }
 
-        if (me.classification > BuildingClass.T1House && me.classification <= BuildingClass.T4House)
+        if (me.classification > BuildingClass.House1 && me.classification <= BuildingClass.House4)
         {
             // Houses above T1 use classification - 2 luxury slots; this assumes the T1–T4 house
             // enum values are consecutive.
@@ -78,8 +78,8 @@ public class Housing : b_Component
                     currLuxuries[i] -= me.HowManyInhabitants();
                     if (currLuxuries[i] <= 0)
                     {
-                        // Slot i uses the ware i places after Fancy in the Ware enum.
-                        Ware ware = (Ware)(int)Ware.Fancy + i;
+                        // Slot i uses the ware i places after Clothing: Clothing, Furniture, Jewelry.
+                        Ware ware = (Ware)(int)Ware.Clothing + i;
                         bool tookItem = false;
 
                         IterateShops((Building shop) =>
@@ -138,7 +138,7 @@ public class Housing : b_Component
         if (me.GetAppeal() >= Constants.GetAppealRequirementToUpgrade(me.classification))
         {
             int currLuxueriesCount = (int)me.classification - 2;
-            Ware ware = (Ware)(int)Ware.Fancy + currLuxueriesCount;
+            Ware ware = (Ware)(int)Ware.Clothing + currLuxueriesCount;
 
             for (int i = 0; i < shops.Count; i++)
             {

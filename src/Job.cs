@@ -187,9 +187,9 @@ public class Job
 
     public bool HasSpaceForProducts(Dictionary<Ware, WareInfo> wares)
     {
-        // Products at or past Unique_End are not space-checked; a product missing from the
-        // dictionary counts as no space.
-        if (this.products == null || this.products.Length == 0 || this.products[0] >= Ware.Unique_End || wares == null)
+        // Products at or past Coins (Coins, Knowledge, Mana go to the faction) are not
+        // space-checked; a product missing from the dictionary counts as no space.
+        if (this.products == null || this.products.Length == 0 || this.products[0] >= Ware.Coins || wares == null)
         {
             return true;
         }

@@ -103,11 +103,11 @@ public class LobbyController : NetworkBehaviour
             }
         }
 
-        // Only non-empty map slots get a row; Empty slots leave null entries that later loops
+        // Only non-empty map slots get a row; None slots leave null entries that later loops
         // skip.
         for (int i = 0; i < customizedFactionData.Length; i++)
         {
-            if (currentMap.factions[i].type != FactionType.Empty)
+            if (currentMap.factions[i].type != FactionType.None)
             {
                 lobbyFactionGos[i] = Instantiate(lobbyFactionPrefab, mapHandler.lobbyFactionContainer);
 
@@ -252,10 +252,10 @@ public class LobbyController : NetworkBehaviour
     {
 
         // Cycles forward from Human to AI_Hard, wrapping at either end; this assumes the types sit
-        // in that order just before Count.
+        // in that order (Neutral follows AI_Hard).
         FactionType newType = (FactionType)((int)customizedFactionData[index].type + dir);
 
-        if (newType >= FactionType.Count)
+        if (newType > FactionType.AI_Hard)
         {
             newType = FactionType.Human;
         }
@@ -308,7 +308,7 @@ public class LobbyController : NetworkBehaviour
         int team = teams[index] + dir;
         // Teams range from 0 to half the filled slots; with 5 filled slots, teams are 0 to 2, and
         // the value wraps at both ends.
-        int maxTeams = customizedFactionData.Count(f => f.type != FactionType.Empty) / 2;
+        int maxTeams = customizedFactionData.Count(f => f.type != FactionType.None) / 2;
 
         if (team > maxTeams)
         {

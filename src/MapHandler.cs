@@ -309,7 +309,7 @@ public class MapHandler : MonoBehaviour {
 
 				// Inanimate factions and factions without a start position (x < 0) get no marker.
 				// The shown numbers count only the placed players, starting at 1.
-				if (map.factions[i].type != Faction.Type.Inanimate && map.factions[i].x >= 0) {
+				if (map.factions[i].type != FactionType.Neutral && map.factions[i].x >= 0) {
 
 					playerPositions[i].gameObject.SetActive(true);
 					playerPositions[i].text = playerIndex.ToString();

@@ -201,7 +201,7 @@ public class MenuController : MonoBehaviour
     /// button. A null buttonText leaves the button disabled, which suits progress messages the
     /// player must not dismiss.
     /// </summary>
-    public void ShowNotification(string messageText, string buttonText, Action<Button> onBtnClicked = null)
+    public void ShowNotification(string messageText, string buttonText = null, Action<Button> onBtnClicked = null)
     {
         notificationWindow.SetActive(true);
 

@@ -45,5 +45,6 @@ public enum ModifierType
     Cannibalize, // small chance to steal hitpoints from an enemy target UNUSED
     DoublePhysicalAttack,
     DoubleHitpoints, //Werewolf while transformed
+    Healing, DeliverMod, DuraMod, LifespanMod, // appended: buffs are saved with their modifier types by number
     
 }

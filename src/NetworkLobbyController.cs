@@ -590,11 +590,11 @@ public class NetworkLobbyController : LobbyController
     void UpdatePlayerCount()
     {
         int count = 0;
-        foreach(Faction faction in customizedFactionData)
+        foreach(FactionData faction in customizedFactionData)
         {
-            // Counts types from Human through Wesnoth_AI by their enum order, so filled AI slots
+            // Counts types from Human through AI_Hard by their enum order, so filled AI slots
             // count toward the listed player count.
-            if(faction.type >= FactionType.Human && faction.type <= FactionType.Wesnoth_AI)
+            if(faction.type >= FactionType.Human && faction.type <= FactionType.AI_Hard)
             {
                 count++;
             }

@@ -134,7 +134,7 @@ public class NetworkManagerLOA : NetworkManager
 
             if (isLeader == false)
             {
-                roomPlayerInstance.NetworkFactionId = factionId;
+                roomPlayerInstance.FactionId = factionId;
                 // With no save loaded, joiners are told which map id to look for; otherwise the
                 // save file data is sent to that connection.
                 if (World.save == null)

@@ -74,7 +74,7 @@ class NetworkStartHandler : NetworkBehaviour
 		// tell the AI to start moving
 		for (int i = 0; i < Faction.MaxFactionSlots; i++)
 		{
-			if (Faction.AllFactions[i].type >= Faction.FactionType.AI)
+			if (Faction.AllFactions[i].type >= FactionType.AI_Easy)
 			{
 				Faction.AllFactions[i].SendMessage("BeginThoughts");
 			}

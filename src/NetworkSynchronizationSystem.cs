@@ -152,7 +152,7 @@ public class NetworkSynchronizationSystem : NetworkBehaviour {
         });
 
         for(int i = 0; i < Faction.MaxFactionSlots; i++) {
-            if(Faction.AllFactions[i].type >= FactionType.Player) {
+            if(Faction.AllFactions[i].type >= FactionType.AI_Easy) {
                 Faction.AllFactions[i].SendMessage("AddSyncSystem", this);
             }
         }
@@ -1323,7 +1323,7 @@ public class NetworkSynchronizationSystem : NetworkBehaviour {
         // several choices is only created, and waits for the player. An event with no choices
         // sends nothing.
         if(newEvent.choices.Count == 1) {
-            Choice c = newEvent.choices[0];
+            Event.Choice c = newEvent.choices[0];
             c.Initiliaze(faction, out var locations, out var stringValues, out var units);
 
             int[] xCoords = null;

@@ -24,10 +24,10 @@ public class Order_DestroyBuilding : Order
         else
         {
             // Otherwise only a plan remains at that spot; it is accepted when its class ranks
-            // below Wall.
+            // below Road (a building plan, not a tilework).
             var plans = Faction.AllFactions[factionId].myPlans.GetPlansAt(building.tile.X, building.tile.Y);
 
-            return plans != null && plans.classification < BuildingClass.Wall;
+            return plans != null && plans.classification < BuildingClass.Road;
         }
     }
 

@@ -57,7 +57,7 @@ public class Order_Move : BaseUnitOrder
 
             //if queueing into an entrance, transport units can proceed through it.
             Unit transporter = null;
-            if (destination.building.classification <= BuildingClass.Defence)
+            if (destination.building.classification <= BuildingClass.Storehouse)
             {
                 for (int i = 0; i < units.Count; i++)
                 {
@@ -150,7 +150,7 @@ public class Order_Move : BaseUnitOrder
         if(units.Count == 1)
         {
             Building b = destination.building;
-            if(b != null && b.classification <= BuildingClass.Defence && units[0].HasComponent<Transporter>())
+            if(b != null && b.classification <= BuildingClass.Storehouse && units[0].HasComponent<Transporter>())
             {
                 units[0].MoveTo(destination, false, "Walk");
                 transporterEntering = true;
@@ -210,7 +210,7 @@ public class Order_Move : BaseUnitOrder
         }
         for (int i = 0; i < units.Count; i++)
         {
-            units[i].attackMode = (attackMove && units[i].State != State.Fighting) ? AttackOrderMode.Move : AttackOrderMode.Stay;
+            units[i].attackMode = (attackMove && units[i].State != State.Fighting) ? AttackOrderMode.AttackMove : AttackOrderMode.Default;
             units[i].AbandonFight(true);
         }
         if (!attackingTower)

@@ -24,7 +24,7 @@ public class Order_MoveSingleUnit : Order
     {
         unit.MoveTo(tile);
         // Set after MoveTo so the mode is not overwritten by the new move.
-        unit.attackMode = attackMove ? AttackOrderMode.AttackMove : AttackOrderMode.None;
+        unit.attackMode = attackMove ? AttackOrderMode.AttackMove : AttackOrderMode.Default;
         unit.TriggerOrderCallback();
     }
 }

@@ -19,8 +19,8 @@ public class Order_ReleaseCaravan : BaseBuildingOrder
         {
             Building rallyPoint = building.RallyPoint.building;
 
-            // The rally point must be a different building whose class is at most Storage.
-            return rallyPoint != null && rallyPoint != building && !(rallyPoint.classification > BuildingClass.Storage);
+            // The rally point must be a different building whose class is at most Storehouse.
+            return rallyPoint != null && rallyPoint != building && !(rallyPoint.classification > BuildingClass.Storehouse);
         }
     }
 

@@ -38,7 +38,7 @@ public class Order_ToggleBuildingButton : BaseBuildingOrder
         else if (whichButton == 1)
         {
             // Only for storage-class buildings and shops.
-            if (building.classification <= BuildingClass.Storage || building.classification == BuildingClass.Shop)
+            if (building.classification <= BuildingClass.Storehouse || building.classification == BuildingClass.Shop)
             {
                 bool isDisabled = false;
 

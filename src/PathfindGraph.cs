@@ -62,7 +62,7 @@ public class PathfindGraph
 
     private bool clipsCornersIntoEntrance(Building b)
     {
-        return b.classification <= BuildingClass.Defence || b.HasComponent<Garrison>();
+        return b.classification <= BuildingClass.Storehouse || b.HasComponent<Garrison>();
     }
 
     private bool IsClippingCorner(Tile curr, Tile neigh)

@@ -7,7 +7,7 @@ using UnityEngine;
 public struct Collision
 {
     [System.Flags]
-    public enum Type { Walkable = 1, Center = 2 }
+    public enum Type { None = 0, Walkable = 1, Center = 2 }
 
     //Positions, relative to the (0, 0) origin.
     public int x;
@@ -37,7 +37,7 @@ public struct Border
     /// them apart.
     /// </summary>
     [System.Flags]
-    public enum Type { BuilderSlot = 1, SeaRequired = 2, MountainRequired = 3, TowerArea = 4 }
+    public enum Type { None = 0, BuilderSlot = 1, SeaRequired = 2, MountainRequired = 3, TowerArea = 4 }
 
     //Positions, relative to the (0, 0) origin.
     public int x;

@@ -62,13 +62,13 @@ public class PlanStorage
 			}
 			// Our own plan clears each tile as it is prepared. Another faction's plan instead
 			// destroys whatever plan of ours sits on that tile.
-			b.cbOnTilePrepared = (Action<Tile>)Delegate.Combine(b.cbOnTilePrepared, new Action<Tile>(this.RemovePlanAt));
+			b.cbOnTilePrepared += this.RemovePlanAt;
 		}
 		else
 		{
-			b.cbOnTilePrepared = (Action<Tile>)Delegate.Combine(b.cbOnTilePrepared, new Action<Tile>(this.RemoveCollidingPlan));
+			b.cbOnTilePrepared += this.RemoveCollidingPlan;
 		}
-		b.cbOnDestroy = (Action<Building>)Delegate.Combine(b.cbOnDestroy, new Action<Building>(this.RemovePlan));
+		b.cbOnDestroy += this.RemovePlan;
 		// RemovePlan runs on completion and also on destruction, so finished buildings leave the
 		// plan list.
 		b.cbOnComplete += this.RemovePlan;
@@ -85,11 +85,11 @@ public class PlanStorage
 				this.grid[(int)b.collision[i].X, (int)b.collision[i].Y] = null;
 			}
 		}
-		b.cbOnDestroy = (Action<Building>)Delegate.Remove(b.cbOnDestroy, new Action<Building>(this.RemovePlan));
+		b.cbOnDestroy -= this.RemovePlan;
 		b.cbOnComplete -= this.RemovePlan;
 		// Only RemovePlanAt is detached here. A RemoveCollidingPlan hook added for another
 		// faction's building stays attached.
-		b.cbOnTilePrepared = (Action<Tile>)Delegate.Remove(b.cbOnTilePrepared, new Action<Tile>(this.RemovePlanAt));
+		b.cbOnTilePrepared -= this.RemovePlanAt;
 	}
 
 	/// <summary>
@@ -115,10 +115,10 @@ public class PlanStorage
 		}
 		else
 		{
-			tw.cbOnComplete = (Action<Tilework>)Delegate.Combine(tw.cbOnComplete, new Action<Tilework>(this.RemoveCollidingPlan));
+			tw.cbOnComplete += this.RemoveCollidingPlan;
 		}
-		tw.cbOnComplete = (Action<Tilework>)Delegate.Combine(tw.cbOnComplete, new Action<Tilework>(this.RemovePlan));
-		tw.cbOnDestroy = (Action<Tilework>)Delegate.Combine(tw.cbOnDestroy, new Action<Tilework>(this.RemovePlan));
+		tw.cbOnComplete += this.RemovePlan;
+		tw.cbOnDestroy += this.RemovePlan;
 	}
 
 	private void RemovePlan(Tilework tw)
@@ -135,10 +135,10 @@ public class PlanStorage
 		}
 		else
 		{
-			tw.cbOnComplete = (Action<Tilework>)Delegate.Remove(tw.cbOnComplete, new Action<Tilework>(this.RemoveCollidingPlan));
+			tw.cbOnComplete -= this.RemoveCollidingPlan;
 		}
-		tw.cbOnComplete = (Action<Tilework>)Delegate.Remove(tw.cbOnComplete, new Action<Tilework>(this.RemovePlan));
-		tw.cbOnDestroy = (Action<Tilework>)Delegate.Remove(tw.cbOnDestroy, new Action<Tilework>(this.RemovePlan));
+		tw.cbOnComplete -= this.RemovePlan;
+		tw.cbOnDestroy -= this.RemovePlan;
 	}
 
 	private void RemoveCollidingPlan(Tilework tw)

@@ -412,7 +412,7 @@ public static class Prototypes
                 }
             }
             // Storehouses
-            else if(buildingClass < BuildingClass.Castle) // If storehouse without parameters, just assume it contains everything.
+            else if(buildingClass <= BuildingClass.Storehouse) // If storehouse without parameters, just assume it contains everything.
             {
                 storedWares = new Dictionary<Ware, WareInfo>();
                 Ware[] allWares = (Ware[]) Enum.GetValues(typeof(Ware));

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum Direction {NorthSouth, WestEast, Crosser };
 public class CellEdge {
     public Vector2 start;
     public Vector2 end;

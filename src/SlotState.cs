@@ -24,7 +24,7 @@ public class SlotState : PropertyChooser
         GetComponent<Button>().interactable = (!currentMap.lockFactionSettings && isHost && Faction.localFactionId != index && networkPlayer == null);
 
         // Empty slots keep the last shown icon and type.
-        if (factionData[index].type != FactionType.Empty)
+        if (factionData[index].type != FactionType.None)
         {
             icon.sprite = SpriteStore.getIcon(factionData[index].type.ToString());
             type = factionData[index].type;

@@ -187,7 +187,7 @@ public class Tile
 				if (unit.tile != unit.nextTile && unit.nextTile.unit != unit ) {
 					return 5;
 				}
-				if (unit.State == State.DoingNothing) {
+				if (unit.State == State.Idle) {
 					return 2;
 				}
 			}
@@ -205,7 +205,7 @@ public class Tile
 
 	public bool PermanentlyUnwalkable {
 		get {
-			return _type == TileType.Off || _type == TileType.Lava || (doodad != null && (doodad.IsMountain() || doodad.Type == "PathBlocker")) || IsWater() || IsWaterEdge();
+			return _type == TileType.Empty || _type == TileType.Lava || (doodad != null && (doodad.IsMountain() || doodad.Type == "PathBlocker")) || IsWater() || IsWaterEdge();
 		}
 	}
 
@@ -240,9 +240,9 @@ public class Tile
 	//--------------------------------------------
 	// Water
 	public bool IsWater() {
-		// Relies on every water type lying between Deepwater and Shallows in the TileType enum
+		// Relies on every water type lying between ShallowWater and DeepWater in the TileType enum
 		// order.
-		return _type >= TileType.Deepwater && _type <= TileType.Shallows;
+		return _type >= TileType.ShallowWater && _type <= TileType.DeepWater;
 	}
 
 	/// <summary>
@@ -263,8 +263,8 @@ public class Tile
 	}
 
 	public bool IsRoad() {
-		// Relies on every road tile type being ordered at or after TrailDirt in TileType.
-		return Type >= TileType.TrailDirt || (tilework != null && tilework.complete && tilework.classification == BuildingClass.Road);
+		// Relies on every road tile type (the bridges) coming at or after Wooden_Bridge_1 in TileType.
+		return Type >= TileType.Wooden_Bridge_1 || (tilework != null && tilework.complete && tilework.classification == BuildingClass.Road);
 	}
 
 	//--------------------------------------------
@@ -329,7 +329,7 @@ public class Tile
 	/// Entries are null past the map edge. Indices are fixed: 0 NE, 1 SE, 2 SW, 3 NW, then 4 N, 5
 	/// E, 6 S, 7 W; callers index this array directly. spacedOut looks one tile farther.
 	/// </summary>
-	public Tile[] GetNeighbours(bool diagonal, bool spacedOut = false) {
+	public Tile[] GetNeighbours(bool diagonal = true, bool spacedOut = false) {
 		int offSet = spacedOut ? 1 : 0;
 		if (!diagonal) {
 			return new Tile[] {

@@ -265,8 +265,8 @@ public class TileController : MonoBehaviour
 			// Offset 15 picks the second set of transition sprites, used when both this tile and
 			// the blending neighbour fall in the shallow-water group.
 			int offset = 0;
-			if(tile.Type >= TileType.Shallows && tile.Type < TileType.Plains || tile.Type == TileType.Marshland || tile.Type == TileType.Shallows || tile.Type == TileType.Sand || tile.Type == TileType.SandyGrass) {
-				if(maxTransitionTT >= TileType.Shallows && maxTransitionTT <= TileType.Plains || maxTransitionTT == TileType.Shallows) {
+			if(tile.Type >= TileType.Shallows && tile.Type < TileType.DeepWater || tile.Type == TileType.Marshland || tile.Type == TileType.Shallows || tile.Type == TileType.Sand || tile.Type == TileType.SandyGrass) {
+				if(maxTransitionTT >= TileType.Shallows && maxTransitionTT <= TileType.DeepWater || maxTransitionTT == TileType.Shallows) {
 					offset = 15;
 				}
 			}

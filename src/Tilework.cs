@@ -165,7 +165,7 @@ public class Tilework : Structure
 		if ((on.Type == TileType.Marshland || on.Type == TileType.Shallows) && Type != "Trail") {
 			return false;
 		}
-		if (on.Type >= TileType.TrailDirt) {
+		if (on.Type >= TileType.Wooden_Bridge_1) {
 			return false;
 		}
 		Tile[] nei = on.GetNeighbours(true);
@@ -249,7 +249,7 @@ public class Tilework : Structure
 			byte constructWareAmount = Prototypes.tileworkPrototypes[Type].costAmount;
 			byte claimedAmount = 0;
 			if (constructWare != Ware.NONE) {
-				WareRequest req = new WareRequest(tile, constructWare, constructWareAmount, true);
+				WareRequest req = new WareRequest(tile, constructWare, constructWareAmount, true, false);
 				Faction.messenger.SendRequestWare(req);
 				if (req.provider == null || req.finalAmount < constructWareAmount) {
 					return;

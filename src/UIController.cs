@@ -1157,9 +1157,9 @@ public class UIController : MonoBehaviour
             go.GetComponent<Button>().onClick.AddListener(() => { ConductResearch(r); });            
             go.transform.GetChild(0).GetComponent<Text>().text = TextTable.getValue("research_" + resString);
             Text kCost = go.transform.GetChild(1).GetChild(0).GetComponent<Text>();
-            kCost.text = Constants.GetResearchCost(Faction.LocalFaction, r, Ware.Knowledge).ToString();
+            kCost.text = Constants.GetResearchCost(Faction.LocalFaction, r, Ware.Knowledge, Faction.LocalFaction.GetResearchLevel(r)).ToString();
             Text cCost = go.transform.GetChild(2).GetChild(0).GetComponent<Text>();
-            cCost.text = Constants.GetResearchCost(Faction.LocalFaction, r, Ware.Coins).ToString();
+            cCost.text = Constants.GetResearchCost(Faction.LocalFaction, r, Ware.Coins, Faction.LocalFaction.GetResearchLevel(r)).ToString();
             Transform levelContainer = go.transform.GetChild(3);
             // Adds one dim marker per possible level. ResearchConducted darkens the first `level`
             // of them.
@@ -1552,7 +1552,7 @@ public class UIController : MonoBehaviour
         }
     }
 
-    public void PreviewTile(Tile t, int index, Quaternion quaternion)
+    public void PreviewTile(Tile t, int index, Quaternion quaternion = default)
     {
         // If the index is outside previews, nothing is drawn.
         if (t != null && index >= 0 && index < previews.Length)
@@ -1565,7 +1565,7 @@ public class UIController : MonoBehaviour
         }
     }
 
-    public void PreviewTile(Tile t, TileBase tb, Quaternion quaternion)
+    public void PreviewTile(Tile t, TileBase tb, Quaternion quaternion = default)
     {
         if (t != null)
         {
@@ -2086,8 +2086,8 @@ public class UIController : MonoBehaviour
         {
             placementCostPreviews[i].SetActive(false);
         }
-        // Tilework has at most one cost ware, and Ware.Void means it costs nothing.
-        if (prot.costWare != Ware.Void)
+        // Tilework has at most one cost ware, and Ware.NONE means it costs nothing.
+        if (prot.costWare != Ware.NONE)
         {
             placementCostPreviews[0].GetComponentInChildren<Text>().text = prot.costAmount.ToString();
             placementCostPreviews[0].GetComponentInChildren<Image>().sprite = SpriteStore.getIcon(prot.costWare.ToString());
@@ -2134,7 +2134,7 @@ public class UIController : MonoBehaviour
         cbOnHandModeChanged?.Invoke(HandMode.DEMOLISH);
     }
 
-    public event Action cbConfirmDemolish = null;
+    public event System.Action cbConfirmDemolish = null;
     public void ConfirmDemolish()
     {
         cbConfirmDemolish?.Invoke();
@@ -2273,7 +2273,7 @@ public class UIController : MonoBehaviour
                     if (Prototypes.unitPrototypes.TryGetValue(school.trains[j], out UnitPrototype prototype))
                     {
                         MagicSchool uTier = prototype.magicSchool;
-                        if (uTier == MagicSchool.None || uTier == Faction.LocalFaction.magic)
+                        if (uTier == MagicSchool.Random || uTier == Faction.LocalFaction.magic)
                         {
                             trainUnitBtns.Add(school.trains[j], InstantiateTrainUnitButton(school.trains[j], schoolTrainButtonContainer.transform));
                         }
@@ -2354,9 +2354,9 @@ public class UIController : MonoBehaviour
         wareSubview.SetActive(b.complete && b.ShowsWares());
         goToHouseBtn.SetActive(false);
         buffIcons[0].transform.parent.gameObject.SetActive(false);
-        // BuildingClass values up to Housing are treated as storage-like buildings. The class
+        // BuildingClass values up to Storehouse are treated as storage-like buildings. The class
         // enum's order is relied on here and in several other places.
-        storageSpace.transform.parent.parent.gameObject.SetActive(b.complete && b.classification <= BuildingClass.Housing);
+        storageSpace.transform.parent.parent.gameObject.SetActive(b.complete && b.classification <= BuildingClass.Storehouse);
         GameObject selection = inhabitants[0].transform.parent.gameObject;
         selection.SetActive(b.complete && !World.isEditMode && (b.IsHousing() || b.inhabitantType != null));
         inhSlots[0].transform.parent.gameObject.SetActive(false);
@@ -2364,7 +2364,7 @@ public class UIController : MonoBehaviour
         priorityButton.gameObject.SetActive(!b.complete);
         decorationScore.gameObject.SetActive(b.IsHousing());
         caravanDispatch.SetActive(false);
-        toggleAllWaresButton.SetActive(b.complete && (b.classification <= BuildingClass.Housing || (b.classification == BuildingClass.Shop && b.GetWareTypesCount() > 1)));
+        toggleAllWaresButton.SetActive(b.complete && (b.classification <= BuildingClass.Storehouse || (b.classification == BuildingClass.Shop && b.GetWareTypesCount() > 1)));
         if (disableButton.gameObject.activeSelf)
         {
             if (b.IsHousing())
@@ -2469,7 +2469,7 @@ public class UIController : MonoBehaviour
                     wareButtons[i].gameObject.SetActive(false);
                 }
 
-                if (b.classification <= BuildingClass.Housing)
+                if (b.classification <= BuildingClass.Storehouse)
                 {
                     storageSpace.text = $"{b.TotalAmountOfWares(true)}/{b.customValue}";
                     wareContainer.parent.gameObject.SetActive(true);
@@ -2500,7 +2500,7 @@ public class UIController : MonoBehaviour
                         }
                         ware.gameObject.SetActive(true);
 
-                        if (b.classification <= BuildingClass.Housing)
+                        if (b.classification <= BuildingClass.Storehouse)
                         {
                             ware.gameObject.transform.SetParent(wareContainer);
                         }
@@ -2523,7 +2523,7 @@ public class UIController : MonoBehaviour
 
                         // For storage-like buildings whose first inhabitant is a transporter
                         // carrying this ware, the text shows "stored|carried".
-                        if (b.classification <= BuildingClass.Housing && b.Inhabitant(0) != null && b.Inhabitant(0).TryGetComponent<Transporter>(out Transporter tr) && tr.GetWareCount(ware.ware) > 0)
+                        if (b.classification <= BuildingClass.Storehouse && b.Inhabitant(0) != null && b.Inhabitant(0).TryGetComponent<Transporter>(out Transporter tr) && tr.GetWareCount(ware.ware) > 0)
                         {
                             //Special display for inn
                             ware.number.text = $"{b.GetWareCount(ware.ware) + b.GetReservedCount(ware.ware)}|{tr.GetWareCount(ware.ware)}";
@@ -2758,7 +2758,7 @@ public class UIController : MonoBehaviour
 
     void OnBuildingStateChange(Building b)
     {
-        if (b.classification <= BuildingClass.Housing)
+        if (b.classification <= BuildingClass.Storehouse)
         {
             for (int i = 0; i < wareButtons.Length; i++)
             {
@@ -2884,7 +2884,7 @@ public class UIController : MonoBehaviour
     void OnBuildingWaresChange(Building b, Ware w)
     {
         Transporter tr = null;
-        if (b.classification <= BuildingClass.Housing)
+        if (b.classification <= BuildingClass.Storehouse)
         {
             // For storage-like buildings with a transporter, the caravan panel is refreshed as
             // well.
@@ -3544,20 +3544,20 @@ public class UIController : MonoBehaviour
             if (mountainOreDropdown != null)
             {
                 // Dropdown order: 0 none, 1 gold, 2 iron, 3 any other ore. SetMountainOreType maps
-                // 3 back to gems.
-                mountainOreDropdown.value = d.ore == Ware.Void ? 0 : d.ore == Ware.Gold_Ore ? 1 : d.ore == Ware.Iron_Ore ? 2 : 3;
+                // 3 back to crystals.
+                mountainOreDropdown.value = d.ore == Ware.NONE ? 0 : d.ore == Ware.Gold_Ore ? 1 : d.ore == Ware.Iron_Ore ? 2 : 3;
             }
 
             if (mountainOreText != null)
             {
-                mountainOreText.gameObject.SetActive(d.ore != Ware.Void);
+                mountainOreText.gameObject.SetActive(d.ore != Ware.NONE);
             }
             else
             {
-                mountainOreInput.gameObject.SetActive(d.ore != Ware.Void);
+                mountainOreInput.gameObject.SetActive(d.ore != Ware.NONE);
             }
 
-            if (d.ore == Ware.Void)
+            if (d.ore == Ware.NONE)
             {
                 mountainOreIcon.enabled = false;
             }
@@ -3620,13 +3620,13 @@ public class UIController : MonoBehaviour
     {
         if (!changingValue)
         {
-            cbSetMountainOreType?.Invoke(dropdown.value == 0 ? Ware.Void : dropdown.value == 1 ? Ware.Gold_Ore : dropdown.value == 2 ? Ware.Iron_Ore : Ware.Gems);
+            cbSetMountainOreType?.Invoke(dropdown.value == 0 ? Ware.NONE : dropdown.value == 1 ? Ware.Gold_Ore : dropdown.value == 2 ? Ware.Iron_Ore : Ware.Crystals);
         }
     }
 
     #region Callbacks
     //---Callbacks---
-    public event Action cbOnUIChangeView;
+    public event System.Action cbOnUIChangeView;
     public event Action<string, Ware, byte> cbDistributionChanged;
     public event Action<int> cbTaxesChanged;
     public event Action<int> cbRationsChanged;
@@ -3640,12 +3640,12 @@ public class UIController : MonoBehaviour
     public event Action<int> cbOnUnitCastAbility;
     public event Action<string> cbOnSchoolTrainUnit;
     public event Action<int> cbOnSchoolTrainUnitCancel;
-    public event Action cbOnCaravanReleased;
+    public event System.Action cbOnCaravanReleased;
     public event Action<int, Ware> cbOnChangeCaravanWares;
     public event Action<byte> cbOnToggleBldngCommand;
     public event Action<int, Ware, bool> cbOnWareButtonClicked;
     public event Action<int> cbGoToCivilian;
-    public event Action cbGoToHome;
+    public event System.Action cbGoToHome;
     public event Action<Ware, int, bool> cbTradeButtonClicked;
     public event Action<int> cbSetInhabitantSlots;
     public event Action<int, bool> cbReleaseSoldier;
@@ -3706,9 +3706,9 @@ public class UIController : MonoBehaviour
 
     private void OnBuildingCreated(Building b)
     {
-        // Method and cultural buildings limit placement: once the local faction owns one, its
+        // Capitol and cultural buildings limit placement: once the local faction owns one, its
         // button is greyed out. The two Culture_Good1/Evil1 buildings exclude each other.
-        if (b.classification == BuildingClass.Method || b.IsCultural())
+        if (b.classification == BuildingClass.Capitol || b.IsCultural())
         {
             if (b.Faction == Faction.LocalFaction)
             {
@@ -3783,9 +3783,9 @@ public class UIController : MonoBehaviour
             {
                 EnableButtons((BuildingPrototype bt) => { return bt.Type == "HUMAN_Culture_Good1" || bt.Type == "HUMAN_Culture_Evil1"; });
             }
-            else if (b.classification == BuildingClass.Method)
+            else if (b.classification == BuildingClass.Capitol)
             {
-                // Destroying a Method building enables every Method button, while creating one
+                // Destroying a Capitol enables every Capitol button, while creating one
                 // disabled only its own type.
                 EnableButtons((BuildingPrototype bt) => { return bt.classification == b.classification; });
             }
@@ -3806,7 +3806,7 @@ public class UIController : MonoBehaviour
             {
                 EnableButtons((BuildingPrototype bt) => { return bt.Type == "HUMAN_Culture_Good1" || bt.Type == "HUMAN_Culture_Evil1"; });
             }
-            else if (b.classification == BuildingClass.Method)
+            else if (b.classification == BuildingClass.Capitol)
             {
                 EnableButtons((BuildingPrototype bt) => { return bt.classification == b.classification; });
             }
@@ -3822,7 +3822,7 @@ public class UIController : MonoBehaviour
             {
                 DisableButtons((BuildingPrototype bt) => { return bt.Type == "HUMAN_Culture_Good1" || bt.Type == "HUMAN_Culture_Evil1"; });
             }
-            else if (b.classification == BuildingClass.Method)
+            else if (b.classification == BuildingClass.Capitol)
             {
                 DisableButtons((BuildingPrototype bt) => { return bt.classification == b.classification; });
             }

@@ -1124,7 +1124,7 @@ public class Unit : Widget
                 // A conqueror adjacent to a hostile garrison or ruin tries to break in. On success
                 // it stays here rather than walking onto the building.
                 if ((destTile.building.classification == BuildingClass.BuildableGarrison ||
-                     destTile.building.classification == BuildingClass.Ruin) &&
+                     destTile.building.classification == BuildingClass.None) &&
                     tile.edges != null && tile.edges.Contains(destTile) &&
                     !destTile.building.Faction.IsAllyOf(Faction) &&
                     destTile.building.TryGetComponent<Garrison>(out var garrison) &&
@@ -1240,7 +1240,7 @@ public class Unit : Widget
             if (HasClassification(UnitClass.Conqueror) && enemy.tile.building == enemy)
             {
                 if ((enemy.tile.building.classification == BuildingClass.BuildableGarrison ||
-                     enemy.tile.building.classification == BuildingClass.Ruin) &&
+                     enemy.tile.building.classification == BuildingClass.None) &&
                     enemy.tile.building.TryGetComponent<Garrison>(out var garrison) && garrison.currDoorHp <= 0)
                     return false;
             }
@@ -1644,7 +1644,7 @@ public class Unit : Widget
     }
 
     public float CalculateDice(Attack attack, bool projectile, int physMod, int magMod, bool ignoreArmor,
-        float physMultiplier)
+        float physMultiplier = 1)
     {
         // Armor plus modifier hundredths divides the damage and is floored at 0.1, so zero armor
         // gives at most a tenfold increase rather than a division by zero.
@@ -2257,7 +2257,7 @@ public class Unit : Widget
         }
     }
 
-    public override void AddBuff(string name, ushort duration, ushort interval)
+    public override void AddBuff(string name, ushort duration, ushort interval = 0)
     {
         if (State == State.Dead)
             return;
@@ -2572,9 +2572,9 @@ public class Unit : Widget
                                               (!HasClassification(UnitClass.Conqueror) ||
                                                destination.building.Faction.IsAllyOf(Faction)) &&
                                               (!HasClassification(UnitClass.Caravan) ||
-                                               destination.building.classification > BuildingClass.Garden) &&
+                                               destination.building.classification > BuildingClass.Storehouse) &&
                                               (!HasComponent<CorpseCart>() ||
-                                               destination.building.classification > BuildingClass.Grotto)))
+                                               destination.building.classification > BuildingClass.Fleshworks)))
         {
             if (Debug.isDebugBuild)
                 Debug.LogWarning($"Destination {destination} is never reachable for {this}");
@@ -2586,8 +2586,8 @@ public class Unit : Widget
 
     public bool MoveTo(Tile destination, bool loveRoads = false, string anim = "Walk")
     {
-        // Here loveRoads false means roads only, and true allows any route.
-        return MoveTo(destination, loveRoads ? PathingMode.Normal : PathingMode.OnlyViaRoads, anim);
+        // Here loveRoads true keeps to the goal's road network (Civilian mode); false allows any route.
+        return MoveTo(destination, loveRoads ? PathingMode.Civilian : PathingMode.Normal, anim);
     }
     public bool MoveTo(Tile destination, PathingMode mode, string anim = "Walk")
     {
@@ -3232,7 +3232,7 @@ public class Unit : Widget
         }
 
         if (HasComponent<Civilian>() && Random.Range(0, 5) == 0)
-            return "\"" + TextTable.getValue($"UNIT_STATE_TAX{global::Faction.LocalFaction.taxRate}") + "\"";
+            return "\"" + TextTable.getValue($"UNIT_STATE_TAX{(global::Faction.LocalFaction.taxRate)}") + "\"";
         if (Random.Range(0, 100) == 0)
             return "\"" + TextTable.getValue("UNIT_STATE_IDLE2") + "\"";
         if (State == State.Idle)

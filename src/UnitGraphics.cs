@@ -432,7 +432,7 @@ public class UnitGraphics : ObjectGraphics
                 else
                 {
                     spriteRenderer.enabled = true;
-                    Misc.DarkenMaterial(spriteRenderer.material);
+                    Misc.DarkenMaterial(spriteRenderer.material, true);
                 }
             }
             return;
@@ -785,7 +785,7 @@ public class UnitGraphics : ObjectGraphics
         }
     }
 
-    public void UpdateAnimation(Unit me, Direction _dir, short timer, string animName, int startFrame) //animName is set to switch animations when a unit chops a tree
+    public void UpdateAnimation(Unit me, Direction _dir, short timer, string animName, int startFrame = 0) //animName is set to switch animations when a unit chops a tree
     {
         if (spriteAnimator == null && animName != "")
         {
@@ -852,7 +852,7 @@ public class UnitGraphics : ObjectGraphics
 
             // Carry animation lookup goes: ware-specific, then CarryFlour, then plain Carry, each
             // with a direction suffix.
-            if(me.carriedWare != Ware.Null && animName.StartsWith("Walk"))
+            if(me.carriedWare != Ware.NONE && animName.StartsWith("Walk"))
             {
                 if (me.carriedWare == Ware.Jewelry || me.carriedWare == Ware.Crystals)
                 {

@@ -23,7 +23,7 @@ public class UnitStorage
 	{
 		if (u.Faction == this.faction)
 		{
-			u.cbOnDeath = (Action<Unit>)Delegate.Combine(u.cbOnDeath, new Action<Unit>(this.OnUnitDeath));
+			u.cbOnDeath += this.OnUnitDeath;
 			this.units.Add(u);
 		}
 	}

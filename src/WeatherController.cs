@@ -33,7 +33,7 @@ public class WeatherController : MonoBehaviour
 
         weatherOverlay.gameObject.SetActive(true);
 
-        if (weather == Weather.Normal)
+        if (weather == Weather.Clear)
         {
             StartCoroutine(ReverseTransition());
         }

@@ -196,9 +196,9 @@ public class Worker : u_Component
     private void StartWork(Unit me)
     {
         me.State = State.Working;
-        // Direction enum values are assumed contiguous: crop jobs facing Center/E/S/W are turned
+        // Direction enum values are assumed contiguous: crop jobs facing N/E/S/W are turned
         // one step to the next direction.
-        if ((me.Direction == Direction.Center || me.Direction == Direction.E || me.Direction == Direction.S ||
+        if ((me.Direction == Direction.N || me.Direction == Direction.E || me.Direction == Direction.S ||
              me.Direction == Direction.W) &&
             (this.currJob.IsCropsHarvesting() || this.currJob.IsCropsPlanting()))
         {
@@ -337,7 +337,7 @@ public class Worker : u_Component
             case JobType.Tree_Cut:
                 if (this.currJob.targetDoodad != null)
                 {
-                    me.SendGraphicsMessage("PlaySound", (byte)SFX.Axe);
+                    me.SendGraphicsMessage("PlaySound", 1); // index in SoundStore.actions["Woodcutter"]: 1 is chopping-wood
                     this.currJob.targetDoodad.Destroy();
                     // The stump is placed after Destroy, so the doodad's tile and variation must
                     // still be readable after it is destroyed.
@@ -395,7 +395,7 @@ public class Worker : u_Component
                 break;
             case JobType.Mine:
                 // Mining assumes Initiliaze found a mountain doodad; a null target here throws.
-                me.workplace.CreateWare(this.currJob.targetDoodad.ore);
+                me.workplace.CreateWare(this.currJob.targetDoodad.ore, 1);
                 this.currJob.targetDoodad.Damage();
                 break;
         }

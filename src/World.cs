@@ -5,11 +5,9 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Tilemaps;
 using Valritec.Triggers;
-using Valritec.Utilities;
 using Valritec.Navmesh;
 using String = Valritec.Triggers.String;
 
-public enum Weather { Partlycloudy, Cloudy, Overcast, Drought, Raining, Sunny }
 
 /// <summary>
 /// Serves as the root of the game object tree. Most methods in the game interact with World in some way. World alters the tile world and creates all entites.
@@ -817,11 +815,6 @@ public class World : MonoBehaviour
 				{
 					if (save != null)
 					{
-						for (int i = 0; i < save.effects.Count; i++)
-						{
-							CreateEffect(save.effects[i]);
-						}
-
 						for (int i = 0; i < save.projectiles.Count; i++)
 						{
 							CreateProjectile(save.projectiles[i]);
@@ -2512,7 +2505,7 @@ public class World : MonoBehaviour
 	/// <param name="variation">Variation.</param>
 	/// <param name="currentStage">Current stage.</param>
 	/// <param name="timer">Timer.</param>
-	public Doodad CreateDoodad(string type, Tile on, byte variation, byte currentStage = 0, ushort timer = 0)
+	public Doodad CreateDoodad(string type, Tile on, byte variation = 0, byte currentStage = 0, ushort timer = 0)
 	{
 		if (!Doodad.IsPlacementValid(type, on))
 		{

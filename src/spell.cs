@@ -68,9 +68,9 @@ public class SummonWidget : Spell
         }
         // Units are tried first, then buildings, then tilework. Any other type summons nothing.
         if (Prototypes.buildingPrototypes.ContainsKey(type))
-            return World.me.CreateBuilding(f, type, t, timer: timer);
+            return World.me.CreateBuilding(f, type, t, false, lifeTimer: timer);
         if (Prototypes.tileworkPrototypes.ContainsKey(type))
-            return World.me.CreateTilework(f, type, t, timer: timer);
+            return World.me.CreateTilework(f, type, t, lifeTimer: timer);
         return null;
     }
 }
@@ -519,7 +519,7 @@ public class Modifier
     {
         switch (type)
         {
-            case ModifierType.HPChange:
+            case ModifierType.HPChangeLethal:
             case ModifierType.HPChangeNonLethal:
                 if (value > 0)
                 {
@@ -544,7 +544,7 @@ public class Modifier
                 break;
             // These types have no per-interval action; they are read as totals through
             // GetModifierValue.
-            case ModifierType.WorkMod:
+            case ModifierType.ImproveWork:
             case ModifierType.DeliverMod:
             case ModifierType.DuraMod:
             case ModifierType.LifespanMod:
@@ -556,8 +556,8 @@ public class Modifier
                     if (affected.Hitpoints == 1 && UnityEngine.Random.value < value / 1000.0f)
                     affected.Destroy();
                 break;
-            case ModifierType.Speed:
-            case ModifierType.AttackBonus:
+            case ModifierType.MovementSpeed:
+            case ModifierType.PhysicalAttack:
                 break;
         }
     }

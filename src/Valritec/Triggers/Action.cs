@@ -532,7 +532,7 @@ namespace Valritec.Triggers
                     // interaction, so an interaction already underway is not overwritten. Index 1
                     // is the target faction and index 2 is the InteractionType. The finishing
                     // order is processed right away.
-                    if (i[0] != -1 && Faction.AllFactions[i[0]].currentInteraction == InteractionType.None)
+                    if (i[0] != -1 && Faction.AllFactions[i[0]].currentInteraction == InteractionType.NONE)
                     {
                         Faction.AllFactions[i[0]].currentInteraction = (InteractionType)i[2];
                         Faction.AllFactions[i[0]].interactionTarget = (byte)i[1];

@@ -1,5 +1,4 @@
 using System;
-using System.Ext;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;
