@@ -165,15 +165,24 @@ namespace UnityEngine
 
 		internal static Texture2D FromPng(byte[] png, string name)
 		{
-			var img = StbImageSharp.ImageResult.FromMemory(png, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
-			var tex = new Texture2D(img.Width, img.Height) { name = name };
-			for (int y = 0; y < img.Height; y++)
-				for (int x = 0; x < img.Width; x++)
-				{
-					int i = ((img.Height - 1 - y) * img.Width + x) * 4;
-					tex.pixels[y * img.Width + x] = new Color32(img.Data[i], img.Data[i + 1], img.Data[i + 2], img.Data[i + 3]);
-				}
+			var tex = new Texture2D(1, 1) { name = name };
+			tex.LoadImage(png);
 			return tex;
+		}
+
+		/// Reads a PNG (as Unity's ImageConversion.LoadImage), resizing the texture to it.
+		public bool LoadImage(byte[] data)
+		{
+			var img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+			width = img.Width; height = img.Height;
+			pixels = new Color32[width * height];
+			for (int y = 0; y < height; y++)
+				for (int x = 0; x < width; x++)
+				{
+					int i = ((height - 1 - y) * width + x) * 4;
+					pixels[y * width + x] = new Color32(img.Data[i], img.Data[i + 1], img.Data[i + 2], img.Data[i + 3]);
+				}
+			return true;
 		}
 
 		public Color32[] GetPixels32() => (Color32[])pixels.Clone();

@@ -70,7 +70,8 @@ namespace UnityEngine
 		public static Object FindObjectOfType(Type type) => Player.FindObjects(type, false).FirstOrDefault();
 		public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 		public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Player.FindObjects(typeof(T), includeInactive).Cast<T>().ToArray();
-		public static Object[] FindObjectsOfType(Type type) => Player.FindObjects(type, false).ToArray();
+		public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
+		public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Player.FindObjects(type, includeInactive).ToArray();
 	}
 
 	public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }

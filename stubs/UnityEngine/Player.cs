@@ -59,9 +59,10 @@ namespace UnityEngine
 		/// Forgets every object and scene, for a fresh start (tests).
 		public static void Reset()
 		{
+			foreach (GameObject root in Roots().ToList()) DestroyNow(root);
 			live.Clear(); destroyQueue.Clear(); timedDestroys.Clear(); deferred.Clear(); scenes.Clear();
 			pendingScene = null; QuitRequested = false; assetDepth = loadDepth = 0;
-			Time.Reset(); Input.Reset(); Resources.Reset();
+			Time.Reset(); Input.Reset(); Resources.Reset(); PlayerPrefs.Reload();
 		}
 
 		/// Calls the game's [RuntimeInitializeOnLoadMethod] methods and loads scene 0.
@@ -273,6 +274,8 @@ namespace UnityEngine
 			ActiveScene = new Scene { name = scene.name, buildIndex = index };
 			var added = Build(scene.build);
 			foreach (Component c in added) if (!c.destroyed && c.owner.activeInHierarchy) Wake(c);
+			if (Time.frameCount > 0)
+				foreach (MonoBehaviour b in Running()) if (!b.destroyed && Find(b.GetType(), "OnLevelWasLoaded") != null) Call(b, "OnLevelWasLoaded", index);
 			SceneManagement.SceneManager.RaiseSceneLoaded(ActiveScene);
 		}
 	}

@@ -306,12 +306,12 @@ namespace Valritec.Triggers
 
                         if (Campaign.currCampaign != null)
                         {
-                            v = Campaign.currCampaign.FindVariable(s[2]);
+                            v = Campaign.currCampaign.FindVariable(s[1]);
                         }
 
                         if (v == null)
                         {
-                            v = World.me.FindVariable(s[2]);
+                            v = World.me.FindVariable(s[1]);
                         }
 
                         return v != null && World.me.ChangeVariable(s[0], i[0], v.value);
