@@ -1023,4 +1023,8 @@ public class Faction : MonoBehaviour {
             Object.Destroy(hn);
         }
     }
+
+    void OnDestroy() {
+        NetworkManagerLOA.OnClientDisconnected -= this.OnDisconnected;
+    }
 }

@@ -200,6 +200,11 @@ public static class FileManager
     /// </summary>
     public static byte[] LoadBytes(string path, string name, string extension) => File.ReadAllBytes(Path.Combine(path, name + "." + extension));
 
+    /// <summary>
+    /// A map's meta and object data as one encrypted file, as LoadFile&lt;UnifiedData&gt; reads it.
+    /// </summary>
+    public static byte[] Encrypt(UnifiedData ud) => Encryption.Encrypt(JsonConvert.SerializeObject(ud), Key);
+
     public static T LoadFile<T>(string fullPath) where T : class
     {
         byte[] bytes = File.ReadAllBytes(fullPath);

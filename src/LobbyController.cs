@@ -398,7 +398,7 @@ public class LobbyController : NetworkBehaviour
                     }
                 }
 
-                lobbyFactionGos[i].GetComponentInChildren<Text>().text = name;
+                lobbyFactionGos[i].GetComponentInChildren<Text>(true).text = name;
                 kickBtns[i].gameObject.SetActive(customizedFactionData[i].type >= FactionType.AI_Easy);
                 swapBtns[i].gameObject.SetActive(!(i == Faction.localFactionId));
             }

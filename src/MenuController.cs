@@ -221,13 +221,13 @@ public class MenuController : MonoBehaviour
 
     public void HideNotification()
     {
-        Button button = notificationWindow.GetComponentInChildren<Button>();
+        Button button = notificationWindow.GetComponentInChildren<Button>(true);
         button.onClick.RemoveAllListeners();
         notificationWindow.SetActive(false);
     }
     public void DisableNotification()
     {
-        Button button = notificationWindow.GetComponentInChildren<Button>();
+        Button button = notificationWindow.GetComponentInChildren<Button>(true);
         button.interactable = false;
     }
     public void ShowQuestionare(string messageText, Action<Button> onBtnClicked = null)

@@ -386,7 +386,7 @@ public class NetworkLobbyController : LobbyController
                 //Name update (This updates only when a player joins or leaves)
                 if(player != null)
                 {
-                    Text nameText = lobbyFactionGos[i].GetComponentInChildren<Text>();
+                    Text nameText = lobbyFactionGos[i].GetComponentInChildren<Text>(true);
                     nameText.text = player.SteamName;
                 }
 
@@ -434,11 +434,11 @@ public class NetworkLobbyController : LobbyController
                 {
                     if(closedSlots[i])
                     {
-                        lobbyFactionGos[i].GetComponentInChildren<Text>().text = "<" + TextTable.getValue("Closed") + ">";
+                        lobbyFactionGos[i].GetComponentInChildren<Text>(true).text = "<" + TextTable.getValue("Closed") + ">";
                     }
                     else
                     {
-                        lobbyFactionGos[i].GetComponentInChildren<Text>().text = "<" + TextTable.getValue("Open") + ">";
+                        lobbyFactionGos[i].GetComponentInChildren<Text>(true).text = "<" + TextTable.getValue("Open") + ">";
                     }
                 }
             }
@@ -592,9 +592,9 @@ public class NetworkLobbyController : LobbyController
         int count = 0;
         foreach(FactionData faction in customizedFactionData)
         {
-            // Counts types from Human through AI_Hard by their enum order, so filled AI slots
-            // count toward the listed player count.
-            if(faction.type >= FactionType.Human && faction.type <= FactionType.AI_Hard)
+            // Counts the AI types after Human through AI_Hard by their enum order (SteamLobby adds
+            // the players), so filled AI slots count toward the listed player count.
+            if(faction.type > FactionType.Human && faction.type <= FactionType.AI_Hard)
             {
                 count++;
             }

@@ -227,15 +227,7 @@ public class NetworkPlayerLOA : NetworkBehaviour
     {
         byte[] bytes = null;
         MetaData map = FindObjectOfType<MapHandler>().GetCurrentMap();
-        if (!map.isCustom)
-        {
-            bytes = Resources.Load<TextAsset>(FileManager.PathToObjectData(map.fileName)).bytes;
-        }
-        else
-        {
-            // NOTE: for now, this will be how we decide if the map in question is a custom or level as we do not have a custom maps list for the client to download from
-            bytes = FileManager.LoadBytes(FileManager.PathToCustomMaps, map.fileName, "object");
-        }
+        bytes = FileManager.Encrypt(FileManager.CreateUnifiedData(map));
         if (bytes != null)
         {
             Debug.Log("Sending map data from server to all clients");

@@ -61,13 +61,13 @@ public class SteamChat : MonoBehaviour
         byte[] data = new byte[4096];
         CSteamID steamidUser;
         EChatEntryType chatEntryType;
-        SteamMatchmaking.GetLobbyChatEntry(SteamLobby.MyLobbyId, (int)callback.m_iChatID, out steamidUser, data, data.Length, out chatEntryType);
+        int length = SteamMatchmaking.GetLobbyChatEntry(SteamLobby.MyLobbyId, (int)callback.m_iChatID, out steamidUser, data, data.Length, out chatEntryType);
 
         NetworkPlayerLOA player;
 
         if (NetworkManagerLOA.Room.TryGetPlayerWithSteamID(steamidUser, out player))
         {
-            var message = Encoding.UTF8.GetString(data);
+            var message = Encoding.UTF8.GetString(data, 0, length);
             // Allies-only messages are dropped unless the local faction shares vision with the
             // sender's faction.
             if (message[0] == '0' && !Faction.LocalFaction.SharesVisionWith(Faction.AllFactions[player.FactionId]))

@@ -16,6 +16,6 @@ public class TeamChooser : PropertyChooser, UnityEngine.EventSystems.IPointerCli
     protected override void OnUpdate(MetaData currentMap, FactionData[] factionData, bool isHost, int[] teams)
     {
         base.OnUpdate(currentMap, factionData, isHost, teams);
-        GetComponentInChildren<Text>().text = teams[index] == 0 ? "-" : teams[index].ToString();
+        GetComponentInChildren<Text>(true).text = teams[index] == 0 ? "-" : teams[index].ToString();
     }
 }

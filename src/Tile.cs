@@ -320,7 +320,7 @@ public class Tile
 		return -1;
 	}
 
-	public bool IsAdjacentTo(Tile t, bool diag = true) {
+	public bool IsAdjacentTo(Tile t, bool diag = false) {
 		int d = direction(t) % 2;
 		return d == 1 || (diag && d == 0);
 	}

@@ -14,6 +14,7 @@ public static class Builders
 		Player.RegisterScene(0, "Menu", Menu);
 		Resources.Register("NetworkManager", NetworkManagerPrefab);
 		GameScene.Register();
+		EditorPrefab.Register();
 	}
 
 	static void Camera()
@@ -62,7 +63,7 @@ public static class Builders
 		GameObject chatGo = Obj("Chat", openBook.transform, false);
 		var chat = chatGo.AddComponent<ChatBehavior>();
 		chatGo.AddComponent<SteamChat>();
-		Set(chat, "messageContainer", Obj("Messages", chatGo.transform).transform);
+		Set(chat, "messageContainer", Add<VerticalLayoutGroup>("Messages", chatGo.transform).transform);
 		Set(chat, "messageHistory", Obj("MessageHistory", chatGo.transform).transform);
 		Set(chat, "messagePrefab", MessagePrefab());
 		Set(chat, "input", Input("ChatInput", chatGo.transform));
@@ -170,7 +171,7 @@ public static class Builders
 	}
 
 	/// A list entry: a button with `texts` Texts under it.
-	static GameObject EntryPrefab(string name, int texts) => Player.BuildAsset(() =>
+	public static GameObject EntryPrefab(string name, int texts) => Player.BuildAsset(() =>
 	{
 		GameObject go = Obj(name);
 		go.AddComponent<Button>();
@@ -186,6 +187,7 @@ public static class Builders
 		GameObject go = Obj("NetworkManager");
 		go.AddComponent<NetworkManagerLOA>();
 		Set(go.AddComponent<SteamLobby>(), "lobbyPrefab", EntryPrefab("LobbyEntry", 3));
+		NetworkPrefabs.Fill(go);
 		return go;
 	}
 }

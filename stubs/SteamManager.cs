@@ -14,6 +14,8 @@ public class SteamManager : MonoBehaviour
 		// A second SteamManager (say, from a reloaded scene) leaves the work to the live one.
 		if (instance != null && instance != this) return;
 		instance = this;
+		// Kept across scene loads, so callbacks keep coming in the game scene too.
+		DontDestroyOnLoad(gameObject);
 		if (!Initialized) Initialized = SteamAPI.Init();
 	}
 

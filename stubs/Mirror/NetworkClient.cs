@@ -1,5 +1,5 @@
 // Stand-in for Mirror.NetworkClient: the host's own client. Its connection is the server's local connection,
-// so Ready and AddPlayer go straight to the NetworkManager's OnServerReady and OnServerAddPlayer.
+// so Ready and AddPlayer reach the NetworkManager's OnServerReady and OnServerAddPlayer (at its next LateUpdate).
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -30,7 +30,7 @@ namespace Mirror
 			if (!isConnected) { Debug.LogError("Ready() called with no connection to a server."); return false; }
 			if (ready) { Debug.LogError("A connection has already been set as ready. There can only be one."); return false; }
 			ready = true;
-			if (NetworkManager.singleton != null) NetworkManager.singleton.OnServerReady(connection);
+			if (NetworkManager.singleton != null) NetworkManager.singleton.SendToServer(connection, c => NetworkManager.singleton.OnServerReady(c));
 			else NetworkServer.SetClientReady(connection);
 			return true;
 		}
@@ -41,7 +41,7 @@ namespace Mirror
 			if (!isConnected) { Debug.LogError("AddPlayer() called with no connection to a server."); return false; }
 			if (!ready) { Debug.LogError("AddPlayer() needs a ready client: call Ready() first."); return false; }
 			if (localPlayer != null) { Debug.LogError("AddPlayer(): this client already has a player."); return false; }
-			if (NetworkManager.singleton != null) NetworkManager.singleton.OnServerAddPlayer(connection);
+			if (NetworkManager.singleton != null) NetworkManager.singleton.SendToServer(connection, c => NetworkManager.singleton.OnServerAddPlayer(c));
 			return true;
 		}
 

@@ -23,6 +23,8 @@ namespace Mirror
 		[NonSerialized] AsyncOperation loadingScene;
 		[NonSerialized] bool connectPending;
 		[NonSerialized] bool stoppingHost;
+		/// What the host's client sent its server (ready, add player), handled in order at the next LateUpdate.
+		[NonSerialized] Queue<Action> toServer;
 
 		/// Connections that have a player object.
 		public int numPlayers => NetworkServer.connections.Values.Count(c => c.identity != null);
@@ -42,6 +44,8 @@ namespace Mirror
 		void LateUpdate()
 		{
 			if (singleton != this) return;
+			if (toServer != null)
+				for (int n = toServer.Count; n > 0 && toServer.Count > 0; n--) toServer.Dequeue()();
 			if (connectPending)
 			{
 				connectPending = false;
@@ -63,7 +67,8 @@ namespace Mirror
 			SetupServer();
 		}
 
-		/// Server and client at once: the client connects to the server through the local connection at once.
+		/// Server and client at once: the client connects to the server through the local connection at the end of
+		/// this frame (as Mirror's host client handles its connect message in its late update).
 		public void StartHost()
 		{
 			if (NetworkServer.active || NetworkClient.active) { Debug.LogWarning("Server or Client already started."); return; }
@@ -71,7 +76,7 @@ namespace Mirror
 			NetworkClient.Start();
 			OnStartClient();
 			OnStartHost();
-			ConnectClient();
+			connectPending = true;
 		}
 
 		/// A client alone; it can only reach a server running in this process, and finds out next frame.
@@ -106,6 +111,7 @@ namespace Mirror
 		{
 			if (!NetworkClient.active) return;
 			connectPending = false;
+			toServer?.Clear();
 			OnStopClient();
 			NetworkClient.Shutdown(!stoppingHost);
 		}
@@ -133,6 +139,13 @@ namespace Mirror
 			NetworkClient.Connected(conn);
 			OnServerConnect(conn);
 			if (conn.isConnected) OnClientConnect(conn);
+		}
+
+		/// A message from the host's client to its server: it arrives at the next network update (LateUpdate),
+		/// if the connection still stands then.
+		internal void SendToServer(NetworkConnection conn, Action<NetworkConnection> handle)
+		{
+			(toServer ??= new Queue<Action>()).Enqueue(() => { if (conn.isConnected) handle(conn); });
 		}
 
 		// ---- scenes ----

@@ -115,6 +115,8 @@ namespace Steamworks
 
 		Callback(DispatchDelegate handler) { this.handler = handler; }
 
+		static Callback() => SteamAPI.ShuttingDown += () => { foreach (var cb in registered.ToArray()) cb.Dispose(); };
+
 		public static Callback<T> Create(DispatchDelegate func)
 		{
 			if (func == null) throw new ArgumentNullException(nameof(func));

@@ -14,11 +14,15 @@ namespace Steamworks
 			return true;
 		}
 
-		/// <summary>Drops every lobby and every undelivered callback.</summary>
+		/// <summary>Raised by Shutdown: every Callback&lt;T&gt; handler is dropped.</summary>
+		internal static event Action ShuttingDown;
+
+		/// <summary>Drops every lobby, every undelivered callback and every registered handler.</summary>
 		public static void Shutdown()
 		{
 			pending.Clear();
 			SteamMatchmaking.Clear();
+			ShuttingDown?.Invoke();
 		}
 
 		/// <summary>

@@ -246,11 +246,11 @@ namespace UnityEngine
 				foreach (Object o in batch) DestroyNow(o);
 			}
 			live.RemoveAll(g => g.destroyed);
-			if (pendingScene is (int index, AsyncOperation op))
+			if (pendingScene is { } pending)
 			{
 				pendingScene = null;
-				LoadSceneNow(index);
-				op?.Complete();
+				LoadSceneNow(pending.index);
+				pending.op?.Complete();
 			}
 		}
 
@@ -274,6 +274,14 @@ namespace UnityEngine
 			ActiveScene = new Scene { name = scene.name, buildIndex = index };
 			var added = Build(scene.build);
 			foreach (Component c in added) if (!c.destroyed && c.owner.activeInHierarchy) Wake(c);
+			// What Awake destroyed goes before the first frame: it gets no Start.
+			while (destroyQueue.Count > 0)
+			{
+				var batch = destroyQueue.ToList();
+				destroyQueue.Clear();
+				foreach (Object o in batch) DestroyNow(o);
+			}
+			live.RemoveAll(g => g.destroyed);
 			if (Time.frameCount > 0)
 				foreach (MonoBehaviour b in Running()) if (!b.destroyed && Find(b.GetType(), "OnLevelWasLoaded") != null) Call(b, "OnLevelWasLoaded", index);
 			SceneManagement.SceneManager.RaiseSceneLoaded(ActiveScene);

@@ -25,6 +25,7 @@ namespace UnityEngine
 		public void SetParent(Transform p, bool worldPositionStays)
 		{
 			if (p == parentT) return;
+			for (Transform t = p; t != null; t = t.parentT) if (t == this) return; // a parent inside its own subtree: refused, as Unity does
 			Vector3 pos = position; Quaternion rot = rotation; Vector3 scale = lossyScale;
 			bool wasActive = gameObject.activeInHierarchy;
 			parentT?.children.Remove(this);
