@@ -320,7 +320,7 @@ public class Building : Structure
 			if (IsHousing())
 			{
 				Faction.beds += Prototypes.buildingPrototypes[Type].inhabitants.Capacity;
-				customValue = 11760;
+				if (data == null) customValue = 11760;
 				Faction.messenger.requestHome += AssignInhabitant;
 			}
 			else if (HasComponent<UnitTrainer>())

@@ -51,6 +51,10 @@ public class CampaignEditor : MonoBehaviour {
 		defaultCampaigns = Resources.LoadAll<TextAsset>("Campaigns/");
 
 		campaignGos = new List<GameObject>();
+		// The edit-mode button lists exist in every build; only the built-in campaign buttons are
+		// made in the editor.
+		variableGos = new List<GameObject>();
+		chapterGos = new List<GameObject>();
 
 		if (Application.isEditor) {
 
@@ -70,12 +74,6 @@ public class CampaignEditor : MonoBehaviour {
 
 				campaignGos.Add(go);
 			}
-
-			// These lists exist only when running in the editor. Code that touches variableGos or
-			// chapterGos must only run in edit mode, or it will hit a null list.
-			variableGos = new List<GameObject>();
-			chapterGos = new List<GameObject>();
-
 		}
 
 		if (Campaign.currCampaign != null) {

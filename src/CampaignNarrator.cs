@@ -40,7 +40,7 @@ public class CampaignNarrator : MonoBehaviour
     {
         // Reset applies only when the panel closes without a scene load, so leaving the narration
         // cancels the chosen campaign.
-        if (!started)
+        if (!started && !gameObject.activeSelf)
         {
             MenuController menu = FindObjectOfType<MenuController>();
             if (menu)

@@ -38,6 +38,7 @@ public class Delivery
     public Delivery(Unit carrier, DeliveryData data, List<Tilework> loadedTileworks)
     {
         this.carrier = carrier;
+        this.Id = data.id;
         this.ware = data.ware;
         this.wareAmount = data.wareAmount;
         this.isNeeded = data.isNeeded;

@@ -64,7 +64,14 @@ public static class FileManager
         // A campaign is open with no world loaded, so only the campaign object is written.
         if (Campaign.currCampaign != null && World.me == null)
         {
-            SaveEncrypted("E:\\Torbetia\\Assets\\Resources\\Campaigns\\" + fileName + ".bytes", JsonConvert.SerializeObject(Campaign.currCampaign));
+            if (Application.isEditor)
+            {
+                SaveEncrypted("E:\\Torbetia\\Assets\\Resources\\Campaigns\\" + fileName + ".bytes", JsonConvert.SerializeObject(Campaign.currCampaign));
+            }
+            else
+            {
+                SaveEncrypted(Path.Combine(PathToCustomCampaigns, fileName + ".bytes"), JsonConvert.SerializeObject(Campaign.currCampaign));
+            }
         }
         else
         {

@@ -1115,10 +1115,10 @@ public class UIController : MonoBehaviour
         BackToMenu();
     }
 
-    private void OnChangeState(Faction faction, string message, bool defeated)
+    private void OnChangeState(Faction faction, string message, bool victorious)
     {
         OnDefeatOverlay.SetActive(true);
-        OnDefeatText.text = defeated ? TextTable.getValue("Defeat") : TextTable.getValue("Victory");
+        OnDefeatText.text = victorious ? TextTable.getValue("Victory") : TextTable.getValue("Defeat");
         OnDefeatMessage.text = message;
         // Removes the "WAITING_1" object, if there is one, once the game is decided.
         Destroy(GameObject.Find("WAITING_1"));

@@ -464,6 +464,9 @@ public class Unit : Widget
 
                 workplace = building;
             }
+            // A storehouse's waiting caravan has no home or workplace; it is the one hidden inside.
+            else if (IsHidden && HasClassification(UnitClass.Caravan) && tile == destTile && tile.building?.classification <= BuildingClass.Storehouse)
+                tile.building.AddInhabitant(this);
         }
 
         // The backing field is set directly here so that component copies and IsAIControlled below

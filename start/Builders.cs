@@ -150,6 +150,8 @@ public static class Builders
 		narrator.background = Add<Image>("Background", narratorGo.transform);
 		narrator.chapterName = Text("ChapterName", narratorGo.transform);
 		narrator.narrationText = Text("Narration", narratorGo.transform);
+		Button("Begin", narratorGo.transform, null, () => narrator.LoadScene(1));
+		Button("Leave", narratorGo.transform, null, () => narratorGo.SetActive(false));
 
 		var campaigns = Add<CampaignEditor>("CampaignEditor");
 		Set(campaigns, "campaignNarrator", narratorGo);

@@ -16,9 +16,6 @@ public static class GameScene
 		Resources.Register("HandPrefabs/HandPrefab", HandPrefab);
 	}
 
-	/// The lobby that MapHandler instantiates for a single-player game (LobbyController and its faction rows).
-	public static LobbyController LobbyControllerPrefab() => null;
-
 	/// Scene 1: the map, its controllers and the game's UI. World comes first: the others read World.me in Awake.
 	static void Game()
 	{
@@ -187,7 +184,7 @@ public static class GameScene
 			Set(ui, field, Add<Image>(name + "Image", Obj("Handle", s.transform).transform));
 			return s;
 		}
-		Slider tax = Policy("Taxes", 0, 6, "taxSliderImg"), rations = Policy("Rations", 0, 2, "rationSliderImg");
+		Slider tax = Policy("Taxes", 0, 6, "taxSliderImg"), rations = Policy("Rations", -1, 1, "rationSliderImg");
 		tax.onValueChanged.AddListener(_ => ui.ChangeTaxes(tax));
 		rations.onValueChanged.AddListener(_ => ui.ChangeRations(rations));
 		Set(ui, "taxText", Text("TaxText", administration.transform));
@@ -217,6 +214,9 @@ public static class GameScene
 			var item = Add<MarketplaceBtnHandler>("MarketItem");
 			Add<Image>("Icon", item.transform);
 			Text("Price", item.transform);
+			// Child 3 shows how many the storages hold.
+			Add<Image>("Frame", item.transform);
+			Text("Stock", item.transform);
 			return item.gameObject;
 		}));
 
@@ -274,6 +274,9 @@ public static class GameScene
 		Set(ui, "wareBtnPrefab", Player.BuildAsset(() =>
 		{
 			GameObject go = Entry("WareButton");
+			// Child 1 is the toggle's box with its mark; the count is the Text after it.
+			Add<Image>("Mark", Obj("Box", go.transform).transform);
+			go.transform.Find("Box").SetSiblingIndex(1);
 			go.AddComponent<Toggle>();
 			return go;
 		}));
@@ -288,9 +291,10 @@ public static class GameScene
 		Set(ui, "unitAbilities", abilities.Select(g => g.GetComponent<Button>()).ToArray());
 		Set(ui, "unitAbilityIcons", abilities.Select(g => g.transform.GetChild(0).GetComponent<Image>()).ToArray());
 		Set(ui, "unitAbilityCds", abilities.Select(g => g.transform.GetChild(1).GetComponent<Text>()).ToArray());
-		Set(ui, "inhabitants", Many("Inhabitant", Obj("Inhabitants", w).transform, 8, go => { go.AddComponent<Image>(); go.AddComponent<Button>(); }));
+		Set(ui, "inhabitants", Many("Inhabitant", Text("Inhabitants", w).transform, 8, go => { go.AddComponent<Image>(); go.AddComponent<Button>(); }));
 		Set(ui, "inhSlots", Many("InhabitantSlot", Obj("InhabitantSlots", w).transform, 8, go => go.AddComponent<Image>()));
 		Set(ui, "inhSlotSprites", Blanks("InhabitantSlot_", 2));
+		Set(ui, "storageSpace", Text("StorageSpace", Obj("Capacity", Obj("Storage", w).transform).transform));
 		GameObject tower = Obj("TowerSubview", w);
 		Set(ui, "towerSubview", tower);
 		Set(ui, "meleeSlots", Enumerable.Range(0, 8).Select(i => Button("Melee" + i, tower.transform)).ToArray());
@@ -331,7 +335,7 @@ public static class GameScene
 		Set(ui, "eventChoices", Enumerable.Range(0, 3).Select(i =>
 		{
 			int choice = i;
-			return Text("ChoiceText", Button("Choice" + i, eventView.transform, null, () => ui.TriggerEventChoice(choice)).transform);
+			return Button("Choice" + i, eventView.transform, "", () => ui.TriggerEventChoice(choice)).GetComponentInChildren<Text>();
 		}).ToArray());
 		Set(ui, "eventTimer", (RectTransform)Obj("EventTimer", eventView.transform).transform);
 		GameObject dialogue = Obj("DialogueWindow", canvas);
@@ -348,6 +352,7 @@ public static class GameScene
 
 		// Windows (hidden at the start): options with saving, the hotkey toggles and the restart button.
 		Transform options = Obj("Options", windows).transform;
+		Button("OptionsButton", top, null, () => options.gameObject.SetActive(!options.gameObject.activeSelf));
 		Set(ui, "saveFileNameInput", Input("SaveName", options));
 		Button("Save", options, null, ui.SaveWorld);
 		Button("BackToMenu", options, null, ui.BackToMenu);

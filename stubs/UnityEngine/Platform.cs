@@ -127,7 +127,8 @@ namespace UnityEngine
 		static readonly HashSet<KeyCode> nextDown = new HashSet<KeyCode>(), nextUp = new HashSet<KeyCode>(), releaseAfter = new HashSet<KeyCode>();
 		static float nextScroll;
 
-		public static Vector3 mousePosition { get; set; }
+		/// Where the pointer is on the screen; it starts in the middle.
+		public static Vector3 mousePosition { get; set; } = new Vector3(Screen.width / 2, Screen.height / 2);
 		public static Vector2 mouseScrollDelta { get; private set; }
 
 		public static bool GetKey(KeyCode key) => held.Contains(key);
@@ -153,7 +154,7 @@ namespace UnityEngine
 			nextUp.UnionWith(releaseAfter); releaseAfter.Clear();
 			mouseScrollDelta = new Vector2(0, nextScroll); nextScroll = 0;
 		}
-		internal static void Reset() { held.Clear(); down.Clear(); up.Clear(); nextDown.Clear(); nextUp.Clear(); releaseAfter.Clear(); nextScroll = 0; mousePosition = Vector3.zero; }
+		internal static void Reset() { held.Clear(); down.Clear(); up.Clear(); nextDown.Clear(); nextUp.Clear(); releaseAfter.Clear(); nextScroll = 0; mousePosition = new Vector3(Screen.width / 2, Screen.height / 2); }
 	}
 }
 
