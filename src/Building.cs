@@ -552,6 +552,7 @@ public class Building : Structure
     public override void Destroy()
     {
         Unmake();
+		World.me.TriggerBuildingDeath(this);
 
 		if (complete)
 		{

@@ -113,7 +113,7 @@ public class InfluenceMap {
         int radius;
         // Garrisons use half their prototype's ownership radius with integer division, so 21 gives
         // 10. Other buildings use 16 above five collision tiles, else 10.
-        if (b.classification == BuildingClass.None || b.classification == BuildingClass.BuildableGarrison)
+        if (b.classification == BuildingClass.Capitol || b.classification == BuildingClass.BuildableGarrison)
             radius = Prototypes.buildingPrototypes[b.Type].GetComponent<Garrison>().ownershipRadius / 2;
         else if (b.collision.Length > 5) radius = 16;
         else radius = 10;
@@ -169,7 +169,7 @@ public class InfluenceMap {
         b.cbOnDestroy -= OnBuildingDestroy;
         b.cbOnFactionChange -= OnBuildingFactionChange;
         int radius;
-        if (b.classification == BuildingClass.None || b.classification == BuildingClass.BuildableGarrison)
+        if (b.classification == BuildingClass.Capitol || b.classification == BuildingClass.BuildableGarrison)
             radius = Prototypes.buildingPrototypes[b.Type].GetComponent<Garrison>().ownershipRadius / 2;
         else if (b.collision.Length > 5) radius = 16;
         else radius = 10;

@@ -307,9 +307,9 @@ public class MapHandler : MonoBehaviour {
 			// the map has factions.
 			for (int i = 0; i < map.factions.Length; i++) {
 
-				// Inanimate factions and factions without a start position (x < 0) get no marker.
+				// Slots no one plays (None) and factions without a start position (x < 0) get no marker.
 				// The shown numbers count only the placed players, starting at 1.
-				if (map.factions[i].type != FactionType.Neutral && map.factions[i].x >= 0) {
+				if (map.factions[i].type != FactionType.None && map.factions[i].x >= 0) {
 
 					playerPositions[i].gameObject.SetActive(true);
 					playerPositions[i].text = playerIndex.ToString();

@@ -466,6 +466,7 @@ public class IncreasingProbability {
     [JsonProperty]
     private float interval;
 
+    [JsonProperty]
     private float nextTimer;
     [JsonProperty]
     private int probability;

@@ -2040,9 +2040,9 @@ public class UIController : MonoBehaviour
         int j = 0;
         foreach (Ware ware in prot.cost.Keys)
         {
+            placementCostPreviews[j].SetActive(true);
             placementCostPreviews[j].GetComponentInChildren<Image>().sprite = SpriteStore.getIcon(ware.ToString());
             placementCostPreviews[j].GetComponentInChildren<Text>().text = prot.cost[ware].ToString();
-            placementCostPreviews[j].SetActive(true);
             j++;
             if (j >= placementCostPreviews.Length)
             {
@@ -2089,9 +2089,9 @@ public class UIController : MonoBehaviour
         // Tilework has at most one cost ware, and Ware.NONE means it costs nothing.
         if (prot.costWare != Ware.NONE)
         {
+            placementCostPreviews[0].SetActive(true);
             placementCostPreviews[0].GetComponentInChildren<Text>().text = prot.costAmount.ToString();
             placementCostPreviews[0].GetComponentInChildren<Image>().sprite = SpriteStore.getIcon(prot.costWare.ToString());
-            placementCostPreviews[0].SetActive(true);
         }
     }
 

@@ -140,9 +140,9 @@ public static class Builders
 		maps.startAsNeutral = Toggle("StartAsNeutral", lobbyRight.transform);
 		maps.readyBtn = Button("Ready", lobbyRight.transform);
 		Set(maps, "inviteBtn", Button("Invite", lobbyRight.transform));
-		Dropdown size = Dropdown("MapSizeChoice", mapEdit.transform, Enumerable.Range(2, 9).Select(n => (n * 16).ToString()).ToArray());
+		Dropdown size = Dropdown("MapSizeChoice", mapEdit.transform, Enumerable.Range(2, 9).Select(n => (n * 32).ToString()).ToArray());
 		size.onValueChanged.AddListener(_ => maps.SetMapSize(size));
-		Dropdown tile = Dropdown("DefaultTile", mapEdit.transform, System.Enum.GetNames(typeof(TileType)));
+		Dropdown tile = Dropdown("DefaultTile", mapEdit.transform, Enumerable.Range(0, 85).Select(i => ((TileType)i).ToString()).ToArray());
 		tile.onValueChanged.AddListener(_ => maps.SetDefaultTile(tile));
 
 		GameObject narratorGo = Obj("CampaignNarrator", canvas, false);

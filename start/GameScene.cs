@@ -92,6 +92,10 @@ public static class GameScene
 		var clicker = (RectTransform)Obj("MinimapClicker", minimapGo.transform).transform;
 		clicker.sizeDelta = new Vector2(200, 200);
 		Set(minimap, "minimapClicker", clicker);
+		// The minimap reads the pointer while it is over the clicker.
+		var hover = clicker.gameObject.AddComponent<EventTrigger>();
+		hover.triggers.Add(Trigger(EventTriggerType.PointerEnter, () => minimap.MinimapToggle(true)));
+		hover.triggers.Add(Trigger(EventTriggerType.PointerExit, () => minimap.MinimapToggle(false)));
 		Set(minimap, "cameraPointer", Add<Image>("CameraPointer", clicker).gameObject);
 		Set(minimap, "minimap", Add<RawImage>("MinimapImage", clicker));
 		Set(minimap, "pingPrefab", Player.BuildAsset(() =>
@@ -108,7 +112,7 @@ public static class GameScene
 		description.imagery = Obj("Imagery", box.transform);
 		description.descriptionImg = Add<Image>("DescriptionImage", description.imagery.transform);
 
-		Add<EditorController>("EditorController").debugMap = Map("Debug");
+		EditorPrefab.Scene(Add<EditorController>("EditorController"), ui, canvas, Map("Debug"), tiles);
 	}
 
 	/// The game's UI panels under the canvas, and the UIController fields that point into them.
@@ -135,7 +139,6 @@ public static class GameScene
 		Set(ui, "questsBtn", Button("Quests", top));
 		Dropdown speed = Dropdown("GameSpeed", top, "0.5", "1", "2", "3");
 		speed.value = 1;
-		speed.gameObject.AddComponent<DropdownCooldown>().cooldown = 1;
 		speed.onValueChanged.AddListener(_ => ui.SetSpeed());
 		Set(ui, "gameSpeed", speed);
 
@@ -143,7 +146,7 @@ public static class GameScene
 		Transform views = Obj("Views", canvas).transform;
 		Set(ui, "mainViewBox", views);
 		GameObject View(string name) => Obj(name, views);
-		GameObject build = View("BuildView"), administration = View("AdministrationView"), library = View("LibraryView");
+		GameObject build = Obj("BuildView", canvas), administration = View("AdministrationView"), library = View("LibraryView");
 		GameObject trade = View("TradeView"), diplomacy = View("DiplomacyView"), quests = View("QuestsView");
 		GameObject statistics = View("StatisticsView"), widget = View("WidgetView"), doodad = View("DoodadView");
 		Set(ui, "buildView", build);
@@ -263,7 +266,7 @@ public static class GameScene
 		// The selected building, unit or doodad.
 		Set(ui, "widgetView", widget);
 		Transform w = widget.transform;
-		Set(ui, "widgetType", Text("WidgetType", w));
+		Set(ui, "widgetType", Text("WidgetType", Obj("Header", w).transform));
 		Set(ui, "widgetPortrait", Add<Image>("WidgetPortrait", w));
 		Set(ui, "disableButtonSprites", Blanks("Disable_", 2));
 		Set(ui, "priorityButtonSprites", Blanks("Priority_", 2));
@@ -286,15 +289,19 @@ public static class GameScene
 		Set(ui, "unitDesc_Req", Enumerable.Range(0, 4).Select(i => Add<Image>("Requirement" + i, w)).ToArray());
 		Set(ui, "unitDesc_Nums", Enumerable.Range(0, 4).Select(i => Text("RequirementAmount" + i, w)).ToArray());
 		Set(ui, "buffIcons", Many("Buff", Obj("Buffs", w).transform, 8, go => go.AddComponent<Image>()).Select(g => g.GetComponent<Image>()).ToArray());
-		Set(ui, "orderButtons", Enumerable.Range(0, 8).Select(i => Button("Order" + i, Obj("Orders", w).transform)).ToArray());
+		// The unit orders (UIController.IssueUnitOrder): the first three for every unit, the others for units that attack.
+		Transform orders = Obj("Orders", w).transform;
+		Set(ui, "orderButtons", new[] { "Stop", "RotateClockwise", "RotateAntiClockwise", "AttackMove", "MergeFormation",
+			"SetFormationShape_Square", "SetFormationShape_Rectangle", "SetFormationShape_Line" }.Select(o => Button(o, orders, null, () => ui.IssueUnitOrder(o))).ToArray());
 		GameObject[] abilities = Many("Ability", Obj("Abilities", w).transform, 4, go => { go.AddComponent<Button>(); Add<Image>("Icon", go.transform); Text("Cooldown", go.transform); });
-		Set(ui, "unitAbilities", abilities.Select(g => g.GetComponent<Button>()).ToArray());
+		Set(ui, "unitAbilities", abilities.Select((g, i) => { var b = g.GetComponent<Button>(); b.onClick.AddListener(() => ui.CastAbility(i)); return b; }).ToArray());
 		Set(ui, "unitAbilityIcons", abilities.Select(g => g.transform.GetChild(0).GetComponent<Image>()).ToArray());
 		Set(ui, "unitAbilityCds", abilities.Select(g => g.transform.GetChild(1).GetComponent<Text>()).ToArray());
 		Set(ui, "inhabitants", Many("Inhabitant", Text("Inhabitants", w).transform, 8, go => { go.AddComponent<Image>(); go.AddComponent<Button>(); }));
 		Set(ui, "inhSlots", Many("InhabitantSlot", Obj("InhabitantSlots", w).transform, 8, go => go.AddComponent<Image>()));
 		Set(ui, "inhSlotSprites", Blanks("InhabitantSlot_", 2));
 		Set(ui, "storageSpace", Text("StorageSpace", Obj("Capacity", Obj("Storage", w).transform).transform));
+		Set(ui, "goToHouseBtn", Button("GoToHouse", w, null, ui.GoToHome).gameObject);
 		GameObject tower = Obj("TowerSubview", w);
 		Set(ui, "towerSubview", tower);
 		Set(ui, "meleeSlots", Enumerable.Range(0, 8).Select(i => Button("Melee" + i, tower.transform)).ToArray());
@@ -302,6 +309,7 @@ public static class GameScene
 		GameObject school = Obj("SchoolSubview", w);
 		Set(ui, "schoolSubview", school);
 		GameObject[] queue = Many("Queued", school.transform, 5, go => Add<Image>("Icon", go.transform));
+		for (int i = 0; i < queue.Length; i++) { int q = i; queue[i].AddComponent<Button>().onClick.AddListener(() => ui.CancelUnitTraining(q)); }
 		Set(ui, "schoolTrainQueueGOs", queue);
 		Set(ui, "schoolTrainQueueImgs", queue.Select(g => g.GetComponentInChildren<Image>()).ToArray());
 		GameObject trainButtons = Obj("TrainButtons", school.transform);
@@ -360,9 +368,10 @@ public static class GameScene
 		Set(ui, "showAppealToggle", Toggle("ShowAppeal", options));
 		Set(ui, "restartMissionButton", Button("RestartMission", options).gameObject);
 		Set(ui, "waitingForPlayers", Obj("WaitingForPlayers", windows));
-		GameObject demolish = Obj("DemolishConfirm", windows);
-		ui.demolishConfirmView = Text("DemolishText", demolish.transform).gameObject;
-		Button("Yes", demolish.transform, null, ui.ConfirmDemolish);
+		// The demolish question: ShowView opens the view itself, which holds the question and the answers.
+		ui.demolishConfirmView = Text("DemolishConfirm", windows).gameObject;
+		Button("Yes", ui.demolishConfirmView.transform, null, ui.ConfirmDemolish).onClick.AddListener(() => ui.ShowView(null));
+		Button("No", ui.demolishConfirmView.transform, null, () => ui.ShowView(null));
 
 		// Chat and notifications, bottom left.
 		Transform bottomLeft = Obj("BottomLeft", canvas).transform;
@@ -388,6 +397,13 @@ public static class GameScene
 		ui.rallyPoint = Add<SpriteRenderer>("RallyPoint", null, false).gameObject;
 		ui.demolishCost = Text("DemolishCost", canvas).gameObject;
 		ui.UISoundSource = Add<AudioSource>("UISound", canvas);
+	}
+
+	static EventTrigger.Entry Trigger(EventTriggerType id, Action listener)
+	{
+		var entry = new EventTrigger.Entry { eventID = id };
+		entry.callback.AddListener(_ => listener());
+		return entry;
 	}
 
 	/// `count` children named name0.., each made by `fill`.

@@ -34,7 +34,7 @@ public class Hands
 				case "key": Input.Press(Key(words[1])); break;
 				case "hold": Input.Hold(Key(words[1])); break;
 				case "release": Input.Release(Key(words[1])); break;
-				case "mouse": Mouse(F(words[1]), F(words[2])); break;
+				case "mouse": if (words.Length > 3) Hover(words[1], F(words[2]), F(words[3])); else Mouse(F(words[1]), F(words[2])); break;
 				case "press": Press(words[1]); break;
 				case "wait": frames = int.Parse(words[1]); break;
 				case "show": Show(rest); frames = 0; break;
@@ -115,10 +115,34 @@ public class Hands
 		else throw new ArgumentException(name + " takes no text");
 	}
 
-	static void Mouse(float x, float y)
+	void Mouse(float x, float y)
 	{
 		Camera cam = Camera.main;
 		Input.mousePosition = cam != null ? cam.WorldToScreenPoint(new Vector3(x, y, 0)) : new Vector3(x, y, 0);
+		Enter(null);
+	}
+
+	GameObject hovered;
+
+	/// The pointer onto a UI object, at (fx, fy) of its rectangle from its lower-left corner (the object taken to sit at the
+	/// screen's lower-left corner, sized in the game's 1366 x 768 reference pixels): the event system reports the pointer over the UI.
+	void Hover(string name, float fx, float fy)
+	{
+		GameObject go = Find(name) ?? throw new ArgumentException("no active object " + name);
+		Rect r = go.transform is RectTransform rt ? rt.rect : new Rect(0, 0, 0, 0);
+		Input.mousePosition = new Vector3(fx * r.width * Screen.width / 1366f, fy * r.height * Screen.height / 768f, 0);
+		Enter(go);
+	}
+
+	/// Pointer-exit on the object the pointer leaves, pointer-enter on the one it comes onto.
+	void Enter(GameObject go)
+	{
+		if (EventSystem.current != null) EventSystem.current.pointerOverGameObject = go != null;
+		if (go == hovered) return;
+		var data = new PointerEventData(EventSystem.current) { pointerId = -1 };
+		if (hovered != null) foreach (var h in hovered.GetComponents<IPointerExitHandler>()) h.OnPointerExit(data);
+		hovered = go;
+		if (go != null) foreach (var h in go.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(data);
 	}
 
 	static void Press(string button)

@@ -28,10 +28,13 @@ sealed class Run
     {
         Environment.SetEnvironmentVariable("PROGRAM_DATA", data);
         Player.Reset();
+        // A new process's generator starts from seed 0, so a run repeats whatever ran before it.
+        UnityEngine.Random.InitState(0);
         Prototypes.pathmaps = null;
         foreach (var (type, fields) in new[] { (typeof(TextTable), new[] { "table" }), (typeof(SpriteStore), new[] { "sprites", "icons", "portraits" }), (typeof(AnimationStore), new[] { "animations" }) })
             foreach (string f in fields) type.GetField(f, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         World.save = null; World.data = null; World.isEditMode = false; World.isMultiplayer = false;
+        World.Width = World.Height = 2; World.defaultTile = TileType.GrassyDirt;
         Campaign.currCampaign = null;
     }
 
