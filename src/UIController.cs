@@ -2986,7 +2986,7 @@ public class UIController : MonoBehaviour
         {
             constCosts[j].SetActive(true);
             constCostValues[j].text = (b.GetWareMaxCount(ware) - b.GetWareCount(ware)).ToString();
-            Image icon = constCosts[j].GetComponentInChildren<Image>();
+            Image icon = constCosts[j].GetComponentInChildren<Image>(true);
             if (icon != null)
             {
                 icon.sprite = SpriteStore.getIcon(ware.ToString());

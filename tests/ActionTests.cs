@@ -100,7 +100,9 @@ public class ActionTests
         Building house = T(10, 14).building;
         Assert.False(house.complete);
         run.Do(At(10, 14), "press left");
-        Assert.Contains("ConstructionSubview active", run.Show("ConstructionSubview"));
+        string site = run.Show("ConstructionSubview");
+        Assert.Contains("ConstructionSubview active", site);
+        Assert.Contains("sprite Timber", site);
         for (int i = 0; i < 10 && !house.complete; i++) run.Do("wait 200");
         Assert.True(house.complete);
         Assert.Null(Me.myPlans.GetPlansAt(10, 14));
