@@ -137,8 +137,10 @@ public static class GameScene
 		Set(ui, "chatLogBtn", Button("ChatLog", top));
 		Set(ui, "diplomacyBtn", Button("DiplomacyButton", top));
 		Set(ui, "questsBtn", Button("Quests", top));
-		Dropdown speed = Dropdown("GameSpeed", top, "0.5", "1", "2", "3");
+		// Beside the top panel, not in it: edit mode removes the panel, and the speed control's cooldown must have started first.
+		Dropdown speed = Dropdown("GameSpeed", canvas, "0.5", "1", "2", "3");
 		speed.value = 1;
+		speed.gameObject.AddComponent<DropdownCooldown>().cooldown = 1;
 		speed.onValueChanged.AddListener(_ => ui.SetSpeed());
 		Set(ui, "gameSpeed", speed);
 
