@@ -491,11 +491,6 @@ public class World : MonoBehaviour
 		{
 			ObjectData od = data?.objectData;
 
-			if (!isEditMode)
-			{
-				eventManager = new EventManager(eventDefines);
-			}
-
 			allWidgets = new List<WeakReference>();
 			allDeliveries = new List<WeakReference>();
 			allProjectiles = new List<WeakReference>();
@@ -963,6 +958,11 @@ public class World : MonoBehaviour
 						}
 					}
 				}
+			}
+
+			if (!isEditMode)
+			{
+				eventManager = new EventManager(eventDefines);
 			}
 
 			// Avoid spawning hand prefab when in multiplayer since that stuff is handled by NetworkManagerLOA

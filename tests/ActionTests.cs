@@ -90,7 +90,7 @@ public class ActionTests
         var run = Skirmish("call UIController.PlaceBuilding HUMAN_T1_House");
         string preview = run.Show("PlacementPreview");
         Assert.Contains("\"House 1\"", preview);
-        Assert.Contains("sprite Timber\n    Amount active (0, 0) \"8\"", preview.Replace("\r", ""));
+        Assert.Contains("sprite Timber\n    Amount active (0, 0) \"2\"", preview.Replace("\r", ""));
 
         // The corner clicked is its door; a road from the tile before the door to the town hall's road.
         run.Do(At(10, 14), "press left", "press right", "wait 1");

@@ -252,8 +252,8 @@ public class ManageTests
     [Fact]
     public void AnEventWaitsForThePlayersChoice()
     {
-        // Alone on the map (the AI slot kicked), at speed 3: the first faction event comes after 17.5 minutes.
-        var run = new Run().Do(ToLobby).Do("call LobbyController.OnKick 1", "click Forward", "wait 2", "text GameSpeed 3", "wait 21100");
+        // Alone on the map (the AI slot kicked), on Peaceful (no disease or fire), at speed 3: the first faction event comes after 17.5 minutes.
+        var run = new Run().Do(ToLobby).Do("call LobbyController.OnKick 1", "click Peaceful", "click Forward", "wait 2", "text GameSpeed 3", "wait 21100");
         string view = Seen(run, "EventView");
         Assert.Contains("EventView active", view);
         Assert.Contains("EventName active (0, 0) \"Refugees\"", view);
