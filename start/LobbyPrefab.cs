@@ -23,7 +23,7 @@ public static class LobbyPrefab
 	}
 
 	/// One material per faction colour (Faction.MinimapColors), indexed by FactionData.color.
-	static Material[] TeamColors()
+	public static Material[] TeamColors()
 	{
 		var materials = new Material[Faction.MinimapColors.Length];
 		for (int i = 0; i < materials.Length; i++)

@@ -42,18 +42,10 @@ public static class NetworkPrefabs
 		go.AddComponent<NetworkIdentity>();
 		var lobby = go.AddComponent<NetworkLobbyController>();
 		Set(lobby, "lobbyFactionPrefab", row);
-		Set(lobby, "teamColors", TeamColors());
+		Set(lobby, "teamColors", LobbyPrefab.TeamColors());
 		Set(lobby, "readySprite", new[] { Blank("Ready"), Blank("NotReady") });
 		go.AddComponent<NetworkTransmitter>();
 		return lobby;
-	}
-
-	static Material[] TeamColors()
-	{
-		var materials = new Material[Faction.MinimapColors.Length];
-		for (int i = 0; i < materials.Length; i++)
-			materials[i] = new Material((Shader)null) { name = "TeamColor" + i, color = Faction.MinimapColors[i] };
-		return materials;
 	}
 
 	/// The game's start gate, spawned by the server once the Game scene has loaded; it spawns a HandNetwork for each
