@@ -36,7 +36,7 @@ public class Faction : MonoBehaviour {
 
     public static Faction LocalFaction { get { return AllFactions[localFactionId]; } }
     public static Faction NeutralHostile { get { return AllFactions[12]; } }
-    public static Faction NeutralPassive { get { return AllFactions[12]; } }
+    public static Faction NeutralPassive { get { return AllFactions[13]; } }
 
     public event System.Action<Faction, string, bool> cbOnChangedState;
     public event System.Action<Faction, string> cbObjectDisabled;

@@ -388,4 +388,28 @@ public class ManageTests
         Assert.Contains("TradeTab active (0, 0)\n", Seen(run, "ViewTabs"));
         Assert.Equal(5, Seen(run, "Messages").Split("< Cheat activated >").Length - 1);
     }
+
+    [Fact]
+    public void AnOfferFromAnotherFactionIsAnsweredAndAWarDeclarationDelayed()
+    {
+        // What another player's order does on arrival: the AI itself never makes an offer.
+        var run = new Run().Do(Skirmish).Do("click Character", "wait 1");
+        Faction me = Faction.LocalFaction, other = Faction.AllFactions[1];
+        other.Knowledge = 1000;
+        new Order_InteractWith(World.me.gameTick, 1, 0, InteractionType.Ally).TryProcess();
+        run.Do("wait 1");
+        Assert.Contains("InteractionDialogue active", run.Show("InteractionDialogue"));
+        run.Do("click Accept", "wait 1");
+        Assert.True(me.IsAllyOf(other) && other.IsAllyOf(me));
+        Assert.Contains("InteractionDialogue inactive", run.Show("InteractionDialogue"));
+
+        // Breaking the alliance comes with no prompt and leaves a declaration of war to delay.
+        new Order_InteractWith(World.me.gameTick, 1, 0, InteractionType.Unally).TryProcess();
+        run.Do("wait 1");
+        Assert.False(other.IsAllyOf(me));
+        Assert.Contains("Declaration0 active", run.Show("Declarations"));
+        string before = run.Show("Declarations");
+        run.Do("call UIController.DelayDeclaration 0", "wait 1");
+        Assert.NotEqual(before, run.Show("Declarations"));
+    }
 }
