@@ -145,10 +145,7 @@ public class EditorTests
     {
         string data = Run.NewDataFolder();
         new Run(data);
-        UnifiedData map = FileManager.CreateUnifiedData(FileManager.LoadFile<MetaData>(Resources.Load<TextAsset>(FileManager.PathToMetaData("Meadow"))));
-        map.metaData.fileName = "Broken";
-        map.metaData.isCustom = true;
-        map.metaData.displayName.setValue(0, "Broken");
+        UnifiedData map = Run.MeadowAs("Broken");
         FileManager.SaveFile(map);
         System.IO.File.WriteAllBytes(System.IO.Path.Combine(FileManager.PathToCustomMaps, "Broken.object"), new byte[0]);
 

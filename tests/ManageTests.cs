@@ -301,10 +301,7 @@ public class ManageTests
     /// A map of the player's (Meadow with a trigger that greets the player in two lines), saved as the editor saves maps.
     static void SaveStoryMap()
     {
-        UnifiedData map = FileManager.CreateUnifiedData(FileManager.LoadFile<MetaData>(Resources.Load<TextAsset>(FileManager.PathToMetaData("Meadow"))));
-        map.metaData.fileName = "Story";
-        map.metaData.isCustom = true;
-        map.metaData.displayName.setValue(0, "Story");
+        UnifiedData map = Run.MeadowAs("Story");
         Trigger greeting = new Trigger("Greeting");
         foreach (var (key, text) in new[] { ("Guide", "Old Marta"), ("Line 1", "Welcome to the valley."), ("Line 2", "Build well.") })
         {

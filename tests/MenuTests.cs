@@ -50,10 +50,7 @@ public class MenuTests
         string data = Run.NewDataFolder();
         new Run(data);
         // A map saved under the user's Maps folder, as the game saves one.
-        UnifiedData map = FileManager.CreateUnifiedData(FileManager.LoadFile<MetaData>(Resources.Load<TextAsset>(FileManager.PathToMetaData("Meadow"))));
-        map.metaData.fileName = "Hills";
-        map.metaData.isCustom = true;
-        map.metaData.displayName.setValue(0, "Hills");
+        UnifiedData map = Run.MeadowAs("Hills");
         FileManager.SaveFile(map);
 
         var run = new Run(data).Do("call MenuController.TurnPage 0", "call MenuController.TurnPage 2");

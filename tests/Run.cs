@@ -38,6 +38,16 @@ sealed class Run
         Campaign.currCampaign = null;
     }
 
+    /// The built-in map Meadow as a user's map named `name` (not yet saved).
+    public static UnifiedData MeadowAs(string name)
+    {
+        UnifiedData map = FileManager.CreateUnifiedData(FileManager.LoadFile<MetaData>(Resources.Load<TextAsset>(FileManager.PathToMetaData("Meadow"))));
+        map.metaData.fileName = name;
+        map.metaData.isCustom = true;
+        map.metaData.displayName.setValue(0, name);
+        return map;
+    }
+
     public Run Do(params string[] lines)
     {
         // As the start's loop: the run ends at Application.Quit.
