@@ -219,7 +219,7 @@ public class MapHandler : MonoBehaviour {
 			// used instead.
 			if (name == null) name = map.displayName.getValue(0);
 
-			go.GetComponentInChildren<Text>().text = string.Format("{0} ({1})", name, map.PlayableFactionCount());
+			go.GetComponentInChildren<Text>(true).text = string.Format("{0} ({1})", name, map.PlayableFactionCount());
 
 			Button btn = go.GetComponent<Button>();
 			// The clicked button is disabled to mark the selection. SelectMap re-enables all the
@@ -245,7 +245,7 @@ public class MapHandler : MonoBehaviour {
 			DateTime saveTime = File.GetLastWriteTime(savedGames[i]);
 
 			GameObject go = Instantiate(savesPrefab, savesContainer.transform);
-			Text[] texts = go.GetComponentsInChildren<Text>();
+			Text[] texts = go.GetComponentsInChildren<Text>(true);
 
 			string[] split = savedGames[i].Split(Path.DirectorySeparatorChar);
 			string name = split[split.Length - 1];

@@ -422,6 +422,7 @@ public class MenuController : MonoBehaviour
             }
             lobbyLeft.SetActive(false);
             lobbyRight.SetActive(false);
+            chooseMap.SetActive(false);
         }
         else if (lobbyLeft.activeSelf)
         {

@@ -120,10 +120,9 @@ public static class Builders
 
 		var maps = Add<MapHandler>("MapHandler");
 		Set(maps, "lobbyControllerPrefab", LobbyPrefab.Build());
-		// The list containers are active when MapHandler.Start fills them (it reads the entries' Texts).
-		Set(maps, "mapContainer", Obj("MapContainer", canvas).transform);
+		Set(maps, "mapContainer", Obj("MapContainer", chooseMap.transform).transform);
 		Set(maps, "mapPrefab", EntryPrefab("MapEntry", 1));
-		Set(maps, "savesContainer", Obj("SavesContainer", canvas).transform);
+		Set(maps, "savesContainer", Obj("SavesContainer", loadGame.transform).transform);
 		Set(maps, "savesPrefab", EntryPrefab("SaveEntry", 2));
 		Set(maps, "editorMapContainer", Obj("EditorMapContainer", mapEdit.transform).transform);
 		Set(maps, "mapTitle", Text("MapTitle", lobbyRight.transform));
@@ -139,7 +138,8 @@ public static class Builders
 		maps.mapDifficulty = System.Enum.GetNames(typeof(Difficulty)).Select(d => Toggle(d, difficulty, d == "Normal", group)).ToArray();
 		maps.startAsNeutral = Toggle("StartAsNeutral", lobbyRight.transform);
 		maps.readyBtn = Button("Ready", lobbyRight.transform);
-		Set(maps, "inviteBtn", Button("Invite", lobbyRight.transform));
+		// The invite button calls the network manager prefab's SteamLobby (it reads the lobby id, a static).
+		Set(maps, "inviteBtn", Button("Invite", lobbyRight.transform, null, Resources.Load<GameObject>("NetworkManager").GetComponent<SteamLobby>().InviteFriend));
 		Dropdown size = Dropdown("MapSizeChoice", mapEdit.transform, Enumerable.Range(2, 9).Select(n => (n * 32).ToString()).ToArray());
 		size.onValueChanged.AddListener(_ => maps.SetMapSize(size));
 		Dropdown tile = Dropdown("DefaultTile", mapEdit.transform, Enumerable.Range(0, 85).Select(i => ((TileType)i).ToString()).ToArray());
@@ -170,6 +170,15 @@ public static class Builders
 
 		var enabler = Add<LobbySettingsEnabler>("LobbySettingsEnabler", lobbyRight.transform);
 		Set(enabler, "gameOnly", new[] { maps.startAsNeutral.gameObject, difficulty.gameObject });
+
+		// The book's page buttons serve the menu, the map chooser and the campaign editor.
+		notificationOk.onClick.AddListener(menu.HideNotification);
+		back.onClick.AddListener(menu.Back);
+		back.onClick.AddListener(maps.Back);
+		back.onClick.AddListener(campaigns.Back);
+		forward.onClick.AddListener(menu.Forward);
+		forward.onClick.AddListener(maps.Forward);
+		forward.onClick.AddListener(campaigns.Forward);
 	}
 
 	/// A list entry: a button with `texts` Texts under it.

@@ -101,7 +101,9 @@ public static class GameScene
 		Set(minimap, "pingPrefab", Player.BuildAsset(() =>
 		{
 			var ping = Add<PingContainer>("Ping");
-			Set(ping, "images", new[] { Add<Image>("PingImage", ping.transform) });
+			Image image = Add<Image>("PingImage", ping.transform);
+			Set(ping, "images", new[] { image });
+			Set(image.gameObject.AddComponent<PingMain>(), "image", image);
 			return ping.gameObject;
 		}));
 
@@ -134,9 +136,11 @@ public static class GameScene
 		Set(ui, "weatherInfo", Add<Image>("Weather", top));
 		Set(ui, "nextCivilianTimer", (RectTransform)Obj("NextCivilian", top).transform);
 		Set(ui, "carrierCountText", Text("Carriers", top));
-		Set(ui, "chatLogBtn", Button("ChatLog", top));
-		Set(ui, "diplomacyBtn", Button("DiplomacyButton", top));
-		Set(ui, "questsBtn", Button("Quests", top));
+		Button chatLog = Button("ChatLog", top), diplomacyBtn = Button("DiplomacyButton", top), questsBtn = Button("Quests", top);
+		Set(ui, "chatLogBtn", chatLog);
+		Set(ui, "diplomacyBtn", diplomacyBtn);
+		Set(ui, "questsBtn", questsBtn);
+		Button("Pause", top, null, ui.Pause);
 		// Beside the top panel, not in it: edit mode removes the panel, and the speed control's cooldown must have started first.
 		Dropdown speed = Dropdown("GameSpeed", canvas, "0.5", "1", "2", "3");
 		speed.value = 1;
@@ -159,12 +163,14 @@ public static class GameScene
 		Set(ui, "placementPreviewType", Text("PreviewType", preview));
 		Set(ui, "placementPreviewDesc", Text("PreviewDescription", preview));
 		Set(ui, "placementCostPreviews", Many("Cost", preview, 4, go => { Add<Image>("Icon", go.transform); Text("Amount", go.transform); }));
-		Obj("Demolish", build.transform); // the last two children (preview, demolish) are not category panels
+		Button("Demolish", build.transform, null, ui.Demolish); // the last two children (preview, demolish) are not category panels
 		Set(ui, "placementButtonPrefab", Player.BuildAsset(() => Entry("PlacementButton")));
 
 		Transform tabs = Obj("ViewTabs", canvas).transform;
 		foreach (GameObject view in new[] { build, administration, library, trade, diplomacy, quests, statistics })
 			Button(view.name.Replace("View", "Tab"), tabs, null, () => ui.ShowView(view));
+		diplomacyBtn.onClick.AddListener(() => ui.ShowView(diplomacy));
+		questsBtn.onClick.AddListener(() => ui.ShowView(quests));
 		ui.viewTabs = tabs;
 
 		// Administration: ware distribution, taxes and rations.
@@ -233,7 +239,7 @@ public static class GameScene
 			profile.title = Text("Title", profile.transform);
 			profile.portrait = Add<Image>("Portrait", profile.transform);
 			profile.color = Add<Image>("Color", profile.transform);
-			profile.interactions = Enumerable.Range(1, 4).Select(i => Button("Interaction" + i, profile.transform)).ToArray();
+			profile.interactions = Enumerable.Range(1, 4).Select(i => Button("Interaction" + i, profile.transform, null, () => profile.PromptInteraction(i))).ToArray();
 			profile.costs = Enumerable.Range(1, 4).Select(i => Text("Cost", Obj("Cost" + i, profile.transform, false).transform)).ToArray();
 			return profile.gameObject;
 		}));
@@ -274,8 +280,12 @@ public static class GameScene
 		Set(ui, "priorityButtonSprites", Blanks("Priority_", 2));
 		GameObject wares = Obj("WareSubview", w);
 		Set(ui, "wareSubview", wares);
+		// Each ware container in a panel of its own: the widget shows and hides the panels.
 		foreach (string c in new[] { "wareContainer", "caravanContainer", "needsContainer", "productsContainer" })
-			Set(ui, c, Obj(char.ToUpper(c[0]) + c.Substring(1), wares.transform).transform);
+		{
+			string name = char.ToUpper(c[0]) + c.Substring(1);
+			Set(ui, c, Obj(name, Obj(name.Replace("Container", "Panel"), wares.transform).transform).transform);
+		}
 		Set(ui, "wareBtnPrefab", Player.BuildAsset(() =>
 		{
 			GameObject go = Entry("WareButton");
@@ -285,8 +295,14 @@ public static class GameScene
 			go.AddComponent<Toggle>();
 			return go;
 		}));
-		Set(ui, "caravanSelectedWareText", new[] { Text("CaravanWare", w), Text("CaravanAmounts", w) });
-		Set(ui, "caravanChangeWareBtns", Enumerable.Range(0, 4).Select(i => Button("CaravanWare" + i, w)).ToArray());
+		// A storehouse's caravan: the ware picked, moved by 10 or 1 out of the caravan (buttons 0, 1) or into it (2, 3), then sent off.
+		GameObject dispatch = Obj("CaravanDispatch", w, false);
+		Set(ui, "caravanDispatch", dispatch);
+		Set(ui, "caravanSelectedWareImg", Add<Image>("CaravanWareIcon", dispatch.transform));
+		Set(ui, "caravanSelectedWareText", new[] { Text("CaravanWare", dispatch.transform), Text("CaravanAmounts", dispatch.transform) });
+		int[] amounts = { -10, -1, 1, 10 };
+		Set(ui, "caravanChangeWareBtns", amounts.Select((n, i) => Button("CaravanWare" + i, dispatch.transform, n.ToString("+0;-0"), () => ui.ChangeCaravanWares(n))).ToArray());
+		Button("ReleaseCaravan", dispatch.transform, null, ui.ReleaseCaravan);
 		Set(ui, "unitDesc_Container", Obj("UnitDescription", canvas, false));
 		Set(ui, "unitDesc_Req", Enumerable.Range(0, 4).Select(i => Add<Image>("Requirement" + i, w)).ToArray());
 		Set(ui, "unitDesc_Nums", Enumerable.Range(0, 4).Select(i => Text("RequirementAmount" + i, w)).ToArray());
@@ -299,15 +315,32 @@ public static class GameScene
 		Set(ui, "unitAbilities", abilities.Select((g, i) => { var b = g.GetComponent<Button>(); b.onClick.AddListener(() => ui.CastAbility(i)); return b; }).ToArray());
 		Set(ui, "unitAbilityIcons", abilities.Select(g => g.transform.GetChild(0).GetComponent<Image>()).ToArray());
 		Set(ui, "unitAbilityCds", abilities.Select(g => g.transform.GetChild(1).GetComponent<Text>()).ToArray());
-		Set(ui, "inhabitants", Many("Inhabitant", Text("Inhabitants", w).transform, 8, go => { go.AddComponent<Image>(); go.AddComponent<Button>(); }));
-		Set(ui, "inhSlots", Many("InhabitantSlot", Obj("InhabitantSlots", w).transform, 8, go => go.AddComponent<Image>()));
+		GameObject[] inhabitants = Many("Inhabitant", Text("Inhabitants", w).transform, 8, go => go.AddComponent<Image>());
+		GameObject[] inhSlots = Many("InhabitantSlot", Obj("InhabitantSlots", w).transform, 8, go => go.AddComponent<Image>());
+		for (int i = 0; i < 8; i++)
+		{
+			int index = i;
+			inhabitants[i].AddComponent<Button>().onClick.AddListener(() => ui.GoToCivilian(index));
+			inhSlots[i].AddComponent<Button>().onClick.AddListener(() => ui.SetInhabitantSlots(index + 1));
+		}
+		Set(ui, "inhabitants", inhabitants);
+		Set(ui, "inhSlots", inhSlots);
 		Set(ui, "inhSlotSprites", Blanks("InhabitantSlot_", 2));
-		Set(ui, "storageSpace", Text("StorageSpace", Obj("Capacity", Obj("Storage", w).transform).transform));
+		Transform storage = Obj("Storage", w).transform;
+		Set(ui, "storageSpace", Text("StorageSpace", Obj("Capacity", storage).transform));
+		Button("Caravan", storage, null, () => ui.ToggleGameObject(dispatch));
+		// The commands of the selected building: disable (or evolve), priority, all wares.
+		Button disable = Button("DisableHouse", w, null, ui.ToggleDisableHouse), priority = Button("Priority", w, null, ui.TogglePlanPriority);
+		Set(ui, "disableButton", disable.gameObject.AddComponent<Image>());
+		Set(ui, "disableButtonText", disable.GetComponentInChildren<Text>(true));
+		Set(ui, "priorityButton", priority.gameObject.AddComponent<Image>());
+		Set(ui, "priorityButtonText", priority.GetComponentInChildren<Text>(true));
+		Set(ui, "toggleAllWaresButton", Button("ToggleAllWares", w, null, ui.ToggleAllWares).gameObject);
 		Set(ui, "goToHouseBtn", Button("GoToHouse", w, null, ui.GoToHome).gameObject);
 		GameObject tower = Obj("TowerSubview", w);
 		Set(ui, "towerSubview", tower);
-		Set(ui, "meleeSlots", Enumerable.Range(0, 8).Select(i => Button("Melee" + i, tower.transform)).ToArray());
-		Set(ui, "rangedSlots", Enumerable.Range(0, 8).Select(i => Button("Ranged" + i, tower.transform)).ToArray());
+		Set(ui, "meleeSlots", Enumerable.Range(0, 8).Select(i => Button("Melee" + i, tower.transform, null, () => ui.ReleaseMeleeSoldier(i))).ToArray());
+		Set(ui, "rangedSlots", Enumerable.Range(0, 8).Select(i => Button("Ranged" + i, tower.transform, null, () => ui.ReleaseRangedSoldier(i))).ToArray());
 		GameObject school = Obj("SchoolSubview", w);
 		Set(ui, "schoolSubview", school);
 		GameObject[] queue = Many("Queued", school.transform, 5, go => Add<Image>("Icon", go.transform));
@@ -318,6 +351,10 @@ public static class GameScene
 		trainButtons.AddComponent<Text>();
 		Set(ui, "schoolTrainButtonContainer", trainButtons);
 		Set(ui, "trainUnitButtonPrefab", Player.BuildAsset(() => Entry("TrainButton")));
+		// The repeat mark shows the school's setting; a click flips it and gives the order.
+		Toggle repeat = Toggle("RepeatQueue", school.transform);
+		repeat.gameObject.AddComponent<EventTrigger>().triggers.Add(Trigger(EventTriggerType.PointerClick, ui.ToggleSchoolRepeatQueue));
+		Set(ui, "repeatTrainQueue", repeat);
 		GameObject jobs = Obj("JobsSubview", w);
 		Set(ui, "otherJobsSubview", jobs);
 		GameObject[] otherJobs = Many("Job", jobs.transform, 4, go =>
@@ -368,7 +405,7 @@ public static class GameScene
 		Button("BackToMenu", options, null, ui.BackToMenu);
 		Set(ui, "hideBuildingsToggle", Toggle("HideBuildings", options));
 		Set(ui, "showAppealToggle", Toggle("ShowAppeal", options));
-		Set(ui, "restartMissionButton", Button("RestartMission", options).gameObject);
+		Set(ui, "restartMissionButton", Button("RestartMission", options, null, ui.RestartMission).gameObject);
 		Set(ui, "waitingForPlayers", Obj("WaitingForPlayers", windows));
 		// The demolish question: ShowView opens the view itself, which holds the question and the answers.
 		ui.demolishConfirmView = Text("DemolishConfirm", windows).gameObject;
@@ -382,7 +419,8 @@ public static class GameScene
 		var chat = chatGo.AddComponent<ChatBehavior>();
 		chatGo.AddComponent<SteamChat>();
 		chat.messageContainer = Add<VerticalLayoutGroup>("Messages", chatGo.transform).transform;
-		chat.messageHistory = Obj("MessageHistory", chatGo.transform).transform;
+		chat.messageHistory = Obj("MessageHistory", chatGo.transform, false).transform;
+		chatLog.onClick.AddListener(() => ui.ToggleGameObject(chat.messageHistory.gameObject));
 		chat.messagePrefab = Player.BuildAsset(() => Add<Text>("Message").gameObject);
 		chat.input = Input("ChatInput", chatGo.transform);
 		chat.input.gameObject.SetActive(false);

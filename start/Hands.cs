@@ -85,20 +85,32 @@ public class Hands
 		return Convert.ChangeType(word, type, CultureInfo.InvariantCulture);
 	}
 
-	/// The active object of that name, else (with includeInactive) any of that name, else a button showing that text.
-	static GameObject Find(string name, bool includeInactive = false)
+	/// The active object of that name, else (with includeInactive) any of that name, else a button showing that text;
+	/// of several, the nth (from 1) in the order `show` lists them.
+	static GameObject Find(string name, bool includeInactive = false, int nth = 1)
 	{
 		var all = Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject).ToList();
-		return all.FirstOrDefault(g => g.name == name && g.activeInHierarchy)
+		GameObject Pick(Func<GameObject, bool> match) => all.Where(match).OrderBy(g => Order(g.transform), StringComparer.Ordinal).Skip(nth - 1).FirstOrDefault();
+		return Pick(g => g.name == name && g.activeInHierarchy)
 			?? (includeInactive ? all.FirstOrDefault(g => g.name == name) : null)
-			?? all.FirstOrDefault(g => g.activeInHierarchy && g.GetComponent<Selectable>() != null
+			?? Pick(g => g.activeInHierarchy && g.GetComponent<Selectable>() != null
 				&& g.GetComponentsInChildren<Text>().Any(t => t.text == name || t.text.StartsWith(name + " (")));
 	}
 
-	void Click(string name)
+	/// Where an object stands: the sibling indices from its root down.
+	static string Order(Transform t) => (t.parent == null ? "" : Order(t.parent)) + "/" + t.GetSiblingIndex().ToString("D5");
+
+	/// `click Name [#n] [left|right|middle]`: the nth object of that name, clicked with that mouse button (left unless said).
+	void Click(string line)
 	{
-		GameObject go = Find(name) ?? throw new ArgumentException("no active object " + name);
-		var data = new PointerEventData(EventSystem.current) { pointerId = -1 };
+		var words = line.Split(' ').ToList();
+		int button = Array.IndexOf(new[] { "left", "right", "middle" }, words[^1]);
+		if (button >= 0 && words.Count > 1) words.RemoveAt(words.Count - 1); else button = 0;
+		int nth = 1;
+		if (words.Count > 1 && words[^1].StartsWith("#") && int.TryParse(words[^1].Substring(1), out nth)) words.RemoveAt(words.Count - 1); else nth = 1;
+		string name = string.Join(" ", words);
+		GameObject go = Find(name, false, nth) ?? throw new ArgumentException("no active object " + line);
+		var data = new PointerEventData(EventSystem.current) { pointerId = -1 - button };
 		var handlers = go.GetComponents<IPointerClickHandler>();
 		foreach (var h in handlers) h.OnPointerClick(data);
 		if (handlers.Length == 0)
@@ -109,6 +121,8 @@ public class Hands
 	void Type(string name, string words)
 	{
 		GameObject go = Find(name) ?? throw new ArgumentException("no active object " + name);
+		// A control the player can't use takes nothing (as the game-speed dropdown in its cooldown).
+		if (go.TryGetComponent(out Selectable selectable) && !selectable.IsInteractable()) return;
 		if (go.TryGetComponent(out InputField field)) field.text = words;
 		else if (go.TryGetComponent(out Slider slider)) slider.value = F(words);
 		else if (go.TryGetComponent(out Dropdown dropdown)) dropdown.value = int.Parse(words);

@@ -31,8 +31,8 @@ public class ActionTests
     static Unit[] Soldiers => Me.myUnits.Where(u => !u.IsAIControlled() && !u.IsHidden);
 
     /// Three axemen out of the town hall (its garrison panel), then a box from below the road up past the horseman.
-    static readonly string[] SelectFourSoldiers = { At(14, 17), "press left", "call UIController.ReleaseMeleeSoldier 0",
-        "call UIController.ReleaseMeleeSoldier 0", "call UIController.ReleaseMeleeSoldier 0", "wait 120",
+    static readonly string[] SelectFourSoldiers = { At(14, 17), "press left", "click Melee0",
+        "click Melee0", "click Melee0", "wait 120",
         "mouse 16.5 0", "hold Mouse0", "mouse 20.5 -3", "release Mouse0" };
 
     static int Count(string shown, string what) => Regex.Matches(shown, Regex.Escape(what)).Count;
@@ -169,18 +169,18 @@ public class ActionTests
         World.me.CreateBuilding(Me, "HUMAN_T1_House", T(10, 14), false, true);
 
         // Holding the button over a finished building asks; "No" keeps it, "Yes" pulls it down for 30 coins.
-        run.Do("call UIController.Demolish", At(10, 14), "hold Mouse0", "release Mouse0");
+        run.Do("click Demolish", At(10, 14), "hold Mouse0", "release Mouse0");
         Assert.Contains("DemolishConfirm active (0, 0) \"Demolish the House 1?\"", run.Show("DemolishConfirm"));
         run.Do("click No");
         Assert.NotNull(T(10, 14).building);
-        run.Do("call UIController.Demolish", "hold Mouse0", "release Mouse0", "click Yes");
+        run.Do("click BuildTab", "click Demolish", "hold Mouse0", "release Mouse0", "click Yes");
         Assert.Null(T(10, 14).building);
         Assert.Equal("Rubble", T(10, 14).doodad?.Type);
         Assert.Contains("DemolishConfirm inactive", run.Show("DemolishConfirm"));
         Assert.Equal(470, Me.Coins);
 
         // A road goes without asking, for 5 coins.
-        run.Do("call UIController.Demolish", At(12, 18), "hold Mouse0", "release Mouse0");
+        run.Do("click BuildTab", "click Demolish", At(12, 18), "hold Mouse0", "release Mouse0");
         Assert.Null(T(12, 18).tilework);
         Assert.Equal(465, Me.Coins);
     }
@@ -191,9 +191,9 @@ public class ActionTests
         var run = Skirmish("call UIController.PlaceBuilding HUMAN_T1_House", At(10, 20), "press left", "press right", "wait 1");
         World.me.CreateBuilding(Me, "HUMAN_T1_House", T(10, 14), false, true);
         Me.Coins = 20;
-        run.Do("call UIController.Demolish", At(10, 14), "hold Mouse0", "release Mouse0", "click Yes");
+        run.Do("click Demolish", At(10, 14), "hold Mouse0", "release Mouse0", "click Yes");
         Assert.NotNull(T(10, 14).building);
-        run.Do("call UIController.Demolish", At(10, 20), "hold Mouse0", "release Mouse0");
+        run.Do("click BuildTab", "click Demolish", At(10, 20), "hold Mouse0", "release Mouse0");
         Assert.Null(Me.myPlans.GetPlansAt(10, 20));
         Assert.Equal(20, Me.Coins);
     }
@@ -331,6 +331,12 @@ public class ActionTests
         Assert.Equal(3, Regex.Matches(queue, "Queued\\d active").Count);
         run.Do("click Queued2", At(8, 18), "press right", "wait 1");
         Assert.Equal(2, barracks.GetComponent<UnitTrainer>().GetQueueCount());
+        // The repeat mark: on, then off again.
+        run.Do("click RepeatQueue");
+        Assert.True(barracks.GetComponent<UnitTrainer>().repeat);
+        run.Do("click RepeatQueue");
+        Assert.False(barracks.GetComponent<UnitTrainer>().repeat);
+        Assert.Contains("RepeatQueue active (0, 0) off", run.Show("RepeatQueue"));
         Assert.Equal(T(8, 18), barracks.RallyPoint);
         Assert.Contains("RallyPoint active (" + T(8, 18).PosX.ToString("0.##", CultureInfo.InvariantCulture), run.Show("RallyPoint"));
 

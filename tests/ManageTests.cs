@@ -44,28 +44,28 @@ public class ManageTests
         Assert.Contains("StorageSpace active (0, 0) \"220/1000\"", Seen(run, "Storage"));
 
         // Closing the keep, and one ware (the first button, Timber) no longer taken in.
-        run.Do("call UIController.ToggleDisableHouse", "click WareButton(Clone)");
+        run.Do("click DisableHouse", "click WareButton(Clone)");
         Assert.True(Keep.disabled);
-        Assert.Contains("\"Open house\"", Seen(run, "disableButtonText"));
+        Assert.Contains("\"Open house\"", Seen(run, "DisableHouseText"));
         Assert.True(Keep.IsWareDisabled(Ware.Timber));
         Assert.False(Keep.IsWareDisabled(Ware.Stones));
         // "All wares": one is still taken in, so every ware is closed.
-        run.Do("call UIController.ToggleAllWares");
+        run.Do("click ToggleAllWares");
         Assert.True(Keep.IsWareDisabled(Ware.Stones));
 
         // One of the four garrisoned infantry is let out.
         Assert.Contains("Melee3 active (0, 0)\n", Seen(run, "TowerSubview"));
-        run.Do("call UIController.ReleaseMeleeSoldier 0", "wait 2");
+        run.Do("click Melee0", "wait 2");
         Assert.Contains("Melee3 active (0, 0) not interactable", Seen(run, "TowerSubview"));
 
         // The caravan: its panel, the ware picked with the ware button, ten loaded from the keep.
         Unit caravan = Keep.Inhabitant(0);
-        run.Do("call UIController.ToggleGameObject caravanDispatch", "click WareButton(Clone)", "call UIController.ChangeCaravanWares 10");
+        run.Do("click Caravan", "click WareButton(Clone)", "click CaravanWare3");
         Assert.Contains("CaravanAmounts active (0, 0) \"In the building: 90\nOn the caravan: 10\"", Seen(run, "CaravanAmounts"));
         // Sent off with no destination it stays; with the rival keep as rally point (right click) it leaves and a new one waits.
-        run.Do("call UIController.ReleaseCaravan");
+        run.Do("click ReleaseCaravan");
         Assert.Same(caravan, Keep.Inhabitant(0));
-        run.Do("mouse 58.67 -0.42", "press right", "call UIController.ReleaseCaravan", "wait 2");
+        run.Do("mouse 58.67 -0.42", "press right", "click ReleaseCaravan", "wait 2");
         Assert.Equal(Faction.AllFactions[1].myBuildings.Capitol, Keep.RallyPoint.building);
         Assert.NotSame(caravan, Keep.Inhabitant(0));
         Assert.Equal(10, caravan.GetComponent<Transporter>().GetWareCount(Ware.Timber));
@@ -90,20 +90,20 @@ public class ManageTests
         Assert.Equal(1, farm.HowManyInhabitants());
 
         // The second place opened: a second farmer comes.
-        run.Do("call UIController.SetInhabitantSlots 2", "wait 100");
+        run.Do("click InhabitantSlot1", "wait 100");
         Assert.Equal(2, farm.maxWorkerSlots);
         Assert.Equal(2, farm.HowManyInhabitants());
         Assert.Contains("Inhabitant1 active (0, 0) sprite Farmer\n", Seen(run, "Inhabitants"));
         // Back to one place (the first slot clicked): the farmer in the second leaves at once.
-        run.Do("call UIController.SetInhabitantSlots 1");
+        run.Do("click InhabitantSlot0");
         Assert.Equal(1, farm.maxWorkerSlots);
         Assert.Equal(1, farm.HowManyInhabitants());
         Assert.Contains("InhabitantSlot0 active (0, 0) sprite InhabitantSlot_0\nInhabitantSlot1 active (0, 0) sprite InhabitantSlot_1", Seen(run, "InhabitantSlots"));
         // A closed workplace keeps no workers.
-        run.Do("call UIController.ToggleDisableHouse");
+        run.Do("click DisableHouse");
         Assert.True(farm.disabled);
         Assert.Equal(0, farm.HowManyInhabitants());
-        Assert.Contains("\"Open house\"", Seen(run, "disableButtonText"));
+        Assert.Contains("\"Open house\"", Seen(run, "DisableHouseText"));
     }
 
     // ---- 9. taxes, rations, ware distribution ----
@@ -210,7 +210,7 @@ public class ManageTests
     [Fact]
     public void DiplomaticOffersCostKnowledgeAndTheAiAcceptsThem()
     {
-        var run = new Run().Do(Skirmish).Do("click DiplomacyTab", "wait 1");
+        var run = new Run().Do(Skirmish).Do("click DiplomacyButton", "wait 1");
         // No pact yet: peace (1) and ending an alliance (4) can be offered; Shift shows the prices.
         string profile = Seen(run, "DiplomacyProfile(Clone)");
         Assert.Contains("Title active (0, 0) \"Faction 1\"", profile);
@@ -221,7 +221,7 @@ public class ManageTests
         run.Do("release LeftShift");
 
         // Peace for 100 knowledge, taken by the AI at once.
-        run.Do("call DiplomacyProfile.PromptInteraction 1", "wait 1");
+        run.Do("click Interaction1", "wait 1");
         Faction ai = Faction.AllFactions[1];
         Assert.Equal(150, Me.Knowledge);
         Assert.True(Me.IsAllyOf(ai) && ai.IsAllyOf(Me));
@@ -231,7 +231,7 @@ public class ManageTests
         Assert.Contains("Interaction2 active (0, 0) not interactable", profile);
         run.Do(Say("imnotthesharpesttool 500")).Do("wait 50");
         Assert.Contains("Interaction2 active (0, 0)\n", Seen(run, "DiplomacyProfile(Clone)"));
-        run.Do("call DiplomacyProfile.PromptInteraction 2", "wait 1");
+        run.Do("click Interaction2", "wait 1");
         Assert.True(Me.SharesVisionWith(ai));
         Assert.Equal(150, Me.Knowledge);
         Assert.Contains("\"Faction 1 and Faction 0 are now allies.\"", Seen(run, "Messages"));
@@ -247,6 +247,9 @@ public class ManageTests
         // Without Alt the click only selects (nothing there): no second ping.
         run.Do("mouse 30 3", "press left");
         Assert.Single(run.Show("Minimap").Split('\n'), l => l.Contains("Ping(Clone)"));
+        // It pulses for four seconds, then goes.
+        run.Do("wait 240");
+        Assert.Contains("Ping(Clone) inactive", Seen(run, "Minimap"));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Mirror;
 using UnityEngine;
 using Xunit;
@@ -32,6 +33,8 @@ public class MenuTests
         var run = new Run(data).Do("call MenuController.TurnPage 3", "call MenuController.ChangeLanguage", "text SfxVolume 0.25",
             "text MusicVolume 0.75", "click Fullscreen", "call MenuController.ResetTutorial");
         Assert.Contains("active", run.Show("NotificationWindow"));
+        run.Do("click NotificationButton");
+        Assert.Contains("NotificationWindow inactive", run.Show("NotificationWindow"));
         Assert.False(Screen.fullScreen);
         Assert.Equal(0.25f, PlayerPrefs.GetFloat("SfxVolume"));
         Assert.Equal(0, PlayerPrefs.GetInt("Tutorial", 1));
@@ -39,6 +42,7 @@ public class MenuTests
         run = new Run(data);
         Assert.Equal("English", PlayerPrefs.GetString("Language"));
         Assert.Contains("value 0.75", run.Show("MusicVolume"));
+        Assert.Contains("Fullscreen active (0, 0) off", run.Show("Fullscreen"));
         run.Do("call MenuController.Exit", "show GameVersion");
         Assert.True(Player.QuitRequested);
         Assert.DoesNotContain("v1.0", run.Log.ToString());
@@ -68,8 +72,11 @@ public class MenuTests
         Assert.Contains("Forward active", run.Show("Forward"));
         Assert.True(Object.FindObjectOfType<UnityEngine.UI.RawImage>().enabled);
 
-        run.Do("call MapHandler.Back");
+        run.Do("click Back");
         Assert.Contains("MapTitle active (0, 0) \"---\"", run.Show("LobbyRight"));
+        // The list is the map page's own: it goes with the page.
+        Assert.Contains("Singleplayer active", run.Show("Singleplayer"));
+        Assert.Null(Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.name == "MapEntry(Clone)"));
     }
 
     [Fact]
@@ -78,18 +85,18 @@ public class MenuTests
         var run = new Run().Do("call MenuController.TurnPage 1");
         Assert.True(World.isMultiplayer);
         Assert.Contains("Multiplayer active", run.Show("Multiplayer"));
-        run.Do("call MenuController.Back", "call MenuController.TurnPage 2");
+        run.Do("click Back", "call MenuController.TurnPage 2");
         Assert.True(World.isEditMode);
         Assert.False(World.isMultiplayer);
         run.Do("call MenuController.TurnPage 0");
         Assert.Contains("MapEdit active", run.Show("MapEdit"));
         Assert.Contains("Forward active", run.Show("Forward"));
-        run.Do("call MenuController.Back");
+        run.Do("click Back");
         Assert.Contains("Editor active", run.Show("Editor"));
-        run.Do("call MenuController.Back", "call MenuController.TurnPage 0", "call MenuController.TurnPage 3");
+        run.Do("click Back", "call MenuController.TurnPage 0", "call MenuController.TurnPage 3");
         Assert.False(World.isEditMode);
         Assert.Contains("LoadGame active", run.Show("LoadGame"));
-        run.Do("call MenuController.Back", "call MenuController.Back");
+        run.Do("click Back", "click Back");
         Assert.Contains("ClosedBook active", run.Show("ClosedBook"));
         Assert.Contains("OpenBook inactive", run.Show("OpenBook"));
     }

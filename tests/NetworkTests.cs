@@ -48,7 +48,8 @@ public class NetworkTests : IDisposable
         Assert.Equal(SteamUser.GetSteamID(), SteamMatchmaking.GetLobbyOwner(SteamLobby.MyLobbyId));
         Assert.Equal(("Test Lobby", SteamUser.GetSteamID().ToString()), (LobbyData("LobbyName"), LobbyData("HostAddress")));
         Assert.Equal("1/2", LobbyData("LobbyNumPlayers"));
-        Assert.Contains("\"SERVER: Player has joined.\"", run.Show("Messages"));
+        // The host's own slot names it as the slot appears (Mirror runs the hook as the Steam id is set).
+        Assert.Contains("PlayerName active (0, 0) \"Player\"", run.Show("LobbyFactions"));
         Assert.Contains("LobbyLeft active", run.Show("LobbyLeft"));
         Assert.NotNull(Lobby.GetComponent<NetworkTransmitter>());
         Assert.DoesNotContain("Exception", run.Log.ToString());

@@ -68,6 +68,8 @@ namespace Mirror
 			if (identity == null) identity = obj.AddComponent<NetworkIdentity>();
 			if (identity.netId != 0) return;
 
+			// A host runs a [SyncVar]'s hook as the value is set; what was set since the last look is seen before a spawn.
+			SyncVarWatcher.Poll();
 			identity.netId = nextNetId++;
 			identity.connectionToClient = ownerConnection as NetworkConnectionToClient;
 			identity.serverSide = true;

@@ -1,5 +1,5 @@
-// Part of the Mirror stand-in: what a host's client sees of [SyncVar]s. Once a frame it compares each [SyncVar]
-// field of every live NetworkBehaviour with the value it saw last, and calls the field's hook (old, new).
+// Part of the Mirror stand-in: what a host's client sees of [SyncVar]s. Once a frame, and before each spawn, it compares
+// each [SyncVar] field of every live NetworkBehaviour with the value it saw last, and calls the field's hook (old, new).
 using System;
 using System.Collections.Generic;
 using System.Linq;

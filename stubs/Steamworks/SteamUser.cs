@@ -17,7 +17,7 @@ namespace Steamworks
 		public static string GetFriendPersonaName(CSteamID steamIDFriend) =>
 			steamIDFriend == SteamUser.LocalUser ? SteamUser.LocalName : "[unknown]";
 
-		/// <summary>There is no overlay and no friends to invite, so nothing happens.</summary>
-		public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) { }
+		/// <summary>There is no overlay and no friends to invite: the dialog is only told of.</summary>
+		public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) => UnityEngine.Debug.Log("Steam overlay: invite friends to lobby " + steamIDLobby.m_SteamID);
 	}
 }

@@ -5,9 +5,9 @@ using UnityEngine.Events;
 
 namespace UnityEngine.EventSystems
 {
-	public enum EventTriggerType { PointerEnter, PointerExit, Scroll }
+	public enum EventTriggerType { PointerEnter, PointerExit, Scroll, PointerClick }
 
-	public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IScrollHandler
+	public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IScrollHandler, IPointerClickHandler
 	{
 		[Serializable]
 		public class TriggerEvent : UnityEvent<BaseEventData> { }
@@ -30,5 +30,6 @@ namespace UnityEngine.EventSystems
 		public virtual void OnPointerEnter(PointerEventData eventData) => Execute(EventTriggerType.PointerEnter, eventData);
 		public virtual void OnPointerExit(PointerEventData eventData) => Execute(EventTriggerType.PointerExit, eventData);
 		public virtual void OnScroll(PointerEventData eventData) => Execute(EventTriggerType.Scroll, eventData);
+		public virtual void OnPointerClick(PointerEventData eventData) => Execute(EventTriggerType.PointerClick, eventData);
 	}
 }

@@ -27,10 +27,10 @@ namespace UnityEngine.UI
 
 		public ButtonClickedEvent onClick = new ButtonClickedEvent();
 
-		/// <summary>A click calls onClick when the button is active and interactable.</summary>
+		/// <summary>A left click calls onClick when the button is active and interactable.</summary>
 		public virtual void OnPointerClick(PointerEventData eventData)
 		{
-			if (IsActive() && IsInteractable()) onClick.Invoke();
+			if (eventData.pointerId == -1 && IsActive() && IsInteractable()) onClick.Invoke();
 		}
 	}
 
@@ -80,10 +80,10 @@ namespace UnityEngine.UI
 			if (notify) onValueChanged.Invoke(on);
 		}
 
-		/// <summary>A click flips isOn when the toggle is active and interactable.</summary>
+		/// <summary>A left click flips isOn when the toggle is active and interactable.</summary>
 		public virtual void OnPointerClick(PointerEventData eventData)
 		{
-			if (IsActive() && IsInteractable()) isOn = !isOn;
+			if (eventData.pointerId == -1 && IsActive() && IsInteractable()) isOn = !isOn;
 		}
 	}
 

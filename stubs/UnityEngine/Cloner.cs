@@ -100,10 +100,10 @@ namespace UnityEngine
 				case Object o: return map.TryGetValue(o, out Object mapped) ? mapped : o;
 				case string _: return value;
 				case Delegate d:
+					// A listener on an Object of the tree, or a lambda's closure that holds one, acts on the copy.
 					Delegate result = null;
 					foreach (Delegate part in d.GetInvocationList())
-						result = Delegate.Combine(result, part.Target is Object t && map.TryGetValue(t, out Object nt)
-							? Delegate.CreateDelegate(part.GetType(), nt, part.Method) : part);
+						result = Delegate.Combine(result, part.Target == null ? part : Delegate.CreateDelegate(part.GetType(), CopyValue(part.Target, map), part.Method));
 					return result;
 				case Array a:
 					Array arr = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
@@ -118,7 +118,7 @@ namespace UnityEngine
 				foreach (object item in (IList)value) list.Add(CopyValue(item, map));
 				return list;
 			}
-			if (type.IsDefined(typeof(SerializableAttribute), false) && !typeof(IEnumerable).IsAssignableFrom(type))
+			if ((type.IsDefined(typeof(SerializableAttribute), false) && !typeof(IEnumerable).IsAssignableFrom(type)) || type.IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute), false))
 			{
 				object copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
 				foreach (FieldInfo f in AllFields(type)) f.SetValue(copy, CopyValue(f.GetValue(value), map));

@@ -95,7 +95,8 @@ namespace UnityEngine
 	{
 		public static int width { get; set; } = 1920;
 		public static int height { get; set; } = 1080;
-		public static bool fullScreen { get; set; } = true;
+		/// Kept across starts, as Unity keeps the player's screen mode.
+		public static bool fullScreen { get => PlayerPrefs.GetInt("Screenmanager Fullscreen mode", 1) == 1; set => PlayerPrefs.SetInt("Screenmanager Fullscreen mode", value ? 1 : 0); }
 	}
 
 	public enum CursorMode { Auto, ForceSoftware }
