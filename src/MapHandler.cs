@@ -62,7 +62,7 @@ public class MapHandler : MonoBehaviour {
 
 		// When the world data is already the current campaign chapter, the game scene loads at
 		// once.
-		if (Campaign.currCampaign != null && World.data == Campaign.currCampaign.GetCurrentChapter()) {
+		if (Campaign.currCampaign != null && World.data != null && World.data == Campaign.currCampaign.GetCurrentChapter()) {
 
 			StartCoroutine(menuCtrl.LoadScene(1));
 		}
