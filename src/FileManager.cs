@@ -90,14 +90,14 @@ public static class FileManager
             {
                 if (Campaign.currCampaign != null)
                 {
+                    Campaign.currCampaign.SaveChapter(unifiedData, string.Empty, string.Empty);
+
+                    // The campaign receives a new id on every chapter save, so the id stored
+                    // with older saved games no longer matches it.
+                    Campaign.currCampaign.id = Guid.NewGuid().ToString();
+
                     if (Application.isEditor)
                     {
-                        Campaign.currCampaign.SaveChapter(unifiedData, string.Empty, string.Empty);
-
-                        // The campaign receives a new id on every editor save, so the id stored
-                        // with older saved games no longer matches it.
-                        Campaign.currCampaign.id = Guid.NewGuid().ToString();
-
                         SaveEncrypted("E:\\Torbetia\\Assets\\Resources\\Campaigns\\" + Campaign.currCampaign.displayName.getValue(index: 0) + ".bytes", JsonConvert.SerializeObject(Campaign.currCampaign));
                     }
                     else
@@ -108,6 +108,7 @@ public static class FileManager
                         string path = Path.Combine(PathToCustomMaps, fileName);
                         SaveEncrypted(path + ".meta", JsonConvert.SerializeObject(metaData));
                         SaveEncrypted(path + ".object", JsonConvert.SerializeObject(objectData));
+                        SaveEncrypted(Path.Combine(PathToCustomCampaigns, Campaign.currCampaign.GetFileName() + ".bytes"), JsonConvert.SerializeObject(Campaign.currCampaign));
                     }
                 }
                 else
