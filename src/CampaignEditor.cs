@@ -1,12 +1,13 @@
 using Valritec;
 using Valritec.Triggers;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Edit-mode menu page for story campaigns. Lists the built-in campaign files, shows the selected
+/// Edit-mode menu page for story campaigns. Lists the built-in and the user's campaign files, shows the selected
 /// campaign's variables and chapters, and keeps those button lists in step with the campaign's own
 /// lists by index.
 /// </summary>
@@ -74,6 +75,20 @@ public class CampaignEditor : MonoBehaviour {
 
 				campaignGos.Add(go);
 			}
+		}
+
+		// The user's own campaigns, saved under PathToCustomCampaigns, are listed in every build.
+		customCampaigns = Directory.GetFiles(FileManager.PathToCustomCampaigns, "*.bytes").Select(Path.GetFileNameWithoutExtension).OrderBy(n => n).ToList();
+
+		for (int i = 0; i < customCampaigns.Count; i++) {
+
+			GameObject go = Instantiate(campaignPrefab, campaignContainer);
+			go.GetComponentInChildren<Text>().text = customCampaigns[i];
+
+			int index = i;
+			go.GetComponent<Button>().onClick.AddListener (() => { menuCtrl.uiAudioSource.PlayOneShot(menuCtrl.clickSfx); SelectCampaign(FileManager.LoadFile<Campaign>(FileManager.PathToCustomCampaigns, customCampaigns[index], "bytes")); });
+
+			campaignGos.Add(go);
 		}
 
 		if (Campaign.currCampaign != null) {
@@ -239,6 +254,7 @@ public class CampaignEditor : MonoBehaviour {
 
 		//create ui item
 		GameObject go = Instantiate(campaignPrefab, campaignContainer);
+		go.GetComponentInChildren<Text>().text = newCampaign.GetFileName();
 		go.GetComponent<Button>().onClick.AddListener (() => { SelectCampaign (newCampaign); });
 		campaignGos.Add(go);
 
