@@ -142,6 +142,34 @@ public class CampaignTests
     }
 
     [Fact]
+    public void ACampaignWithTwoMapsSavedAsChaptersIsListedAndOpensAfterARestart()
+    {
+        string data = Run.NewDataFolder();
+        new Run(data);
+        FileManager.SaveFile(Run.MeadowAs("Hills"));
+        FileManager.SaveFile(Run.MeadowAs("Vale"));
+        string[] ToTheMaps = { "call MenuController.Back", "call MenuController.TurnPage 0", "call MapHandler.TurnPage" };
+        var run = CampaignPage(data).Do("call CampaignEditor.CreateCampaign");
+        Assert.Contains("Text0 active (0, 0) \"New Campaign\"", run.Show("CampaignContainer"));
+
+        // With no chapters yet, Back to Menu from a new map returns to the campaign's page.
+        run.Do("text CampaignName My Tale", "call CampaignEditor.EditCampaign", "call CampaignEditor.CreateVariable", "text VariableName Gold",
+            "text VariableValue 5", "call CampaignEditor.EditVariable").Do(ToTheMaps)
+            .Do("call MapHandler.Forward", "wait 2", "call UIController.ToggleGameObject Options", "click BackToMenu", "wait 2");
+        Assert.Contains("CmpEditRight active", run.Show("CmpEditRight"));
+
+        foreach (string map in new[] { "Hills", "Vale" })
+            run.Do(ToTheMaps).Do("click " + map, "call MapHandler.Forward", "wait 2", "call UIController.ToggleGameObject Options",
+                "text SaveName " + map, "click Save", "click BackToMenu", "wait 2");
+        Assert.Contains("CmpEditRight active", run.Show("CmpEditRight"));
+
+        run = CampaignPage(data).Do("click My Tale");
+        Assert.Equal(new[] { "Hills", "Vale" }, Campaign.currCampaign.chapters.ConvertAll(c => c.metaData.displayName.getValue(0)));
+        Assert.Equal(5, Assert.Single(Campaign.currCampaign.variables).value);
+        Assert.Contains("\"Vale\"", run.Show("ChapterContainer"));
+    }
+
+    [Fact]
     public void EditsThatWouldClashOrMeanNothingAreRefused()
     {
         var run = CampaignPage().Do("call CampaignEditor.CreateCampaign",
