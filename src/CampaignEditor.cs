@@ -83,7 +83,7 @@ public class CampaignEditor : MonoBehaviour {
 		for (int i = 0; i < customCampaigns.Count; i++) {
 
 			GameObject go = Instantiate(campaignPrefab, campaignContainer);
-			go.GetComponentInChildren<Text>().text = customCampaigns[i];
+			go.GetComponentInChildren<Text>(true).text = customCampaigns[i];
 
 			int index = i;
 			go.GetComponent<Button>().onClick.AddListener (() => { menuCtrl.uiAudioSource.PlayOneShot(menuCtrl.clickSfx); SelectCampaign(FileManager.LoadFile<Campaign>(FileManager.PathToCustomCampaigns, customCampaigns[index], "bytes")); });
@@ -142,8 +142,6 @@ public class CampaignEditor : MonoBehaviour {
 
 	void SelectCampaign(TextAsset file) {
 
-		menuCtrl.forwardButton.gameObject.SetActive(true);
-
 		Campaign c = FileManager.LoadFile<Campaign>(file);
 		if (c != null) {
 			SelectCampaign(c);
@@ -161,6 +159,8 @@ public class CampaignEditor : MonoBehaviour {
 		}
 
 		Campaign.currCampaign = campaign;
+		// Forward opens the map editor on the selected chapter, or on a new map that becomes one.
+		menuCtrl.forwardButton.gameObject.SetActive(true);
 		if (World.isEditMode) {
 
 			openCampaign.SetActive (false);

@@ -158,8 +158,7 @@ public static class Builders
 		Set(campaigns, "openCampaign", Obj("OpenCampaign", cmpEditRight.transform, false));
 		Set(campaigns, "newChapterSettings", Obj("NewChapterSettings", cmpEditRight.transform, false));
 		Set(campaigns, "campaignPrefab", EntryPrefab("CampaignEntry", 1));
-		// Active when CampaignEditor.Start lists the campaigns (it reads the entries' Texts), as the map list.
-		Set(campaigns, "campaignContainer", Obj("CampaignContainer", canvas).transform);
+		Set(campaigns, "campaignContainer", Obj("CampaignContainer", cmpEditLeft.transform).transform);
 		Set(campaigns, "campaignName", Input("CampaignName", cmpEditRight.transform));
 		Set(campaigns, "campaignDesc", Input("CampaignDescription", cmpEditRight.transform));
 		Set(campaigns, "variablePrefab", EntryPrefab("VariableEntry", 1));

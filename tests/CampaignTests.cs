@@ -90,7 +90,7 @@ public class CampaignTests
         Assert.Contains("Result active (0, 0) \"Defeat\"", end);
         Assert.Contains("Message active (0, 0) \"Your keep has fallen.\"", end);
 
-        run.Do("call UIController.RestartMission", "wait 3");
+        run.Do("click OptionsButton", "click RestartMission", "wait 3");
         Assert.Contains("EndScreen inactive", run.Show("EndScreen"));
         Assert.Contains("\"Destroy the rival keep.\"", run.Show("Objectives"));
 
@@ -145,28 +145,24 @@ public class CampaignTests
     public void ACampaignWithTwoMapsSavedAsChaptersIsListedAndOpensAfterARestart()
     {
         string data = Run.NewDataFolder();
-        new Run(data);
-        FileManager.SaveFile(Run.MeadowAs("Hills"));
-        FileManager.SaveFile(Run.MeadowAs("Vale"));
-        string[] ToTheMaps = { "call MenuController.Back", "call MenuController.TurnPage 0", "call MapHandler.TurnPage" };
+        string[] ToTheEditor = { "click Forward", "wait 2", "call UIController.ToggleGameObject Options" };
         var run = CampaignPage(data).Do("call CampaignEditor.CreateCampaign");
         Assert.Contains("Text0 active (0, 0) \"New Campaign\"", run.Show("CampaignContainer"));
 
-        // With no chapters yet, Back to Menu from a new map returns to the campaign's page.
+        // Forward opens a new map; with no chapters yet, Back to Menu returns to the campaign's page.
         run.Do("text CampaignName My Tale", "call CampaignEditor.EditCampaign", "call CampaignEditor.CreateVariable", "text VariableName Gold",
-            "text VariableValue 5", "call CampaignEditor.EditVariable").Do(ToTheMaps)
-            .Do("call MapHandler.Forward", "wait 2", "call UIController.ToggleGameObject Options", "click BackToMenu", "wait 2");
+            "text VariableValue 5", "call CampaignEditor.EditVariable").Do(ToTheEditor).Do("click BackToMenu", "wait 2");
         Assert.Contains("CmpEditRight active", run.Show("CmpEditRight"));
 
+        // Each map saved in the editor becomes a chapter, and the campaign file is written again.
         foreach (string map in new[] { "Hills", "Vale" })
-            run.Do(ToTheMaps).Do("click " + map, "call MapHandler.Forward", "wait 2", "call UIController.ToggleGameObject Options",
-                "text SaveName " + map, "click Save", "click BackToMenu", "wait 2");
+            run.Do(ToTheEditor).Do("text SaveName " + map, "click Save", "click BackToMenu", "wait 2");
         Assert.Contains("CmpEditRight active", run.Show("CmpEditRight"));
 
         run = CampaignPage(data).Do("click My Tale");
-        Assert.Equal(new[] { "Hills", "Vale" }, Campaign.currCampaign.chapters.ConvertAll(c => c.metaData.displayName.getValue(0)));
+        Assert.Equal(new[] { "Hills", "Vale" }, Campaign.currCampaign.chapters.ConvertAll(c => c.metaData.fileName));
         Assert.Equal(5, Assert.Single(Campaign.currCampaign.variables).value);
-        Assert.Contains("\"Vale\"", run.Show("ChapterContainer"));
+        Assert.Equal(2, run.Show("ChapterContainer").Split("ChapterEntry(Clone) active").Length - 1);
     }
 
     [Fact]
