@@ -193,14 +193,14 @@ public class ManageTests
         Assert.Equal(111, Keep.GetWareCount(Ware.Timber));
         // The right button sells: ten timber.
         coins = Me.Coins;
-        run.Do("call UIController.OnTradeWareClicked Timber 10 true", "wait 130");
+        run.Do("hold LeftShift", "click MarketItem(Clone) right", "release LeftShift", "wait 130");
         Assert.Equal(101, Keep.GetWareCount(Ware.Timber));
         Assert.True(Me.Coins > coins);
         Assert.Contains("Stock active (0, 0) \"101\"", Seen(run, "MarketItems"));
 
         // Selling grain that the storages don't hold does nothing.
         coins = Me.Coins;
-        run.Do("call UIController.OnTradeWareClicked Grain 10 true");
+        run.Do("hold LeftShift", "click MarketItem(Clone) #3 right", "release LeftShift");
         Assert.Equal(coins, Me.Coins);
         Assert.DoesNotContain("Exception", run.Log.ToString());
     }
@@ -287,11 +287,11 @@ public class ManageTests
         Assert.Equal(0.5f, World.me.localSpeed);
         Assert.Contains("GameSpeed active (0, 0) option 0 \"0.5\"", Seen(run, "GameSpeed"));
 
-        run.Do("call UIController.Pause");
+        run.Do("click Pause");
         int tick = World.me.gameTick;
         run.Do("wait 30");
         Assert.Equal(tick, World.me.gameTick);
-        run.Do("call UIController.Pause", "wait 30");
+        run.Do("click Pause", "wait 30");
         Assert.True(World.me.gameTick > tick);
 
         run.Do("click OptionsButton", "click BackToMenu", "wait 2");
@@ -333,7 +333,7 @@ public class ManageTests
         Assert.Contains("DialogueText active (0, 0) \"<color=#ede1aa>Old Marta</color>\nWelcome to the valley.\"", Seen(run, "DialogueWindow"));
         Assert.True(World.me.paused);
         // Pause does nothing while a dialogue is open.
-        run.Do("call UIController.Pause");
+        run.Do("click Pause");
         Assert.True(World.me.paused);
 
         run.Do("click Continue");
