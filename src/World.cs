@@ -1132,14 +1132,14 @@ public class World : MonoBehaviour
 
 		if (md == null)
 		{
-			// With no metadata, slot 0 becomes the human and all other slots become neutral. These
+			// With no metadata, slot 0 becomes the human and all other slots become None (unused). These
 			// factions are not stored into AllFactions or UsedFactions in this branch.
 			for (int i = 0; i < Faction.MaxFactionSlots; i++)
 			{
 				GameObject faction = new GameObject(string.Format("Faction {0}", i));
 				faction.transform.SetParent(transform);
 				Faction ft = faction.AddComponent<Faction>();
-				ft.Initialize(i, i == 0 ? FactionType.Human : FactionType.Neutral);
+				ft.Initialize(i, i == 0 ? FactionType.Human : FactionType.None);
 			}
 		}
 		else
