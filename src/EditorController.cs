@@ -1971,7 +1971,6 @@ public class EditorController : MonoBehaviour
 		stringList.ClearOptions ();
 
 		List<string> options = World.me.GetStringKeys ();
-		options.Sort ();
 
 		stringList.AddOptions (options);
 
