@@ -766,7 +766,7 @@ public class EditorController : MonoBehaviour
 		selectedFunc = cond;
 		functionProperties[0].GetComponent<Text>().text = TextTable.getValue("CondList");
 
-		Dropdown dd = functionProperties[0].GetComponentInChildren<Dropdown>();
+		Dropdown dd = functionProperties[0].GetComponentInChildren<Dropdown>(true);
 		dd.ClearOptions();
 		dd.AddOptions(funcList.GetNames<CondFunc>());
 		dd.value = funcList.IndexOf(cond.function);
@@ -955,7 +955,7 @@ public class EditorController : MonoBehaviour
 		selectedFunc = act;
 		functionProperties[0].GetComponent<Text>().text = TextTable.getValue ("ActList");
 
-		Dropdown dd = functionProperties[0].GetComponentInChildren<Dropdown>();
+		Dropdown dd = functionProperties[0].GetComponentInChildren<Dropdown>(true);
 		dd.ClearOptions();
 		dd.AddOptions(funcList.GetNames<ActFunc>());
 		dd.value = funcList.IndexOf(act.function);
