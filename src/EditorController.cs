@@ -407,12 +407,12 @@ public class EditorController : MonoBehaviour
 						|| proBld.IsCultural() && Faction.LocalFaction.myBuildings.FirstOrDefault(b => b.classification == proBld.classification) != null)
 					{
 						uiCtrl.placeableObjects[proType].interactable = false;
-						uiCtrl.placeableObjects[proType].GetComponentsInChildren<Image>()[1].color = new Color(0.33f, 0.33f, 0.33f);
+						uiCtrl.placeableObjects[proType].GetComponentsInChildren<Image>(true)[1].color = new Color(0.33f, 0.33f, 0.33f);
 					}
 					else
 					{
 						uiCtrl.placeableObjects[proType].interactable = true;
-						uiCtrl.placeableObjects[proType].GetComponentsInChildren<Image>()[1].color = Color.white;
+						uiCtrl.placeableObjects[proType].GetComponentsInChildren<Image>(true)[1].color = Color.white;
 					}
 	}
 	#endregion

@@ -3857,7 +3857,7 @@ public class UIController : MonoBehaviour
                 if (iterator(value))
                 {
                     placeableObjects[key].interactable = false;
-                    placeableObjects[key].GetComponentsInChildren<Image>()[1].color = new Color(0.33f, 0.33f, 0.33f);
+                    placeableObjects[key].GetComponentsInChildren<Image>(true)[1].color = new Color(0.33f, 0.33f, 0.33f);
                 }
             }
         }
