@@ -230,22 +230,28 @@ public class EditorTests
     }
 
     [Fact]
-    public void ASavedMapIsListedAndASkirmishStartsOnIt()
+    public void ANewMapMadeInOneSittingIsListedAndItsTriggerFiresInPlay()
     {
-        // The map's name is its MAP_NAME string (the second key of the sorted list); a new map's other slots are neutral,
-        // so the factions are set up once the map is saved and opened again.
-        var run = new Run().Do(NewMap).Do("click TriggerEditorTab", "text StringList 1", "text StringValue Tiny Isle", "click SetString")
-            .Do(Save("Tiny")).Do(Open("Tiny Isle"))
-            .Do(Enumerable.Repeat("call EditorController.ChangeFactionType 1", 3).ToArray())
+        // Slot 2 to a normal AI; in the trigger editor the title and description (the string list keeps its order: none,
+        // MAP_NAME, MAP_DESCRIPTION), a variable, then a trigger: after a second the first faction wins. The start locations
+        // are placed with the trigger editor still open.
+        var run = new Run().Do(NewMap).Do(Enumerable.Repeat("call EditorController.ChangeFactionType 1", 3).ToArray())
+            .Do("click TriggerEditorTab", "text StringList 1", "text StringValue Tiny Isle", "click SetString",
+                "text StringList 2", "text StringValue A small island", "click SetString")
+            .Do("click NewVariable", "text PropertyInput1 Gold", "text PropertyInput2 5", "click SetProperties")
+            .Do("click NewTrigger", "click NewCondition", "text FunctionChoice 10", "text PropertyInput1 1", "click SetProperties",
+                "click NewAction", "text FunctionChoice 20", "click SetProperties")
             .Do("call UIController.PlaceBuilding STARTING_LOCATION").Do(Click(28, 28))
             .Do("text SelectedFaction 1", "call UIController.PlaceBuilding STARTING_LOCATION").Do(Click(36, 36))
             .Do(Save("Tiny"))
             .Do("call MenuController.TurnPage 0", "call MenuController.TurnPage 2");
+        Assert.DoesNotContain("Exception", run.Log.ToString());
         Assert.Contains("\"Tiny Isle (2)\"", run.Show("MapContainer"));
 
-        // The lobby's preview marks the two start locations and no unplayed slot.
+        // The lobby's page shows the description and marks the two start locations and no unplayed slot.
         run.Do("click Tiny Isle");
         string page = run.Show("LobbyRight");
+        Assert.Contains("MapDescription active (0, 0) \"A small island\"", page);
         Assert.Contains("Position2 active", page);
         Assert.Contains("Position3 inactive", page);
         run.Do("call MapHandler.Forward");
@@ -254,5 +260,9 @@ public class EditorTests
         Assert.False(World.isEditMode);
         Assert.Equal(2, Faction.UsedFactions.Count);
         Assert.All(Faction.UsedFactions, f => Assert.Equal(1, f.myBuildings.Count(b => b.Type == "HUMAN_T3_Main")));
+        Assert.Equal(5, World.me.FindVariable("Gold").value);
+        Assert.Contains("EndScreen inactive", run.Show("EndScreen"));
+        run.Do("wait 90");
+        Assert.Contains("Result active (0, 0) \"Victory\"", run.Show("EndScreen"));
     }
 }
