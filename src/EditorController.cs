@@ -407,12 +407,12 @@ public class EditorController : MonoBehaviour
 						|| proBld.IsCultural() && Faction.LocalFaction.myBuildings.FirstOrDefault(b => b.classification == proBld.classification) != null)
 					{
 						uiCtrl.placeableObjects[proType].interactable = false;
-						uiCtrl.placeableObjects[proType].GetComponentsInChildren<Image>()[1].color = new Color(0.33f, 0.33f, 0.33f);
+						uiCtrl.placeableObjects[proType].GetComponentsInChildren<Image>(true)[1].color = new Color(0.33f, 0.33f, 0.33f);
 					}
 					else
 					{
 						uiCtrl.placeableObjects[proType].interactable = true;
-						uiCtrl.placeableObjects[proType].GetComponentsInChildren<Image>()[1].color = Color.white;
+						uiCtrl.placeableObjects[proType].GetComponentsInChildren<Image>(true)[1].color = Color.white;
 					}
 	}
 	#endregion
@@ -766,7 +766,7 @@ public class EditorController : MonoBehaviour
 		selectedFunc = cond;
 		functionProperties[0].GetComponent<Text>().text = TextTable.getValue("CondList");
 
-		Dropdown dd = functionProperties[0].GetComponentInChildren<Dropdown>();
+		Dropdown dd = functionProperties[0].GetComponentInChildren<Dropdown>(true);
 		dd.ClearOptions();
 		dd.AddOptions(funcList.GetNames<CondFunc>());
 		dd.value = funcList.IndexOf(cond.function);
@@ -955,7 +955,7 @@ public class EditorController : MonoBehaviour
 		selectedFunc = act;
 		functionProperties[0].GetComponent<Text>().text = TextTable.getValue ("ActList");
 
-		Dropdown dd = functionProperties[0].GetComponentInChildren<Dropdown>();
+		Dropdown dd = functionProperties[0].GetComponentInChildren<Dropdown>(true);
 		dd.ClearOptions();
 		dd.AddOptions(funcList.GetNames<ActFunc>());
 		dd.value = funcList.IndexOf(act.function);
@@ -1971,7 +1971,6 @@ public class EditorController : MonoBehaviour
 		stringList.ClearOptions ();
 
 		List<string> options = World.me.GetStringKeys ();
-		options.Sort ();
 
 		stringList.AddOptions (options);
 
