@@ -3842,7 +3842,7 @@ public class UIController : MonoBehaviour
                 if (iterator(value))
                 {
                     placeableObjects[key].interactable = true;
-                    placeableObjects[key].GetComponentsInChildren<Image>()[1].color = Color.white;
+                    placeableObjects[key].GetComponentsInChildren<Image>(true)[1].color = Color.white;
                 }
             }
         }
