@@ -108,14 +108,13 @@ public class EditorTests
             .Do("click Mountain_4x4").Do(Click(28, 30))
             .Do("press right", "wait 1").Do(Click(36, 30));
         // One per click, ten with Shift, a hundred with Ctrl; pointer -2 takes away.
-        run.Do("call UIController.OnWareButtonClicked -1 Timber", "hold LeftShift", "call UIController.OnWareButtonClicked -1 Stones",
-            "release LeftShift", "hold LeftControl", "call UIController.OnWareButtonClicked -1 Stones", "call UIController.OnWareButtonClicked -2 Timber",
-            "release LeftControl");
+        run.Do("click WareButton(Clone)", "hold LeftShift", "click WareButton(Clone) #2", "release LeftShift", "hold LeftControl",
+            "click WareButton(Clone) #2", "click WareButton(Clone) right", "release LeftControl");
         Building store = T(36, 30).building;
         Assert.Equal((0, 110), (store.GetWareCount(Ware.Timber), store.GetWareCount(Ware.Stones)));
 
-        // A treasure's coins go by fifty.
-        run.Do(Click(30, 36)).Do("call UIController.OnWareButtonClicked -1 Coins", "call UIController.OnWareButtonClicked -1 Fish");
+        // A treasure's coins go by fifty; its wares are in its panel (Fish the 15th).
+        run.Do(Click(30, 36)).Do("call UIController.OnWareButtonClicked -1 Coins", "click WareButton(Clone) #15");
         var treasure = (Treasure)T(30, 36).doodad;
         Assert.Equal((50, 1), (treasure.GetWareAmount(Ware.Coins), treasure.GetWareAmount(Ware.Fish)));
 
