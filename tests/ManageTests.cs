@@ -88,6 +88,10 @@ public class ManageTests
         Assert.Contains("InhabitantSlot1 active (0, 0) sprite InhabitantSlot_1", slots);
         Assert.Contains("Inhabitant1 active (0, 0) sprite Farmer not interactable", Seen(run, "Inhabitants"));
         Assert.Equal(1, farm.HowManyInhabitants());
+        // The worker's portrait shows the worker.
+        run.Do("click Inhabitant0");
+        Assert.Contains("WidgetPortrait active (0, 0) sprite Farmer", Seen(run, "WidgetView"));
+        run.Do(At(farm.center), "press left");
 
         // The second place opened: a second farmer comes.
         run.Do("click InhabitantSlot1", "wait 100");
