@@ -56,7 +56,11 @@ public class BuildingStorage
 	{
 		if (b.complete)
 		{
-			this.buildings.Remove(b);
+			// A faction that loses its last capitol on a map with the Military condition is defeated.
+			if (this.buildings.Remove(b) && b.classification == BuildingClass.Capitol && this.Capitol == null && World.me.HasWinCondition(WinCondition.Military))
+			{
+				this.faction.ChangeState(false, "You have been defeated.");
+			}
 		}
 		else
 		{

@@ -3,7 +3,7 @@ using Xunit;
 
 /// The game running on its own: workers and carriers move wares, weather and events come, and the AI trains soldiers.
 /// One skirmish on Meadow (the player idle, a Normal AI) at the highest game speed, 3, serves the three tests: it runs until
-/// each of the three has been seen once, and no longer.
+/// each of the three has been seen once, and no longer. The end of a game (the Military win condition) takes runs of its own.
 public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
 {
     public sealed class Skirmish
@@ -79,5 +79,21 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
         Assert.NotNull(game.Trained);
         Assert.StartsWith("HUMAN_T1_", game.Trained.Type);
         Assert.Equal(game.Barracks.Faction, game.Trained.Faction);
+    }
+
+    [Fact]
+    public void LosingTheLastKeepDefeatsAFactionAndTheLastOneStandingWins()
+    {
+        // Meadow has the Military win condition: the player who pulls down their own keep is defeated.
+        string[] toGame = { "call MenuController.TurnPage 0", "call MenuController.TurnPage 2", "click Meadow", "call MapHandler.Forward", "click Forward", "wait 2" };
+        var run = new Run().Do(toGame).Do("call UIController.Demolish", "mouse 19.555 -1.25", "hold Mouse0", "release Mouse0", "click Yes");
+        Assert.True(Faction.LocalFaction.IsDefeated());
+        Assert.Contains("Result active (0, 0) \"Defeat\"", run.Show("EndScreen"));
+        // The AI's keep lost leaves the player the last one standing.
+        run = new Run().Do(toGame);
+        Faction.AllFactions[1].myBuildings.Capitol.Destroy();
+        run.Do("wait 1");
+        Assert.True(Faction.AllFactions[1].IsDefeated());
+        Assert.Contains("Result active (0, 0) \"Victory\"", run.Show("EndScreen"));
     }
 }
