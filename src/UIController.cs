@@ -1411,6 +1411,8 @@ public class UIController : MonoBehaviour
             }
         }
 
+        // A played campaign is left with its game; the editor keeps the campaign whose chapter it edits.
+        if (!World.isEditMode) Campaign.currCampaign = null;
         SceneManager.LoadScene(0);
     }
 

@@ -3,7 +3,7 @@ using Xunit;
 
 /// The game running on its own: workers and carriers move wares, weather and events come, and the AI trains soldiers.
 /// One skirmish on Meadow (the player idle, a Normal AI) at the highest game speed, 3, serves the three tests: it runs until
-/// each of the three has been seen once, and no longer. The end of a game (the Military win condition) takes runs of its own.
+/// each of the three has been seen once, and no longer. The end of a game (the Military win condition) and leaving one take runs of their own.
 public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
 {
     public sealed class Skirmish
@@ -47,6 +47,8 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
         }
     }
 
+    static readonly string[] ToGame = { "call MenuController.TurnPage 0", "call MenuController.TurnPage 2", "click Meadow", "call MapHandler.Forward", "click Forward", "wait 2" };
+
     readonly Skirmish game;
     public GameLoopTests(Skirmish game) => this.game = game;
 
@@ -85,15 +87,23 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
     public void LosingTheLastKeepDefeatsAFactionAndTheLastOneStandingWins()
     {
         // Meadow has the Military win condition: the player who pulls down their own keep is defeated.
-        string[] toGame = { "call MenuController.TurnPage 0", "call MenuController.TurnPage 2", "click Meadow", "call MapHandler.Forward", "click Forward", "wait 2" };
-        var run = new Run().Do(toGame).Do("call UIController.Demolish", "mouse 19.555 -1.25", "hold Mouse0", "release Mouse0", "click Yes");
+        var run = new Run().Do(ToGame).Do("call UIController.Demolish", "mouse 19.555 -1.25", "hold Mouse0", "release Mouse0", "click Yes");
         Assert.True(Faction.LocalFaction.IsDefeated());
         Assert.Contains("Result active (0, 0) \"Defeat\"", run.Show("EndScreen"));
         // The AI's keep lost leaves the player the last one standing.
-        run = new Run().Do(toGame);
+        run = new Run().Do(ToGame);
         Faction.AllFactions[1].myBuildings.Capitol.Destroy();
         run.Do("wait 1");
         Assert.True(Faction.AllFactions[1].IsDefeated());
         Assert.Contains("Result active (0, 0) \"Victory\"", run.Show("EndScreen"));
+    }
+
+    [Fact]
+    public void BackToMenuLeavesTheCampaign()
+    {
+        // A skirmish after the tutorial is no campaign mission: it has no restart button.
+        var run = new Run().Do("call MenuController.TurnPage 0", "call CampaignEditor.StartTutorial", "wait 90", "click Begin", "wait 2",
+            "click OptionsButton", "click BackToMenu", "wait 3").Do(ToGame);
+        Assert.Contains("RestartMission: not there", run.Show("RestartMission"));
     }
 }
