@@ -665,6 +665,7 @@ public class UIController : MonoBehaviour
         {
             knowledegeAmount.text = Faction.LocalFaction.Knowledge.ToString();
             SwitchDistribCategoryTo(Ware.Timber);
+            World.me.eventManager.cbNotify += ShowChoices;
         }
 
         // In multiplayer the game-speed dropdown loses its cooldown component and the chat log is

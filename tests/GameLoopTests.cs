@@ -12,7 +12,7 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
         public Building Hut;
         public int HutFilled = -1, HutEmptied = -1;
         // Weather and events: the top panel's weather icon at the start and when the weather first changed; the first disease.
-        public string WeatherBefore, WeatherAfter;
+        public string WeatherBefore, WeatherAfter, DiseaseNotice;
         public Weather NewWeather;
         public int WeatherChanged = -1, DiseaseCame = -1;
         // The AI: its barracks, once finished, and the first soldier it did not have then.
@@ -39,7 +39,7 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
                 {
                     (WeatherChanged, NewWeather, WeatherAfter) = (tick, world.Weather, run.Show("Weather"));
                 }
-                if (DiseaseCame < 0 && me.myUnits.Count(u => u.HasModifier(ModifierType.Disease)) > 0) DiseaseCame = tick;
+                if (DiseaseCame < 0 && me.myUnits.Count(u => u.HasModifier(ModifierType.Disease)) > 0) (DiseaseCame, DiseaseNotice) = (tick, run.Show("EventView"));
                 if (Barracks == null && (Barracks = ai.myBuildings.Where(b => b.Type == "HUMAN_Soldier_Unit_Trainer" && b.complete).FirstOrDefault()) != null)
                     soldiers = ai.myUnits.Where(u => u.HasComponent<Soldier>());
                 if (Barracks != null) Trained ??= ai.myUnits.Where(u => u.HasComponent<Soldier>() && !soldiers.Contains(u)).FirstOrDefault();
@@ -69,8 +69,9 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
         Assert.True(game.WeatherChanged >= 9600);
         Assert.Contains($"sprite WeatherForecastBorder_{(int)game.NewWeather}", game.WeatherAfter);
         // The first event: on the map's Normal difficulty disease comes after six minutes (7200 ticks) and makes some of the
-        // player's people sick.
+        // player's people sick, and the player is told of it.
         Assert.True(game.DiseaseCame >= 7200);
+        Assert.Contains("EventView active (0, 0)\n  EventName active (0, 0) \"Disease\"", game.DiseaseNotice);
     }
 
     [Fact]
