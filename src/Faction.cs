@@ -981,6 +981,7 @@ public class Faction : MonoBehaviour {
         }
 
         nextCivilianTimer = data.nextCivilianTimer;
+        CurrentEvent = World.me.eventManager.GetEvent(data.currEvent);
 
         if(data.disabledObjects != null) {
             // Saved entries are appended to the existing list.

@@ -119,4 +119,15 @@ public class SaveTests
         run.Do("click mine", "call MapHandler.Forward", "wait 2");
         Assert.Equal("Game", SceneManager.GetActiveScene().name);
     }
+
+    [Fact]
+    public void AnEventChoiceLeftOpenIsAskedAgainAfterTheLoad()
+    {
+        string data = Run.NewDataFolder();
+        var run = new Run(data).Do(ToGame);
+        Faction.LocalFaction.CurrentEvent = World.me.eventManager.GetEvent("Refugees");
+        run.Do("click OptionsButton", "text SaveName asked", "click Save", "click BackToMenu").Do(ToLoadPage).Do("click asked", "call MapHandler.Forward", "wait 2");
+        Assert.Equal("Refugees", Faction.LocalFaction.CurrentEvent?.name);
+        Assert.Contains("EventView active (0, 0)\n  EventName active (0, 0) \"Refugees\"", run.Show("EventView"));
+    }
 }
