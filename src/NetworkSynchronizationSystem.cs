@@ -188,7 +188,8 @@ public class NetworkSynchronizationSystem : NetworkBehaviour {
     }
 
     private void Update() {
-        if(!startHandler.CanStart || World.me.paused) {
+        // No tick runs once the client has stopped (the game was left): Mirror refuses commands without an active client.
+        if(!startHandler.CanStart || World.me.paused || !NetworkClient.active) {
             return;
         }
 

@@ -242,6 +242,15 @@ public class NetworkTests : IDisposable
     }
 
     [Fact]
+    public void LeavingTheGameStopsTheHostAndItsTicks()
+    {
+        var run = Started(Host().Do("call NetworkLobbyController.OnPropertyChanged SlotState 1 1")).Do("wait 1", "click OptionsButton", "click BackToMenu", "wait 2");
+        Assert.False(NetworkServer.active || NetworkClient.active);
+        Assert.Equal("Menu", SceneManager.GetActiveScene().name);
+        Assert.DoesNotContain("Exception", run.Log.ToString());
+    }
+
+    [Fact]
     public void ThePlayersOrderGoesThroughTheHostAndIsAppliedOnItsTick()
     {
         var run = Started(Host()).Do("click AdministrationTab");
