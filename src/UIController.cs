@@ -665,6 +665,7 @@ public class UIController : MonoBehaviour
         {
             knowledegeAmount.text = Faction.LocalFaction.Knowledge.ToString();
             SwitchDistribCategoryTo(Ware.Timber);
+            World.me.eventManager.cbNotify += ShowChoices;
         }
 
         // In multiplayer the game-speed dropdown loses its cooldown component and the chat log is
@@ -1411,6 +1412,8 @@ public class UIController : MonoBehaviour
             }
         }
 
+        // A played campaign is left with its game; the editor keeps the campaign whose chapter it edits.
+        if (!World.isEditMode) Campaign.currCampaign = null;
         SceneManager.LoadScene(0);
     }
 

@@ -3,7 +3,7 @@ using Xunit;
 
 /// The game running on its own: workers and carriers move wares, weather and events come, and the AI trains soldiers.
 /// One skirmish on Meadow (the player idle, a Normal AI) at the highest game speed, 3, serves the three tests: it runs until
-/// each of the three has been seen once, and no longer.
+/// each of the three has been seen once, and no longer. The end of a game (the Military win condition) and leaving one take runs of their own.
 public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
 {
     public sealed class Skirmish
@@ -12,7 +12,7 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
         public Building Hut;
         public int HutFilled = -1, HutEmptied = -1;
         // Weather and events: the top panel's weather icon at the start and when the weather first changed; the first disease.
-        public string WeatherBefore, WeatherAfter;
+        public string WeatherBefore, WeatherAfter, DiseaseNotice;
         public Weather NewWeather;
         public int WeatherChanged = -1, DiseaseCame = -1;
         // The AI: its barracks, once finished, and the first soldier it did not have then.
@@ -39,13 +39,15 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
                 {
                     (WeatherChanged, NewWeather, WeatherAfter) = (tick, world.Weather, run.Show("Weather"));
                 }
-                if (DiseaseCame < 0 && me.myUnits.Count(u => u.HasModifier(ModifierType.Disease)) > 0) DiseaseCame = tick;
+                if (DiseaseCame < 0 && me.myUnits.Count(u => u.HasModifier(ModifierType.Disease)) > 0) (DiseaseCame, DiseaseNotice) = (tick, run.Show("EventView"));
                 if (Barracks == null && (Barracks = ai.myBuildings.Where(b => b.Type == "HUMAN_Soldier_Unit_Trainer" && b.complete).FirstOrDefault()) != null)
                     soldiers = ai.myUnits.Where(u => u.HasComponent<Soldier>());
                 if (Barracks != null) Trained ??= ai.myUnits.Where(u => u.HasComponent<Soldier>() && !soldiers.Contains(u)).FirstOrDefault();
             }
         }
     }
+
+    static readonly string[] ToGame = { "call MenuController.TurnPage 0", "call MenuController.TurnPage 2", "click Meadow", "call MapHandler.Forward", "click Forward", "wait 2" };
 
     readonly Skirmish game;
     public GameLoopTests(Skirmish game) => this.game = game;
@@ -67,8 +69,9 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
         Assert.True(game.WeatherChanged >= 9600);
         Assert.Contains($"sprite WeatherForecastBorder_{(int)game.NewWeather}", game.WeatherAfter);
         // The first event: on the map's Normal difficulty disease comes after six minutes (7200 ticks) and makes some of the
-        // player's people sick.
+        // player's people sick, and the player is told of it.
         Assert.True(game.DiseaseCame >= 7200);
+        Assert.Contains("EventView active (0, 0)\n  EventName active (0, 0) \"Disease\"", game.DiseaseNotice);
     }
 
     [Fact]
@@ -79,5 +82,29 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
         Assert.NotNull(game.Trained);
         Assert.StartsWith("HUMAN_T1_", game.Trained.Type);
         Assert.Equal(game.Barracks.Faction, game.Trained.Faction);
+    }
+
+    [Fact]
+    public void LosingTheLastKeepDefeatsAFactionAndTheLastOneStandingWins()
+    {
+        // Meadow has the Military win condition: the player who pulls down their own keep is defeated.
+        var run = new Run().Do(ToGame).Do("call UIController.Demolish", "mouse 19.555 -1.25", "hold Mouse0", "release Mouse0", "click Yes");
+        Assert.True(Faction.LocalFaction.IsDefeated());
+        Assert.Contains("Result active (0, 0) \"Defeat\"", run.Show("EndScreen"));
+        // The AI's keep lost leaves the player the last one standing.
+        run = new Run().Do(ToGame);
+        Faction.AllFactions[1].myBuildings.Capitol.Destroy();
+        run.Do("wait 1");
+        Assert.True(Faction.AllFactions[1].IsDefeated());
+        Assert.Contains("Result active (0, 0) \"Victory\"", run.Show("EndScreen"));
+    }
+
+    [Fact]
+    public void BackToMenuLeavesTheCampaign()
+    {
+        // A skirmish after the tutorial is no campaign mission: it has no restart button.
+        var run = new Run().Do("call MenuController.TurnPage 0", "call CampaignEditor.StartTutorial", "wait 90", "click Begin", "wait 2",
+            "click OptionsButton", "click BackToMenu", "wait 3").Do(ToGame);
+        Assert.Contains("RestartMission: not there", run.Show("RestartMission"));
     }
 }
