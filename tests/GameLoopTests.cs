@@ -88,7 +88,7 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
     public void LosingTheLastKeepDefeatsAFactionAndTheLastOneStandingWins()
     {
         // Meadow has the Military win condition: the player who pulls down their own keep is defeated.
-        var run = new Run().Do(ToGame).Do("call UIController.Demolish", "mouse 19.555 -1.25", "hold Mouse0", "release Mouse0", "click Yes");
+        var run = new Run().Do(ToGame).Do("click Demolish", "mouse 19.555 -1.25", "hold Mouse0", "release Mouse0", "click Yes");
         Assert.True(Faction.LocalFaction.IsDefeated());
         Assert.Contains("Result active (0, 0) \"Defeat\"", run.Show("EndScreen"));
         // The AI's keep lost leaves the player the last one standing.
