@@ -289,13 +289,12 @@ public class LobbyController : NetworkBehaviour
     {
         MagicSchool newMagic = (MagicSchool)((int)customizedFactionData[index].magic + dir);
 
-        // Clamps at Random instead of wrapping from the top, while stepping below zero jumps to
-        // Death.
+        // Wraps at both ends: past Death to Random, below Random to Death.
         if (newMagic < 0)
         {
             newMagic = MagicSchool.Death;
         }
-        else if (newMagic > MagicSchool.Random)
+        else if (newMagic > MagicSchool.Death)
         {
             newMagic = MagicSchool.Random;
         }

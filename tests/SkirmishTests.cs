@@ -37,6 +37,18 @@ public class SkirmishTests
     }
 
     [Fact]
+    public void ASlotsMagicStepsThroughEverySchoolAndWrapsAtBothEnds()
+    {
+        var run = new Run().Do(ToLobby);
+        Assert.Contains("sprite Arcane", run.Show("Magic"));
+        // Left clicks step forward, from Death to Random and on to Arcane; the right button steps back.
+        foreach (string school in new[] { "Eldritch", "Life", "Death", "Random", "Arcane" })
+            Assert.Contains("sprite " + school + "\n", run.Do("click Magic").Show("Magic"));
+        foreach (string school in new[] { "Random", "Death" })
+            Assert.Contains("sprite " + school + "\n", run.Do("call LobbyController.OnPropertyChanged Magic 0 -1").Show("Magic"));
+    }
+
+    [Fact]
     public void TheGameSceneComesUpForTheMapAndRunsFiveMinutesWithTheAi()
     {
         var run = new Run().Do(ToLobby).Do("click Forward", "wait 2");
