@@ -80,7 +80,7 @@ public class Effect
 				if (t.building != null && dealtDamageTo.Contains(t.building) == false)
 				{
 					dealtDamageTo.Add(t.building);
-					t.building.Hitpoints -= (-Mathf.Min(t.building.MaxHitpoints / 4, 50));
+					t.building.Hitpoints -= Mathf.Min(t.building.MaxHitpoints / 4, 50);
 
 					if (t.building.Hitpoints > 0)
 					{

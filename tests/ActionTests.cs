@@ -296,6 +296,19 @@ public class ActionTests
     }
 
     [Fact]
+    public void ThunderTakesAQuarterOfABuildingsHitpointsAtMostFiftyAndSetsItAlight()
+    {
+        var run = Skirmish();
+        Caster(150);
+        Building house = World.me.CreateBuilding(Me, "HUMAN_T1_House", T(9, 10), false, true);
+        Building school = World.me.CreateBuilding(Me, "HUMAN_Magic_Unit_Trainer", T(12, 10), false, true);
+        run.Do(At(11, 14), "press left", "click Ability0", At(11, 10), "press left", "wait 60");
+        // A quarter of 100 and at most 50 of 200, then the fire's first 5.
+        Assert.Equal((70, 145), (house.Hitpoints, school.Hitpoints));
+        Assert.True(house.IsOnFire() && school.IsOnFire());
+    }
+
+    [Fact]
     public void WithoutManaNoSpellIsAimedAndARightClickPutsOneAway()
     {
         var run = Skirmish();
