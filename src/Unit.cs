@@ -2849,9 +2849,9 @@ public class Unit : Widget
             }
 
             // Player units never walk onto a building's anchor tile unless it is their workplace
-            // or they are corpse carts.
+            // or they are corpse carts or caravans.
             if (nextTile.building != null && nextTile.building.tile == nextTile
-                && workplace != nextTile.building && !IsAIControlled() && !HasComponent<CorpseCart>())
+                && workplace != nextTile.building && !IsAIControlled() && !HasComponent<CorpseCart>() && !HasClassification(UnitClass.Caravan))
             {
                 AbandonMovement();
                 return false;

@@ -74,6 +74,18 @@ public class ManageTests
     }
 
     [Fact]
+    public void ACaravanSentToAStorehouseDeliversItsWaresThere()
+    {
+        var run = new Run().Do(Skirmish);
+        Building storehouse = World.me.CreateBuilding(Me, "HUMAN_Storehouse", World.me.GetTile(19, 14), false, true);
+        Unit caravan = Keep.Inhabitant(0);
+        run.Do(SelectKeep).Do("call UIController.ToggleGameObject caravanDispatch", "click WareButton(Clone)", "call UIController.ChangeCaravanWares 10",
+            At(storehouse.tile), "press right", "call UIController.ReleaseCaravan", "wait 1200");
+        Assert.Equal(10, storehouse.GetWareCount(Ware.Timber));
+        Assert.Equal(State.Dead, caravan.State);
+    }
+
+    [Fact]
     public void WorkerSlotsOpenAndCloseAWorkplaceAndClosingItSendsTheWorkersAway()
     {
         // A farm beside the keep, joined to it by a trail; the carriers bring its timber and stones.
