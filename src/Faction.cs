@@ -662,14 +662,14 @@ public class Faction : MonoBehaviour {
 
     public void AddDiplomacyFlag(int id, Relationship flag) {
         // The flag is set on this faction's view of faction id. The change event is raised on that
-        // other faction, and changedWar reports whether the Kill_civilians bit flipped.
+        // other faction, and changedVision reports whether the Share_vision bit flipped.
         Relationship prev = relations[id];
         relations[id] |= flag;
         // Raises nothing when the flag was already set, so duplicate calls stay silent.
         if(relations[id] != prev) {
             if (AllFactions[id].cbDiplomaticRelationChanged != null) {
-                bool changedWar = (prev & Relationship.Kill_civilians) != (relations[id] & Relationship.Kill_civilians);
-                AllFactions[id].cbDiplomaticRelationChanged(this, changedWar);
+                bool changedVision = (prev & Relationship.Share_vision) != (relations[id] & Relationship.Share_vision);
+                AllFactions[id].cbDiplomaticRelationChanged(this, changedVision);
             }
         }
     }
@@ -680,8 +680,8 @@ public class Faction : MonoBehaviour {
         // Raises nothing when the flag was not set.
         if (relations[id] != prev) {
             if (AllFactions[id].cbDiplomaticRelationChanged != null) {
-                bool changedWar = (prev & Relationship.Kill_civilians) != (relations[id] & Relationship.Kill_civilians);
-                AllFactions[id].cbDiplomaticRelationChanged(this, changedWar);
+                bool changedVision = (prev & Relationship.Share_vision) != (relations[id] & Relationship.Share_vision);
+                AllFactions[id].cbDiplomaticRelationChanged(this, changedVision);
             }
         }
     }

@@ -247,6 +247,9 @@ public class ManageTests
         Assert.True(Me.SharesVisionWith(ai));
         Assert.Equal(150, Me.Knowledge);
         Assert.Contains("\"Faction 1 and Faction 0 are now allies.\"", Seen(run, "Messages"));
+        // The fog takes in the ally's vision: its units are tracked as they move.
+        run.Do("wait 300");
+        Assert.DoesNotContain("Error:", run.Log.ToString());
     }
 
     [Fact]
