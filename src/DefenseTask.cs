@@ -231,7 +231,7 @@ public class DefenseTask
 		}
 		else
 		{
-			me.MoveUnits(group.units, World.me.VectorToTile(this.centerOfAttackers), group.assignedPosition.dir);
+			me.MoveUnits(group.units, World.me.VectorToTile(this.centerOfAttackers), group.dir);
 		}
 		this.defenderStrength += group.getStrength();
 	}

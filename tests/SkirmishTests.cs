@@ -49,6 +49,14 @@ public class SkirmishTests
     }
 
     [Fact]
+    public void TheAiMeetsARaidOnItsKeepBeforeItHoldsADefensePosition()
+    {
+        // At speed 3 the horseman reaches the rival keep within the AI's first 25 s, while its groups have no position yet.
+        var run = new Run().Do(ToLobby).Do("click Forward", "text GameSpeed 3", "wait 2", "mouse 17.722 -0.833", "press left", "mouse 58.67 -1.25", "press right", "wait 1400");
+        Assert.DoesNotContain("Exception", run.Log.ToString());
+    }
+
+    [Fact]
     public void TheGameSceneComesUpForTheMapAndRunsFiveMinutesWithTheAi()
     {
         var run = new Run().Do(ToLobby).Do("click Forward", "wait 2");
