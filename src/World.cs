@@ -919,7 +919,7 @@ public class World : MonoBehaviour
 					}
 				}
 
-				FindObjectOfType<Minimap>().Init(unit_list, building_list, tilework_list, doodad_list);
+				FindObjectOfType<Minimap>().Init(unit_list.Concat(open_list).ToList(), building_list, tilework_list, doodad_list);
 
 				if (!isEditMode)
 				{
