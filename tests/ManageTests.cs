@@ -79,8 +79,7 @@ public class ManageTests
         var run = new Run().Do(Skirmish);
         Building storehouse = World.me.CreateBuilding(Me, "HUMAN_Storehouse", World.me.GetTile(19, 14), false, true);
         Unit caravan = Keep.Inhabitant(0);
-        run.Do(SelectKeep).Do("call UIController.ToggleGameObject caravanDispatch", "click WareButton(Clone)", "call UIController.ChangeCaravanWares 10",
-            At(storehouse.tile), "press right", "call UIController.ReleaseCaravan", "wait 1200");
+        run.Do(SelectKeep).Do("click Caravan", "click WareButton(Clone)", "click CaravanWare3", At(storehouse.tile), "press right", "click ReleaseCaravan", "wait 1200");
         Assert.Equal(10, storehouse.GetWareCount(Ware.Timber));
         Assert.Equal(State.Dead, caravan.State);
     }

@@ -45,7 +45,7 @@ public class SkirmishTests
         foreach (string school in new[] { "Eldritch", "Life", "Death", "Random", "Arcane" })
             Assert.Contains("sprite " + school + "\n", run.Do("click Magic").Show("Magic"));
         foreach (string school in new[] { "Random", "Death" })
-            Assert.Contains("sprite " + school + "\n", run.Do("call LobbyController.OnPropertyChanged Magic 0 -1").Show("Magic"));
+            Assert.Contains("sprite " + school + "\n", run.Do("click Magic right").Show("Magic"));
     }
 
     [Fact]
