@@ -71,7 +71,7 @@ public class CampaignTests
         var run = new Run(data).Do("call MenuController.TurnPage 0", "call CampaignEditor.StartTutorial");
         Assert.Contains("ChapterName active (0, 0) \"The Rival\"", run.Show("CampaignNarrator"));
 
-        run = new Run(data).Do("call MenuController.TurnPage 3", "call MenuController.ResetTutorial", "call MenuController.Back",
+        run = new Run(data).Do("call MenuController.TurnPage 3", "call MenuController.ResetTutorial", "click Back",
             "call MenuController.TurnPage 0", "call CampaignEditor.StartTutorial");
         Assert.Contains("ChapterName active (0, 0) \"First Steps\"", run.Show("CampaignNarrator"));
         Assert.Equal(0, PlayerPrefs.GetInt("Tutorial", 1));

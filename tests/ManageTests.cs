@@ -370,7 +370,7 @@ public class ManageTests
         PlayerPrefs.SetInt("Tutorial", 1);
         var run = new Run(data).Do("call MenuController.TurnPage 0", "call CampaignEditor.StartTutorial", "click Begin", "wait 2");
         Building keep = Keep;
-        run.Do("call UIController.Demolish", At(keep.center), "wait 1", "press left", "wait 1");
+        run.Do("click Demolish", At(keep.center), "wait 1", "press left", "wait 1");
         Assert.Contains("DemolishConfirm active (0, 0) \"Demolish the Town hall 3?\"", Seen(run, "DemolishConfirm"));
         run.Do("click Yes", "wait 2");
         string end = Seen(run, "EndScreen");
@@ -378,7 +378,7 @@ public class ManageTests
         Assert.Contains("Result active (0, 0) \"Defeat\"", end);
         Assert.Contains("Message active (0, 0) \"Your keep has fallen.\"", end);
 
-        run.Do("call UIController.RestartMission", "wait 3");
+        run.Do("click OptionsButton", "click RestartMission", "wait 3");
         Assert.Contains("EndScreen inactive", Seen(run, "EndScreen"));
         Assert.NotNull(Keep);
         Assert.NotSame(keep, Keep);

@@ -145,7 +145,8 @@ public class NetworkTests : IDisposable
         Assert.Equal(1, Lobby.GetFreeSlot(1));
         Assert.Equal("1/2", LobbyData("LobbyNumPlayers"));
         Assert.Contains("\"<Open>\"", run.Show("LobbyFactions"));
-        run.Do("call SteamLobby.InviteFriend");
+        run.Do("click Invite");
+        Assert.Contains("Steam overlay: invite friends to lobby " + SteamLobby.MyLobbyId.m_SteamID, run.Log.ToString());
         Assert.DoesNotContain("Exception", run.Log.ToString());
     }
 
