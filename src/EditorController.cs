@@ -361,8 +361,8 @@ public class EditorController : MonoBehaviour
 	{
 		Faction.AllFactions[id].magic++;
 
-		// Any value above 0 goes back to Arcane, so at most two magic values come up in turn.
-		if (Faction.AllFactions[id].magic > 0) {
+		// Past Death the school goes back to Arcane; Random is not offered here.
+		if (Faction.AllFactions[id].magic > MagicSchool.Death) {
 			Faction.AllFactions[id].magic = MagicSchool.Arcane;
 		}
 

@@ -159,11 +159,16 @@ public class EditorTests
         var run = new Run().Do(Open("Meadow"))
             // Slot 1 is the only human: it stays human. Slot 2 goes from normal AI to hard; slot 3 from none to human.
             .Do("click Type", "call EditorController.ChangeFactionType 1", "call EditorController.ChangeFactionType 2")
-            .Do("call EditorController.ChangeFactionCharacter 1", "call EditorController.ChangeFactionMagic 1")
+            .Do("call EditorController.ChangeFactionCharacter 1")
             .Do(Enumerable.Repeat("call EditorController.ChangeFactionTeam 1", 2).ToArray())
             .Do(Enumerable.Repeat("call EditorController.ChangeFactionTeam 0", Faction.MaxFactionSlots / 2 + 1).ToArray())
             .Do(Enumerable.Repeat("call EditorController.ChangeFactionColor 2", 16).ToArray())
             .Do("click LockFactionSettings", "click BattleOnly");
+        // Slot 0's school steps through the four and wraps past Death to Arcane; it is saved at Death.
+        string[] schools = { "Arcane", "Eldritch", "Life", "Death", "Arcane" };
+        for (int n = 0; n < schools.Length; n++)
+            Assert.Contains("sprite " + schools[n] + "\n", (n == 0 ? run : run.Do("click Magic")).Show("MagicIcon"));
+        run.Do("click Magic", "click Magic", "click Magic");
         string rows = run.Show("FactionRows");
         Assert.Contains("sprite AI_Hard", rows);
         Assert.Contains("Team active (0, 0) \"2\"", rows);
@@ -172,12 +177,15 @@ public class EditorTests
         MetaData map = Saved("Valley");
         Assert.Equal(new[] { FactionType.Human, FactionType.AI_Hard, FactionType.Human }, map.factions.Take(3).Select(f => f.type));
         Assert.Equal(Prototypes.characters.Keys.First(), map.factions[1].character);
-        Assert.Equal(MagicSchool.Arcane, map.factions[1].magic);
+        Assert.Equal(MagicSchool.Death, map.factions[0].magic);
         Assert.Equal(new[] { 0, 2, 0 }, map.teams.Take(3));
         Assert.Equal(2, map.factions[2].color);
         Assert.True(map.lockFactionSettings && map.battleOnly);
         // Locked settings leave only the human slots to players.
         Assert.Equal(2, map.PlayableFactionCount());
+        // The single-player lobby offers slot 0 that school; the saved map keeps Meadow's title, after Meadow itself.
+        run.Do("call MenuController.TurnPage 0", "call MenuController.TurnPage 2", "click Meadow #2", "call MapHandler.Forward");
+        Assert.Contains("sprite Death\n", run.Show("Magic"));
     }
 
     [Fact]
