@@ -1060,6 +1060,10 @@ public class AIGeneral : MonoBehaviour
     {
         int shortestPathLen = 0;
         Faction ret = null;
+        if (pathsToEnemyPlayers == null)
+        {
+            return null;
+        }
         // Entries for slots that are not enemies are null, and the length check skips empty paths.
         for (int i = 0; i < pathsToEnemyPlayers.Length; i++)
         {
@@ -1291,6 +1295,8 @@ public class AIGeneral : MonoBehaviour
             if (groups[i].purpose == AIGroupPurpose.Attacking)
             {
                 abortGroups.Add(groups[i]);
+                groups[i].purpose = AIGroupPurpose.Defending;
+                i++;
             }
             else
             {
