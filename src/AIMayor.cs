@@ -1111,7 +1111,7 @@ public class AIMayor : MonoBehaviour
             }
         }
         // With no border on the starting network, the first other network becomes the anchor.
-        if (connecter == null && others.Count > 1)
+        if (connecter == null && others.Count > 0)
         {
             connecter = others[0];
             others.RemoveAt(0);
