@@ -10,6 +10,6 @@ public class AnimatedLightning : MonoBehaviour
 
     private void Update()
     {
-        lineRenderer.material.SetTextureOffset(10, new Vector2(Time.time, 0));
+        lineRenderer.material.mainTextureOffset = new Vector2(Time.time, 0);
     }
 }
