@@ -76,7 +76,7 @@ public static class BoundaryAlgorithm
                             bool mark = true;
                             for (int j = 0; j < nn.Length; j++)
                             {
-                                if (nn[j] != v || (nn[j] != null && !nn[j].marked && areEdgesConnected(neighbours[i], nn[j])
+                                if (nn[j] == v || (nn[j] != null && !nn[j].marked && areEdgesConnected(neighbours[i], nn[j])
                                                     && isAlongTheEdge(nn[j], islandIndex)))
                                 {
                                     mark = false;
