@@ -82,9 +82,9 @@ public class BuildTask
                     bool cancel = false;
                     for (int n = 0; n < Faction.UsedFactions.Count; n++)
                     {
-                        // This compares the spot's distance with itself, so whenever any
-                        // undefeated faction exists, cancel becomes true.
-                        if (!Faction.UsedFactions[n].IsDefeated() && distFromStart >= Mathf.Pow(me.startingLocation.X - tile.X, 2) + Mathf.Pow(me.startingLocation.Y - tile.Y, 2))
+                        // A spot at least as close to another undefeated faction's home as to
+                        // this one's sets cancel to true.
+                        if (Faction.UsedFactions[n] != me && !Faction.UsedFactions[n].IsDefeated() && distFromStart >= Mathf.Pow(Faction.UsedFactions[n].startingLocation.X - tile.X, 2) + Mathf.Pow(Faction.UsedFactions[n].startingLocation.Y - tile.Y, 2))
                         {
                             cancel = true;
                             break;
@@ -154,12 +154,11 @@ public class BuildTask
                     // progressively lower.
                     float multiplier = detriment;
 
-                    // Far-out tiles get a flat penalty. For 6000 and above, subtracting -50 raises
-                    // the score by 50.
+                    // Far-out tiles get a flat penalty. For 6000 and above, the score drops by 50.
                     if (tilesChecked > 10000)
                         multiplier -= 100f;
                     else if (tilesChecked >= 6000)
-                        multiplier -= -50f;
+                        multiplier -= 50f;
                     else if (LessDistancePenalty())
                     {
                         if (tilesChecked > 4500)
