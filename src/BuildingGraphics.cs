@@ -520,8 +520,8 @@ public class BuildingGraphics : ObjectGraphics {
         }
         // Fire count scales with the severity byte and the footprint size. Example: 3 collision
         // tiles and fire 10 gives 10 / 4 = 2 fires; any non-zero fire gives at least 1 and at most
-        // collision.Length.
-        return Mathf.Clamp(fire / (me.collision.Length+1), 1, me.collision.Length);
+        // collision.Length (or 1 when there are no collision tiles).
+        return Mathf.Clamp(fire / (me.collision.Length+1), 1, Mathf.Max(1, me.collision.Length));
     }
     void OnFireChange(Building me, byte fire, int value) {
         int goal = HowManyFires(me, fire);
