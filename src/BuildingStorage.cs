@@ -71,18 +71,27 @@ public class BuildingStorage
 	}
 
 	/// <summary>
-	/// On a capture, the building is first dropped from the old owner and then re-added through the
-	/// creation path for the new owner.
+	/// On a capture, the building is first dropped from the old owner as on its destruction, with the
+	/// hooks attached again, and then added for the new owner.
 	/// </summary>
 	private void OnFactionChanged(Building b, Faction prevFaction)
 	{
 		if (prevFaction == this.faction)
 		{
 			this.OnBuildingDestroyed(b);
+			b.cbOnFactionChange += this.OnFactionChanged;
+			b.cbOnDestroy += this.OnBuildingDestroyed;
 		}
 		if (b.Faction == this.faction)
 		{
-			this.OnBuildingCreated(b);
+			if (b.complete)
+			{
+				this.OnBuildingCompleted(b);
+			}
+			else
+			{
+				b.cbOnComplete += this.OnBuildingCompleted;
+			}
 		}
 	}
 
