@@ -123,8 +123,9 @@ public class CameraController : MonoBehaviour {
 			// The drag delta still passes through TranslateCamera, so it is scaled by panningSpeed
 			// and deltaTime.
 			Vector2 v = (Vector2)(lastPos - currPos);
-			if(World.me.VectorToTile(v) != null )
-				SetCameraPos(TranslateCamera(v));
+			Vector2 to = TranslateCamera(v);
+			if(World.me.VectorToTile(to) != null )
+				SetCameraPos(to);
 		}
 	}
 
