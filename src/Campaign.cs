@@ -55,8 +55,8 @@ public class Campaign
 
     public string? GetBackground()
     {
-        // backgrounds and music are indexed by chapter, but only appending keeps them in step;
-        // copying and removing change chapters only.
+        // backgrounds and music are indexed by chapter; appending, copying and removing keep them
+        // in step.
         if(currChapterIndex < 0 || currChapterIndex >= backgrounds.Count)
         {
             return null;
@@ -145,6 +145,14 @@ public class Campaign
 
             // The copy goes right after the current chapter, which stays selected.
             chapters.Insert(currChapterIndex + 1, newData);
+            if (currChapterIndex < backgrounds.Count)
+            {
+                backgrounds.Insert(currChapterIndex + 1, backgrounds[currChapterIndex]);
+            }
+            if (currChapterIndex < music.Count)
+            {
+                music.Insert(currChapterIndex + 1, music[currChapterIndex]);
+            }
 
             return newData;
         }
@@ -160,6 +168,14 @@ public class Campaign
         if (currChapterIndex >= 0 && currChapterIndex < chapters.Count)
         {
             chapters.RemoveAt(currChapterIndex);
+            if (currChapterIndex < backgrounds.Count)
+            {
+                backgrounds.RemoveAt(currChapterIndex);
+            }
+            if (currChapterIndex < music.Count)
+            {
+                music.RemoveAt(currChapterIndex);
+            }
         }
 
         // Always deselects, so the next save appends a chapter.
