@@ -291,6 +291,8 @@ public class Carrier : u_Component {
             }
             me.carriedWare = Ware.NONE;
 
+            me.destTile.reservedWork = false;
+
             // A hidden unit is inside a building and must walk out before it can idle.
             if (me.IsHidden) {
                 me.MoveTo(me.tile.building.GetQuitDeliveryTile(me), false, Constants.WalkAnimation);
@@ -303,8 +305,6 @@ public class Carrier : u_Component {
             currDelivery.creator?.RemoveDelivery(currDelivery);
             currDelivery.carrier = null;
             currDelivery         = null;
-
-            me.destTile.reservedWork = false;
         }
     }
 
@@ -495,7 +495,9 @@ public class Carrier : u_Component {
 
             if (currDelivery.ware != Ware.NONE) {
                 if (currDelivery.isNeeded) {
-                    currDelivery.creator?.UnorderWare(currDelivery.ware, currDelivery.wareAmount);
+                    if (!currDelivery.maintenance) {
+                        currDelivery.creator?.UnorderWare(currDelivery.ware, currDelivery.wareAmount);
+                    }
                     currDelivery.provider?.UnreserveWare(currDelivery.ware, currDelivery.wareAmount);
                 } else {
                     currDelivery.provider?.UnorderWare(currDelivery.ware, currDelivery.wareAmount);
