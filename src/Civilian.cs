@@ -94,7 +94,9 @@ public class Civilian : u_Component {
                     me.AddBuff("Medicine", 6000, (int)ModifierType.Healing);
 
                     shop.UseWare(Ware.Medicine, 1);
-                } else if (!tookMeal && shop.HasMeal()) {
+                }
+
+                if (shop.HasMeal()) {
                     // A shop with customValue above 0 infects the citizen when they draw a meal
                     // there.
                     infected = infected || shop.customValue > 0;
@@ -102,7 +104,7 @@ public class Civilian : u_Component {
                     Ware mealType;
                     // At most one shop provides food, at most two portions; drinks are taken from
                     // every shop with meals.
-                    if (me.IsHungry && shop.TryGetFood(out mealType, false)) {
+                    if (!tookMeal && me.IsHungry && shop.TryGetFood(out mealType, false)) {
                         tookMeal = true;
                         me.baseSatisfaction += shop.GetMealSatisfaction();
                         me.hunger += Constants.foodHungerValues[mealType];
