@@ -71,9 +71,8 @@ public class DefenseTask
 	/// </summary>
 	public bool Update(AIFaction owner, out DefenseTask splitTask)
 	{
-		// Defenders are rebuilt every tick through AssignDefender, so strength starts again from
-		// zero here.
-		this.defenders.Clear();
+		// Strength is rebuilt through AssignDefender, so it starts again from zero here; the
+		// defenders list is kept so Destroy can release them.
 		this.defenderStrength = 0f;
 		if (this.tower != null)
 		{
@@ -232,6 +231,10 @@ public class DefenseTask
 		else
 		{
 			me.MoveUnits(group.units, World.me.VectorToTile(this.centerOfAttackers), group.dir);
+		}
+		if (!this.defenders.Contains(group))
+		{
+			this.defenders.Add(group);
 		}
 		this.defenderStrength += group.getStrength();
 	}
