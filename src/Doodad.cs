@@ -96,6 +96,13 @@ public class Doodad
 			available = currentStage;
 		}
 
+		if (timer > 0)
+		{
+			temporary = true;
+			nextChunk = timer;
+			World.me.cbTick += TimerTick;
+		}
+
 		World.me.cbSave += Save;
 	}
 
