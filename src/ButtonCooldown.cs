@@ -32,12 +32,12 @@ public class ButtonCooldown : MonoBehaviour
         // Every click restarts the full cooldown and locks this button and every linked button
         // until it ends.
         remaining = cooldown;
-        btn.interactable = false;
+        btn.interactable = remaining <= 0;
         if (linkedBtns != null)
         {
             for (int i = 0; i < linkedBtns.Length; i++)
             {
-                linkedBtns[i].interactable = false;
+                linkedBtns[i].interactable = remaining <= 0;
             }
         }
     }

@@ -29,7 +29,7 @@ public class DropdownCooldown : MonoBehaviour
     private void OnClick(int val)
     {
         remaining = cooldown;
-        dropdown.interactable = false;
+        dropdown.interactable = remaining <= 0;
     }
 
     private void Update()
