@@ -348,16 +348,17 @@ public class Event {
 
 				if (path == null) {
 					// With no path found, the thief moves to the last border tile of the building
-					// it starts on, which assumes a building stands on that tile.
-					thief.MoveTo(thief.tile.building.border[thief.tile.building.border.Length - 1], false, "CarryLoot");
+					// it starts on, if that building still stands.
+					if (thief.tile.building != null)
+						thief.MoveTo(thief.tile.building.border[thief.tile.building.border.Length - 1], false, "CarryLoot");
 				} else {
 					thief.MoveTo(path, "CarryLoot");
 				}
 			}
 
-			if (faction == Faction.LocalFaction) {
-				// The building at tiles[0] is read again here, so it must still exist when the
-				// theft triggers.
+			if (faction == Faction.LocalFaction && tiles[0].building != null) {
+				// The building at tiles[0] is read again here; no notification is sent if it no
+				// longer exists when the theft triggers.
 				World.me.SendGenericNotification(TextTable.getValue("ThiefNotification").Replace("<X>", TextTable.getValue(tiles[0].building.Type).ToLower()), null, tiles[0]);
 			}
 		}
