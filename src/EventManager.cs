@@ -56,6 +56,8 @@ public class EventManager
         // skipped.
         for (int i = 1; i < lines.Length; i++)
         {
+            if (string.IsNullOrWhiteSpace(lines[i]))
+                continue;
             string[] lineData = lines[i].Split(',');
             string name = lineData[0];
 
