@@ -479,18 +479,13 @@ public class FogManager
         {
             bool prevFactionSharesVision = prevFaction.SharesVisionWith(Faction.LocalFaction);
             bool newFactionShareVision = b.Faction.SharesVisionWith(Faction.LocalFaction);
-            if (prevFactionSharesVision && !newFactionShareVision)
+            // b.Faction is already the new owner here. The sight moves from prevFaction's layer,
+            // where it was added, to the new owner's, where OnBuildingDestroy removes it.
+            Tile[] area = World.me.GetCircle(b.center, buildingVision(b));
+            RevealArea(b.Faction, area, 1);
+            RevealArea(prevFaction, area, -1);
+            if (prevFactionSharesVision != newFactionShareVision)
             {
-                Tile[] area = World.me.GetCircle(b.center, buildingVision(b));
-                // b.Faction is already the new owner here. Counters are adjusted on the new
-                // owner's layer, not on prevFaction's.
-                RevealArea(b.Faction, area, -1);
-                UpdateArea(area, null);
-            }
-            else if (!prevFactionSharesVision && newFactionShareVision)
-            {
-                Tile[] area = World.me.GetCircle(b.center, buildingVision(b));
-                RevealArea(b.Faction, area, 1);
                 UpdateArea(area, null);
             }
         }
