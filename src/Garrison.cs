@@ -252,7 +252,7 @@ public class Garrison : b_Component
 
                     faction.ownedTiles.Remove(border[i]);
                 }
-                else if (border[i].ownerId > 1)
+                else if (border[i].ownerScore > 1)
                 {
                     border[i].ownerScore--;
                 }
