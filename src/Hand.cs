@@ -1186,7 +1186,7 @@ public class Hand : NetworkBehaviour {
 	virtual protected void ToggleWare(int pointerId, Ware ware)
 	{
 		// Only clicks with pointerId -1 on one of the building's input wares change anything.
-		if (pointerId == -1 && selectedBuilding.IsWareAnInput(ware)){
+		if (pointerId == -1 && selectedBuilding?.IsWareAnInput(ware)==true){
 			selectedBuilding.ToggleWare(ware);
 		}
 	}
@@ -1236,11 +1236,11 @@ public class Hand : NetworkBehaviour {
 		if (!isMouseOverUI) {
 			if (leftMouseClick) {
 				ClearSelection();
-				if (DetectSelectableObject(currPos, out GameObject selectableObject))
+				if (DetectSelectableObject(currPos, out GameObject selectableObject) && selectableObject.TryGetComponent(out UnitGraphics ug))
 				{
-					// Assumes every collider under the cursor belongs to a unit. Hitting any other
-					// collider would throw here.
-					viewedUnit = selectableObject.GetComponent<UnitGraphics>().Data;
+					// Only a unit collider under the cursor is selected here. Other colliders fall
+					// through to the checks below.
+					viewedUnit = ug.Data;
 					SelectUnit(viewedUnit);
 					ShowSelectionUI();
 
@@ -1556,7 +1556,7 @@ public class Hand : NetworkBehaviour {
 			if (controlGroups[i].Count>0 && Input.GetKeyDown(shortcutKey))
 			{
 				// Center on the currently selected unit.
-				if (doubleClick>0 && selectedUnits.Contains(viewedUnit)){
+				if (doubleClick>0 && lastKeyCode==shortcutKey && selectedUnits.Contains(viewedUnit)){
 					Camera.main.transform.position = new Vector3 (
 						viewedUnit.X,
 						viewedUnit.Y,
