@@ -98,8 +98,8 @@ public class Housing : b_Component
                         if (!tookItem)
                         {
                             // If no shop can refill a luxury, the house drops to tier
-                            // currLuxueriesCount + 1 and the upgrade wait is made longer.
-                            me.Transform(string.Format("{0}_T{1}_House", me.Faction.civilization, currLuxueriesCount + 1)); //// %civ%_T%level%_House
+                            // currLuxueriesCount and the upgrade wait is made longer.
+                            me.Transform(string.Format("{0}_T{1}_House", me.Faction.civilization, currLuxueriesCount)); //// %civ%_T%level%_House
                             timer = 8272;
                             return;
                         }
