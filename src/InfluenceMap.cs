@@ -145,9 +145,12 @@ public class InfluenceMap {
     }
 
     private void OnBuildingFactionChange(Building b, Faction prevFaction) {
-        // Radius is (collision tiles + 1) * 3, clamped to 10..30. For example, 4 tiles give 15 and
-        // 1 tile gives 6, raised to 10.
-        int radius = Mathf.Clamp((b.collision.Length + 1) * 3, 10, 30);
+        // Radius is chosen as in OnBuildingCreated and OnBuildingDestroy, so the same tiles move.
+        int radius;
+        if (b.classification == BuildingClass.Capitol || b.classification == BuildingClass.BuildableGarrison)
+            radius = Prototypes.buildingPrototypes[b.Type].GetComponent<Garrison>().ownershipRadius / 2;
+        else if (b.collision.Length > 5) radius = 16;
+        else radius = 10;
         Tile[] neighbours = World.me.FloodFillCircle_IgnoreTemporaryObstacles(b.tile, radius);
         var prevFactionInf = FactionHasInfluence(prevFaction);
         var newFactionInf = FactionHasInfluence(b.Faction);
