@@ -25,7 +25,7 @@ public static class JarvisMarchAlgorithm {
         for (int i = 1; i < points.Count; i++) {
 
             var axisXYZ = points[i].v;
-            if (axisXYZ.x < lowestAxisXYZ.x || (Mathf.Approximately(axisXYZ.x, lowestAxisXYZ.x) && axisXYZ.z < lowestAxisXYZ.z)) {
+            if (axisXYZ.x < lowestAxisXYZ.x || (Mathf.Approximately(axisXYZ.x, lowestAxisXYZ.x) && axisXYZ.y < lowestAxisXYZ.y)) {
                 lowestPoint = points[i];
                 lowestAxisXYZ = lowestPoint.v;
             }
