@@ -70,6 +70,7 @@ public class LobbyController : NetworkBehaviour
             }
         }
 
+        startAsNeutral = mapHandler.startAsNeutral.isOn;
         mapHandler.startAsNeutral.interactable = isHost;
         if (isHost)
         {
@@ -204,9 +205,8 @@ public class LobbyController : NetworkBehaviour
 
     protected virtual void OnStartAsNeutralChanged()
     {
-        // Flips state instead of reading isOn, so it stays right only while every toggle change
-        // fires this once.
-        startAsNeutral = !startAsNeutral;
+        // Reads isOn so the stored state always matches the toggle.
+        startAsNeutral = mapHandler.startAsNeutral.isOn;
     }
 
     public virtual void OnPropertyChanged(string property, int index, int value)
@@ -425,6 +425,11 @@ public class LobbyController : NetworkBehaviour
     {
         for (int i = 0; i < currentMap.factions.Length; i++)
         {
+            if (currentMap.factions[i].type == FactionType.None)
+            {
+                continue;
+            }
+
             currentMap.factions[i].type = customizedFactionData[i].type;
             currentMap.factions[i].civilization = customizedFactionData[i].civilization;
             currentMap.factions[i].magic = customizedFactionData[i].magic;
