@@ -441,7 +441,10 @@ public class MenuController : MonoBehaviour
             forwardButton.gameObject.SetActive(false);
 
             // load game
-            singleplayer.SetActive(true);
+            if (!World.isMultiplayer)
+                singleplayer.SetActive(true);
+            else
+                multiplayer.SetActive(true);
             loadGame.SetActive(false);
         }
         else if (mapEdit.activeSelf || cmpEditLeft.activeSelf)
