@@ -82,9 +82,9 @@ public class Messenger
 		{
 			return;
 		}
-		// A handler that registers or unregisters for the same type during dispatch changes the
-		// list while it is being enumerated, which throws.
-		foreach (Delegate handler in this.genericMessageMap[messageType])
+		// A copy of the list is enumerated, so a handler that registers or unregisters for the
+		// same type during dispatch does not disturb the dispatch in progress.
+		foreach (Delegate handler in this.genericMessageMap[messageType].ToArray())
 		{
 			handler.DynamicInvoke(new object[]
 			{
