@@ -13,7 +13,7 @@ public static class Misc {
     }
 
     public static int SquareRoot(int number) {
-        int root = number / 2;
+        int root = number == 1 ? 1 : number / 2;
         // All the work happens in the loop header. For 16 the estimate runs 8, 5, 4, 4. The
         // 21-step cap ends estimates that alternate, as 8 does between 3 and 2.
         for (int previous = 0, i = 0; root != previous && i < 21; previous = root, root = (number / previous + previous) / 2, i++) {

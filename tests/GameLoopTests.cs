@@ -21,7 +21,10 @@ public class GameLoopTests : IClassFixture<GameLoopTests.Skirmish>
 
         public Skirmish()
         {
-            var run = new Run().Do("call MenuController.TurnPage 0", "call MenuController.TurnPage 2", "click Meadow", "call MapHandler.Forward",
+            // A weather roll is clear nine times in ten. The game's draws start from seed 3, which brings rain within the run.
+            var run = new Run();
+            UnityEngine.Random.InitState(3);
+            run.Do("call MenuController.TurnPage 0", "call MenuController.TurnPage 2", "click Meadow", "call MapHandler.Forward",
                 "click Forward", "wait 2", "text GameSpeed 3");
             World world = World.me;
             Faction me = Faction.LocalFaction, ai = Faction.UsedFactions.Single(f => f is AIFaction);
