@@ -128,9 +128,7 @@ public class NetworkLobbyController : LobbyController
             return;
         }
 
-        // Sends the inverse of the current value, so each call flips neutral start on every client
-        // and the server's toggle state is not read.
-        RpcOnStartAsNeutralChanged(!startAsNeutral);
+        RpcOnStartAsNeutralChanged(mapHandler.startAsNeutral.isOn);
     }
 
     //Changes the neutral teams bool of the lobby
@@ -350,16 +348,16 @@ public class NetworkLobbyController : LobbyController
     [ClientRpc]
     private void RpcOnKick(int index)
     {
-        // index is a FactionId here but is used as a position in Players, so the check only guards
-        // that list's bounds.
-        if (NetworkManagerLOA.Room.Players.Count <= index)
+        // index is a FactionId here, so the player is looked up by slot rather than list position.
+        NetworkPlayerLOA player = NetworkManagerLOA.Room.GetPlayerWithFactionId(index);
+        if (player == null)
         {
             Debug.LogError($"Cannot kick player {index}");
             return;
         }
 
         //When a client is kicked, just let the server leave for them
-        if (NetworkManagerLOA.Room.Players[index].hasAuthority)
+        if (player.hasAuthority)
         {
             LeaveGame();
         }
