@@ -185,6 +185,21 @@ public class NetworkSynchronizationSystem : NetworkBehaviour {
         me = null;
         NetworkManagerLOA.OnServerDisconnected -= RemovePlayerLogs;
         NetworkManagerLOA.OnServerDisconnected -= OnPlayerDisconnected;
+
+        Conjure.requestCast -= ConjureCast;
+        DrainLife.requestCast -= DrainLifeCast;
+
+        if(World.me != null) {
+            World.me.eventManager.requestCreateNewEvent -= CreateNewEvent;
+            World.me.eventManager.requestMadeChoice -= HandleChoiceMade;
+            World.me.eventManager.requestChangeWeather -= HandleChangeWeather;
+            World.me.marketManager.requestTradeWares -= RequestTradeWares;
+
+            World.me.cbUnitCreated -= RegisterUnit;
+            World.me.cbBuildingCreated -= RegisterBuilding;
+            World.me.cbProjectileCreated -= RegisterProjectile;
+            World.me.cbEffectCreated -= RegisterEffect;
+        }
     }
 
     private void Update() {
@@ -1175,7 +1190,7 @@ public class NetworkSynchronizationSystem : NetworkBehaviour {
             RpcWorkerRecieveJobRequest2(NextExecutionTick, u.Id, (byte)jobIndex, workTilesX, workTilesY);
         }
         else {
-            RpcWorkerRecieveJobRequest(NextExecutionTick, u.Id, (byte)jobIndex, job.workTile != null ? job.workTile.X : -1, job.workTile != null ? job.workTile.Y : -1, job.targetDoodad != null ? job.targetDoodad.tile != null ? job.targetDoodad.tile.X : job.targetDoodad.tile.X : -1, job.targetDoodad != null ? job.targetDoodad.tile != null ? job.targetDoodad.tile.Y : job.targetDoodad.tile.Y : -1);
+            RpcWorkerRecieveJobRequest(NextExecutionTick, u.Id, (byte)jobIndex, job.workTile != null ? job.workTile.X : -1, job.workTile != null ? job.workTile.Y : -1, job.targetDoodad != null ? job.targetDoodad.tile != null ? job.targetDoodad.tile.X : -1 : -1, job.targetDoodad != null ? job.targetDoodad.tile != null ? job.targetDoodad.tile.Y : -1 : -1);
         }
     }
 
