@@ -143,9 +143,17 @@ public class PlanStorage
 
 	private void RemoveCollidingPlan(Tilework tw)
 	{
-		if (this.grid[(int)tw.tile.X, (int)tw.tile.Y] != null)
+		int size = (tw.classification == BuildingClass.Orchard) ? 2 : 1;
+		for (int dx = 0; dx < size; dx++)
 		{
-			this.grid[(int)tw.tile.X, (int)tw.tile.Y].Destroy();
+			for (int dy = 0; dy < size; dy++)
+			{
+				Structure s = this.grid[(int)(tw.tile.X + dx), (int)(tw.tile.Y + dy)];
+				if (s != null)
+				{
+					s.Destroy();
+				}
+			}
 		}
 	}
 
