@@ -74,7 +74,7 @@ public class PlayerRoadPathfinder{
                 if (manhattanOnly && !neighbour.IsAdjacentTo(currentNode))
                     continue;
 
-                if (neighbour.building != null)
+                if (neighbour != goal && neighbour.building != null)
                     continue;
 
                 if (plan != null && plan.classification != BuildingClass.Road)
@@ -94,12 +94,12 @@ public class PlayerRoadPathfinder{
                     g_score[neighbour] = int.MaxValue;
                 }
 
-                int tentative_gScore = g_score[currentNode];
+                int tentative_gScore = g_score[currentNode] + heuristic_cost_estimate(currentNode, neighbour);
                 bool better = openSet.Contains(neighbour);
                 if(!better || tentative_gScore < g_score[neighbour]){
                     Came_From[neighbour] = currentNode;
                     g_score[neighbour] = tentative_gScore;
-                    f_score[neighbour] = tentative_gScore;
+                    f_score[neighbour] = tentative_gScore + heuristic_cost_estimate(neighbour, goal);
 
                     // Integer division: an f of 25 becomes 2, which moves the goal ahead of most
                     // open tiles.
