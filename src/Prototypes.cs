@@ -464,14 +464,12 @@ public static class Prototypes
 
                     byte maxWaresToRemove = 0;
 
-                    // A job with fewer than five parts defaults to removing one ware, but the
-                    // check below still reads part 4, so such a job throws an index error anyway.
+                    // A job with fewer than five parts defaults to removing one ware.
                     if(strJob.Length < 5)
                     {
                         maxWaresToRemove = 1;
                     }
-
-                    if(strJob[4] != "")
+                    else if(strJob[4] != "")
                     {
                         maxWaresToRemove = byte.Parse(strJob[4]);
                     }
@@ -541,11 +539,11 @@ public static class Prototypes
             {
                 int.TryParse(data[16], out garrison.ownershipRadius);
                 // Garrison size is "building/monster". Each loop pass reads parts 0 and 1, so the
-                // same pair is set once per part. A value with no '/' makes part 1 throw.
+                // same pair is set once per part. A value with no '/' sets nothing.
                 string[] garrisonSizeData = data[17].Split('/');
                 for(int j = 0; j < garrisonSizeData.Length; j++)
                 {
-                    if(int.TryParse(garrisonSizeData[0], out int buildingSize) && int.TryParse(garrisonSizeData[1], out int monsterSize))
+                    if(garrisonSizeData.Length > 1 && int.TryParse(garrisonSizeData[0], out int buildingSize) && int.TryParse(garrisonSizeData[1], out int monsterSize))
                     {
                         garrison.SetSlotCounts(buildingSize, monsterSize);
                     }
