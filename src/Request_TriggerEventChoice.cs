@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
 /// Processes an event on behalf of a player. This is specifically for the player initiated events, meaning you are picking a choice of an event.
@@ -18,12 +19,16 @@ public class Request_TriggerEventChoice : Order
     }
 
     /// <summary>
-    /// Only checks for defeat; CurrentEvent must be set and the choice index valid, or Process
-    /// throws.
+    /// Checks for defeat, that CurrentEvent is set and that the choice index is valid.
     /// </summary>
     protected override bool CanBeProcessed()
     {
-        return !Faction.AllFactions[factionId].IsDefeated();
+        var currentEvent = Faction.AllFactions[factionId].CurrentEvent;
+        return !Faction.AllFactions[factionId].IsDefeated()
+            && currentEvent != null
+            && currentEvent.choices != null
+            && choice >= 0
+            && choice < currentEvent.choices.Count();
     }
 
     protected override void Process()
