@@ -37,7 +37,7 @@ public class ApplyBuff : Spell
         {
             // MagicImmunity always blocks. A non-stackable spell also refuses a target that
             // already has the buff.
-            if ((!stackable && target.HasBuff(name)) ||
+            if ((!stackable && target.HasBuff(buff)) ||
                 target.HasModifier(ModifierType.MagicImmunity))
             {
                 return false;
