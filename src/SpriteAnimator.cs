@@ -220,7 +220,7 @@ public class SpriteAnimator : MonoBehaviour {
 				}
 				// Each whole delay in the timer advances one frame, so a slow frame catches up.
 				// With delay 0.1 and timer 0.25, two frames advance and 0.05 carries over.
-				while(timer >= delay) {
+				while(timer >= delay && (loop || currentFrame < currentAnimation.frames.Length-1)) {
 					timer -= delay;
 					// A pending skip uses up one frame step without changing the sprite.
 					if(skipNextFrame)
@@ -322,7 +322,7 @@ public class SpriteAnimator : MonoBehaviour {
 			}
 			else{
 				this.loopOverCount = (byte)(loopOverCount - 1);
-				finishedLoopOver = false;
+				finishedLoopOver = this.loopOverCount == 0;
 			}
 		}
 		else{
