@@ -207,6 +207,14 @@ public class SteamLobby : MonoBehaviour
         //deselect lobby to prevent client from clicking the lobby they just joined and trying to join that lobby again.
         selectedIndex = -1;
         menuCtrl.DisableNotification();
+
+        if (callback.m_EChatRoomEnterResponse != (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)
+        {
+            failedToJoin = false;
+            menuCtrl.ShowNotification("Failed to join lobby.", "OK");
+            return;
+        }
+
         menuCtrl.uiAudioSource.PlayOneShot(joinedLobbySfx);
         // Clearing the list stops a stale index from pointing at a lobby after entering.
         lobbyIds.Clear();
@@ -233,6 +241,10 @@ public class SteamLobby : MonoBehaviour
         {
             for (int i = 0; i < lobbyGos.Length; ++i)
             {
+                if (lobbyGos[i] == null)
+                {
+                    continue;
+                }
                 lobbyGos[i].GetComponent<Button>().onClick.RemoveAllListeners();
                 Destroy(lobbyGos[i]);
             }
@@ -312,6 +324,10 @@ public class SteamLobby : MonoBehaviour
         for (int i = 0; i < lobbyGos.Length; ++i)
         {
             // Only the selected button is disabled, which re-enables any previously selected one.
+            if (lobbyGos[i] == null)
+            {
+                continue;
+            }
             lobbyGos[i].GetComponent<Button>().interactable = (i != index);
         }
     }
