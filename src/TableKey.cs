@@ -17,7 +17,7 @@ public class TableKey : MonoBehaviour {
 	// possible to just set it once at the start
 	void SetValue() {
 		string val;
-		if((val = TextTable.getValue(key)) != null) {
+		if(!string.IsNullOrEmpty(val = TextTable.getValue(key))) {
 			Text text = GetComponent<Text>();
 			if(text) {
 				text.text = val;
