@@ -533,12 +533,12 @@ public class TileController : MonoBehaviour
 			name = 13;
 		}
 		if(dirs == "0123" || dirs == "") {
-			name = 8;
+			name = -2;
 		}
 
 		// A tile with no edges toward another owner, or with all four edges toward other owners,
 		// gets no border sprite.
-		if(name == 8 || name == -1) {
+		if(name == -2 || name == -1) {
 			SpriteRenderer sr;
 			if(borderGameobjects.TryGetValue(tile, out sr)) {
 				GameObject.Destroy(sr.gameObject);
@@ -703,7 +703,7 @@ public class TileController : MonoBehaviour
 	}
 	
 	private void OnTrapTrigger(Tilework tw) {
-		UpdateTilework(tw, tw.tile);
+		UpdateTilework(tw, tw.tile, true);
 	}
 	
 	private void UpdateTilework(Tilework tw, Tile t, bool revealTrap = false) {
