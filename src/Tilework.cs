@@ -72,9 +72,9 @@ public class Tilework : Structure
 			ClearDoodad(tile);
 			if (classification == BuildingClass.Orchard) {
 				Tile[] nei = tile.GetNeighbours(true);
-				for (int i = 0; i < nei.Length; i++) {
-					ClearDoodad(nei[i]);
-				}
+				ClearDoodad(nei[0]);
+				ClearDoodad(nei[1]);
+				ClearDoodad(nei[5]);
 			}
 		}
 
@@ -102,7 +102,7 @@ public class Tilework : Structure
 				q.Enqueue(tile.SouthEast());
 			}
 			// Appeal is spread around every tile the tilework covers; Unmake reverses it from the
-			// main tile only.
+			// same tiles.
 			Misc.SpreadAppeal(proto.appealRadius, proto.positiveAppeal, q);
 		}
 		if (Type == "Spike_Pit") {
@@ -136,6 +136,11 @@ public class Tilework : Structure
 			if (proto.appealRadius > 0) {
 				Queue<Tile> q = new Queue<Tile>();
 				q.Enqueue(tile);
+				if (classification == BuildingClass.Orchard) {
+					q.Enqueue(tile.NorthEast());
+					q.Enqueue(tile.East());
+					q.Enqueue(tile.SouthEast());
+				}
 				Misc.SpreadAppeal(proto.appealRadius, !proto.positiveAppeal, q);
 			}
 		}
