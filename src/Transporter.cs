@@ -148,7 +148,7 @@ public class Transporter : u_Component {
 	}
 
 	public bool HasMeal() {
-		return wares.Keys.Any((Ware w) => Constants.IsFoodWare(w) || Constants.IsDrinkWare(w));
+		return wares.Keys.Any((Ware w) => wares[w] > 0 && (Constants.IsFoodWare(w) || Constants.IsDrinkWare(w)));
 	}
 
 	private bool TakeWare(Ware w) {
