@@ -894,6 +894,7 @@ public class UIController : MonoBehaviour
             hand.cbDoodadUnselected -= DoodadUnselected;
         }
         cbToggleTransparency = null;
+        DiplomacyProfile.cbPromptInteraction -= OnInteractionBtnClicked;
     }
 
     /// <summary>
@@ -1584,9 +1585,9 @@ public class UIController : MonoBehaviour
     {
         if (t != null)
         {
-            // This clears at IsometricCoordinates, while the highlight and preview methods place
-            // tiles at (X, Y). The two positions are not the same.
-            Vector3Int vec = t.IsometricCoordinates();
+            // This clears at (X, Y), the same position where the highlight and preview methods
+            // place tiles.
+            Vector3Int vec = new Vector3Int(t.X, t.Y, 0);
             uiTilemap.SetTile(vec, null);
         }
     }
@@ -2169,7 +2170,7 @@ public class UIController : MonoBehaviour
     public void ShowDescription(string s)
     {
         string description = TextTable.getValue(s);
-        if (description == null)
+        if (string.IsNullOrEmpty(description))
         {
             description = "<MISSING DESCRIPTION>";
             Debug.LogWarning($"({s}) could not be found in text table");
@@ -3719,7 +3720,7 @@ public class UIController : MonoBehaviour
                 {
                     DisableButtons((BuildingPrototype bt) => { return bt.Type == "HUMAN_Culture_Good1" || bt.Type == "HUMAN_Culture_Evil1"; });
                 }
-                else if (placeableObjects.TryGetValue(b.Type, out var value1))
+                else if (placeableObjects != null && placeableObjects.TryGetValue(b.Type, out var value1))
                 {
                     DisableButtons((BuildingPrototype bt) => { return bt.Type == b.Type; });
                 }
@@ -3765,7 +3766,7 @@ public class UIController : MonoBehaviour
         bool hasLibrary = false;
         b.Faction.myBuildings.Iterate((Building tmp) =>
         {
-            if (tmp.complete && tmp.Type == b.Type)
+            if (tmp != b && tmp.complete && tmp.Type == b.Type)
             {
                 hasLibrary = true;
                 return;
@@ -3838,6 +3839,10 @@ public class UIController : MonoBehaviour
 
     private void EnableButtons(Func<BuildingPrototype, bool> iterator)
     {
+        if (placeableObjects == null)
+        {
+            return;
+        }
         foreach (string key in placeableObjects.Keys)
         {
             if (placeableObjects[key] && Prototypes.buildingPrototypes.TryGetValue(key, out BuildingPrototype value))
@@ -3853,6 +3858,10 @@ public class UIController : MonoBehaviour
 
     private void DisableButtons(Func<BuildingPrototype, bool> iterator)
     {
+        if (placeableObjects == null)
+        {
+            return;
+        }
         foreach (string key in placeableObjects.Keys)
         {
             if (placeableObjects[key] && Prototypes.buildingPrototypes.TryGetValue(key, out BuildingPrototype value))
@@ -3876,9 +3885,12 @@ public class UIController : MonoBehaviour
                 go.SetActive(false);
             }
 
-            foreach (Button building in placeableObjects.Values)
+            if (placeableObjects != null)
             {
-                building.gameObject.SetActive(false);
+                foreach (Button building in placeableObjects.Values)
+                {
+                    building.gameObject.SetActive(false);
+                }
             }
         }
         else
@@ -3887,7 +3899,7 @@ public class UIController : MonoBehaviour
             {
                 unitBtn.SetActive(false);
             }
-            else if (placeableObjects.TryGetValue(obj, out Button buildingBtn))
+            else if (placeableObjects != null && placeableObjects.TryGetValue(obj, out Button buildingBtn))
             {
                 buildingBtn.gameObject.SetActive(false);
             }
@@ -3903,9 +3915,12 @@ public class UIController : MonoBehaviour
                 go.SetActive(true);
             }
 
-            foreach (Button building in placeableObjects.Values)
+            if (placeableObjects != null)
             {
-                building.gameObject.SetActive(true);
+                foreach (Button building in placeableObjects.Values)
+                {
+                    building.gameObject.SetActive(true);
+                }
             }
         }
         else
@@ -3914,7 +3929,7 @@ public class UIController : MonoBehaviour
             {
                 unitBtn.SetActive(true);
             }
-            else if (placeableObjects.TryGetValue(obj, out Button buildingBtn))
+            else if (placeableObjects != null && placeableObjects.TryGetValue(obj, out Button buildingBtn))
             {
                 buildingBtn.gameObject.SetActive(true);
             }
