@@ -450,7 +450,7 @@ public class UnitGraphics : ObjectGraphics
             // Hidden while in the first half of leaving, or the second half of entering, a
             // building that can't be walked through.
             if ((me.tile.building != null && !me.tile.building.IsCollisionWalkable(me.tile) && me.NextTileProgress <= 0.5f)
-                || (me.nextTile.building != null && !me.nextTile.building.IsCollisionWalkable(me.tile) && me.NextTileProgress >= 0.5f))
+                || (me.nextTile.building != null && !me.nextTile.building.IsCollisionWalkable(me.nextTile) && me.NextTileProgress >= 0.5f))
             {
                 newEnabled = false;
             }
