@@ -55,16 +55,13 @@ public class UnitStorage
 
 	public void Iterate(Action<Unit> action)
 	{
-		int i = 0;
-		while (i < this.units.Count)
+		foreach (Unit u in this.units.ToArray())
 		{
-			// The index only advances when the action did not change the list size. If the action
-			// removes the current unit, the next unit slides into slot i and is not skipped.
-			int count = this.units.Count;
-			action(this.units[i]);
-			if (this.units.Count == count)
+			// Walks a copy of the list, so units created by the action are not visited, and units
+			// that died meanwhile are skipped. Each living unit gets the action once.
+			if (this.units.Contains(u))
 			{
-				i++;
+				action(u);
 			}
 		}
 	}
