@@ -208,9 +208,9 @@ namespace Valritec.Triggers
                     {
                         IterateOverArea(t =>
                         {
-                            // Units and buildings are checked separately, so with kind 2 a tile
+                            // Units and buildings are checked separately, so with kind 0 a tile
                             // can lose both its unit and its building in one pass.
-                            if (i[6] == 0 || i[6] == 2)
+                            if (i[6] == 0 || i[6] == 1)
                             { //unit
                                 if (MatchesConditions(t.unit, i[5], s[0]))
                                 {
@@ -224,7 +224,7 @@ namespace Valritec.Triggers
                                     }
                                 }
                             }
-                            if (i[6] == 1 || i[6] == 2)
+                            if (i[6] == 0 || i[6] == 2)
                             { //building
                                 if (MatchesConditions(t.building, i[5], s[0]))
                                 {

@@ -127,7 +127,7 @@ namespace Valritec.Triggers
                                         t.cbOnUnitEnter += Invoke;
                                 }, i[0], i[1], i[2], i[3]
                             );
-                            if (mode == 0 || mode == 1)
+                            if (mode == 0 || mode == 2)
                             {
                                 // Buildings and tileworks do not raise tile enter events, so their
                                 // completion is caught globally and filtered by area in Invoke.
@@ -156,10 +156,10 @@ namespace Valritec.Triggers
                         {
                             int mode = i[6];
                             if (mode == 0 || mode == 1)
-                                World.me.cbUnitDeath += Invoke_Unit;
+                                World.me.cbUnitDeath += Invoke_Destroy_Object;
                             if (mode == 0 || mode == 2)
                                 World.me.cbBuildingDeath += Invoke;
-                            if (mode == 0 || mode == 1)
+                            if (mode == 0 || mode == 2)
                                 World.me.cbTileworkDeath += Invoke;
                         }
                     }
@@ -203,9 +203,16 @@ namespace Valritec.Triggers
             
             switch (function)
             {
-                // Unlike Subscribe, this does not test i[4] or i[0]; with i[0] = -1 the area loops
-                // from -1 and GetTile receives negative coordinates.
+                // Mirrors Subscribe: a specific unit or the area tiles, depending on i[4] and i[0].
                 case CondFunc.Bring_object_to_area:
+                    if (i[4] != -1)
+                    {
+                        if (World.me.idManager.TryGet(i[4], out Unit u))
+                        {
+                            u.cbOnEnterTile -= Invoke;
+                        }
+                    }
+                    else if (i[0] != -1)
                     {
                         int mode = i[6];
                         IterateOverArea(
@@ -215,13 +222,13 @@ namespace Valritec.Triggers
                                     t.cbOnUnitEnter -= Invoke;
                             }, i[0], i[1], i[2], i[3]
                         );
-                        if (mode == 0 || mode == 1)
+                        if (mode == 0 || mode == 2)
                         {
                             World.me.cbBuildingCompleted -= Invoke;
                             World.me.cbTileworkCompleted -= Invoke;
                         }
-                        break;
                     }
+                    break;
 
                 case CondFunc.Destroy_object:
                     if (i[4] != -1)
@@ -241,10 +248,10 @@ namespace Valritec.Triggers
                         {
                             int mode = i[6];
                             if (mode == 0 || mode == 1)
-                                World.me.cbUnitDeath -= Invoke_Unit;
+                                World.me.cbUnitDeath -= Invoke_Destroy_Object;
                             if (mode == 0 || mode == 2)
                                 World.me.cbBuildingDeath -= Invoke;
-                            if (mode == 0 || mode == 1)
+                            if (mode == 0 || mode == 2)
                                 World.me.cbTileworkDeath -= Invoke;
                         }
                     }
@@ -302,7 +309,7 @@ namespace Valritec.Triggers
                 int x2 = i[2];
                 int y2 = i[3];
 
-                bool trigger = IsPointInArea(obj.tile, x1, y1, x2, y2);
+                bool trigger = x1 == -1 || IsPointInArea(obj.tile, x1, y1, x2, y2);
                 if (!trigger)
                 {
                     for (int j = 0; j < obj.collision.Length; j++)
@@ -376,7 +383,7 @@ namespace Valritec.Triggers
         {
             if ((i[4] == -1 && MatchesConditions(obj, i[5], s[0])) || (i[4] != -1 && obj.Id == i[4]))
             {
-                if (IsPointInArea(obj.tile, i[0], i[1], i[2], i[3]))
+                if (i[0] == -1 || IsPointInArea(obj.tile, i[0], i[1], i[2], i[3]))
                 {
                     cbFireTrigger?.Invoke(this);
                 }
