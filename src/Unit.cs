@@ -695,6 +695,7 @@ public class Unit : Widget
         if (IsOrganic)
             World.me.corpses.Remove(this);
         World.me.cbTick -= Tick;
+        World.me.cbTick -= LifeTick;
         World.me.cbSave -= Save;
         cbOnDecay?.Invoke(this);
     }

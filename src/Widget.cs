@@ -36,6 +36,10 @@ public class Widget
     public virtual void Destroy()
     {
         _hitpoints = 0;
+        if (World.me != null)
+        {
+            World.me.cbTick -= LifeTick;
+        }
     }
 
     public virtual void Remove()
@@ -81,6 +85,7 @@ public class Widget
         lifeTimer--;
         if (lifeTimer == 0)
         {
+            World.me.cbTick -= LifeTick;
             Destroy();
         }
     }
