@@ -168,6 +168,7 @@ public class Worker : u_Component
             if (this.currJob.workTile == null)
             {
                 Debug.LogError(string.Format("currJob.workTile was null at {0} {1}", me, currJob.type));
+                this.currJob.targetDoodad?.UnreserveWork();
                 this.currJob = null;
                 return;
             }
@@ -175,10 +176,12 @@ public class Worker : u_Component
             me.IsHidden = true;
             me.MoveTo(this.currJob.workTile, false, currJob.GetWalkAnim());
             // MoveTo leaves the state unchanged when no path is found; that is used here to detect
-            // an unreachable tile before anything is reserved or consumed.
+            // an unreachable tile before the work tile is reserved or the recipe consumed.
             if (me.State != State.Moving)
             {
                 Debug.LogWarning(string.Format("{0} {1} can not walk into their worktile at {2}", me.Id, me.Type, currJob.workTile));
+                this.currJob.targetDoodad?.UnreserveWork();
+                me.IsHidden = me.tile.building?.complete == true && !me.tile.building.IsCollisionWalkable(me.tile);
                 this.currJob = null;
                 return;
             }
