@@ -168,9 +168,8 @@ public class RaiseDead : SummonWidget
                 {
                     tempCorpses[n].Remove();
                     corpsesUsed += 1;
-                    // The bonus depends on the list position n, not on how many corpses have been
-                    // used so far.
-                    if (n >= minCorpses)
+                    // Each corpse used beyond the minimum adds to the bonus.
+                    if (corpsesUsed > minCorpses)
                         hpBonus += hpPerCorpse;
                 }
                 else
@@ -223,12 +222,14 @@ public class SummonDemon : SummonWidget
             on = on.InDirection(caster.Direction);
         else if (castRange == 0)
             on = caster.tile;
-        // Each demon costs one hitpoint, and the caster is always left at exactly 1. With 4 HP and
+        // Each demon costs one hitpoint, and the caster is never taken below 1. With 4 HP and
         // count 5, three demons are summoned.
         int available = caster.Hitpoints - 1;
-        caster.Hitpoints = 1;
         for (int i = 0; i < count && i < available; i++)
+        {
             Summon(caster.Faction, on);
+            caster.Hitpoints--;
+        }
     }
 }
 
