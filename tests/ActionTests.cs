@@ -321,6 +321,16 @@ public class ActionTests
         Me.Mana = 150;
         run.Do(At(11, 14), "press left", "call UIController.CastAbility 0", At(9, 11), "press right", "wait 1", "press left", "wait 60");
         Assert.Equal(150, Me.Mana);
+
+        // Remedy does not stack: a unit that has it already is not a target, one without it is.
+        World.me.CreateUnit(Me, "HUMAN_Life Caster", T(11, 12));
+        Unit healed = World.me.CreateUnit(Me, "HUMAN_T1_Infantry", T(9, 11)), other = World.me.CreateUnit(Me, "HUMAN_T1_Infantry", T(10, 10));
+        healed.AddBuff("Remedy", 600, 0);
+        run.Do(At(11, 12), "press left", "click Ability0", At(9, 11), "press left", "wait 60");
+        Assert.Equal(150, Me.Mana);
+        run.Do(At(11, 12), "press left", "click Ability0", At(10, 10), "press left", "wait 60");
+        Assert.Equal(120, Me.Mana);
+        Assert.True(other.HasBuff("Remedy"));
     }
 
     // ---- 7. training ----

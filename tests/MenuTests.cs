@@ -85,6 +85,9 @@ public class MenuTests
         var run = new Run().Do("call MenuController.TurnPage 1");
         Assert.True(World.isMultiplayer);
         Assert.Contains("Multiplayer active", run.Show("Multiplayer"));
+        // The multiplayer page's load page goes back to the multiplayer page.
+        run.Do("call MenuController.TurnPage 2", "click Back");
+        Assert.Contains("Multiplayer active", run.Show("Multiplayer"));
         run.Do("click Back", "call MenuController.TurnPage 2");
         Assert.True(World.isEditMode);
         Assert.False(World.isMultiplayer);

@@ -9,7 +9,8 @@ public class SkirmishTests
     [Fact]
     public void TheLobbySetsUpTheSlotsAndStartsTheGame()
     {
-        var run = new Run().Do(ToLobby);
+        // The neutral start, ticked in an earlier visit to the lobby, stays on when the lobby opens again.
+        var run = new Run().Do(ToLobby).Do("click StartAsNeutral", "click Back", "click Meadow", "call MapHandler.Forward");
         string rows = run.Show("LobbyFactions");
         Assert.Contains("\"Me\"", rows);
         Assert.Contains("\"Normal AI\"", rows);
@@ -19,7 +20,7 @@ public class SkirmishTests
         Assert.Equal(rows, run.Show("LobbyFactions"));
 
         run.Do("click Character", "call LobbyController.OnPropertyChanged SlotState 1 1", "call LobbyController.OnPropertyChanged Team 1 1",
-            "click Swap", "click Hard", "click StartAsNeutral");
+            "click Swap", "click Hard");
         rows = run.Show("LobbyFactions");
         Assert.Contains("\"Hard AI\"", rows);
         Assert.Contains("\"Roran\"", rows);
