@@ -64,6 +64,12 @@ public class ActionTests
         run.Do("wait 1", "key Alpha1");
         Vector3 view = Camera.main.transform.position;
         Assert.Contains(Soldiers, u => Mathf.Abs(u.X - view.x) + Mathf.Abs(u.Y - view.y) < 0.05f);
+
+        // Right after a click on a unit, 1 takes group 1; 2 at once after 1 takes group 2, the horseman.
+        run.Do(At(13, 15), "press left", "hold LeftControl", "key Alpha2", "release LeftControl", "key Alpha1");
+        Assert.Equal(4, Hand.SelectededUnitsCount());
+        run.Do("key Alpha2");
+        Assert.True(Hand.IsUnitSelected(Horseman) && Hand.SelectededUnitsCount() == 1);
     }
 
     [Fact]
