@@ -153,6 +153,12 @@ public class ActionTests
         run.Do("wait 400");
         Assert.True(T(15, 21).tilework?.Type == "Road" && T(15, 21).tilework.complete);
         Assert.True(T(9, 21).tilework?.Type == "Grain_Field" && T(9, 21).tilework.complete);
+
+        // A finished orchard clears the doodads on its own four tiles, not a tree beside them.
+        Doodad tree = World.me.CreateDoodad("Tree", T(9, 25).West());
+        World.me.CreateTilework(Me, "Apple_Orchard", T(9, 25), true);
+        Assert.Equal("Apple_Orchard", T(9, 25).East().tilework?.Type);
+        Assert.Same(tree, T(9, 25).West().doodad);
     }
 
     [Fact]
