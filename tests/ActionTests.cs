@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 
 /// What the player does in a skirmish on Meadow, as typed lines through the Hand and the game's UI: selecting,
-/// building, tilework, demolishing, unit orders, spells and training (issue 5, jobs 1-7).
+/// building, tilework, demolishing, unit orders, spells and training.
 /// On Meadow the player's town hall covers tiles 14-17 x 14-17, its road 12-13 x 16-18, its carriers stand on that
 /// road, the horseman on 13,15, and three of the hall's four axemen can be sent out.
 public class ActionTests
@@ -37,7 +37,7 @@ public class ActionTests
 
     static int Count(string shown, string what) => Regex.Matches(shown, Regex.Escape(what)).Count;
 
-    // ---- 1. selecting ----
+    // ---- selecting ----
 
     [Fact]
     public void UnitsAndBuildingsAreSelectedByClickByBoxAndByControlGroup()
@@ -88,7 +88,7 @@ public class ActionTests
         Assert.Equal(0, Hand.SelectededUnitsCount());
     }
 
-    // ---- 2. placing a building ----
+    // ---- placing a building ----
 
     [Fact]
     public void AHousePlacedFromTheBuildMenuIsBuiltByCarriersAndMovedInto()
@@ -136,7 +136,7 @@ public class ActionTests
             run.Show("Military").Replace("\r", ""));
     }
 
-    // ---- 3. tilework ----
+    // ---- tilework ----
 
     [Fact]
     public void RoadsFieldsAndDecorationsAreLaidByClickAndDrag()
@@ -172,7 +172,7 @@ public class ActionTests
         Assert.Null(Me.myPlans.GetPlansAt(15, 22));
     }
 
-    // ---- 4. demolishing ----
+    // ---- demolishing ----
 
     [Fact]
     public void DemolishingABuildingAsksFirstAndTileworkGoesAtOnce()
@@ -210,7 +210,7 @@ public class ActionTests
         Assert.Equal(20, Me.Coins);
     }
 
-    // ---- 5. unit orders ----
+    // ---- unit orders ----
 
     [Fact]
     public void ARightClickMovesTheSelectionAndOnAnEnemyAttacksIt()
@@ -283,7 +283,7 @@ public class ActionTests
         Assert.True(Hand.IsUnitSelected(Horseman));
     }
 
-    // ---- 6. spells ----
+    // ---- spells ----
 
     /// A caster of the player's, the research its spells need and mana for one Thunder.
     static Unit Caster(int mana)
@@ -345,7 +345,7 @@ public class ActionTests
         Assert.True(other.HasBuff("Remedy"));
     }
 
-    // ---- 7. training ----
+    // ---- training ----
 
     /// A finished barracks of the player's holding the weapons for two axemen.
     static Building Barracks()

@@ -19,7 +19,7 @@ public class CampaignTests
     /// Chapter 1's task: a trail on the field west of the keep (tile 11,17), which the carriers build.
     static readonly string[] LayTrail = { "call UIController.PlaceTilework Trail", "mouse 17.72 -2.5", "press left", "wait 360" };
 
-    // ---- 1. starting the tutorial ----
+    // ---- starting the tutorial ----
 
     [Fact]
     public void StartingTheTutorialNarratesTheFirstChapterThenPlaysIt()
@@ -40,7 +40,7 @@ public class CampaignTests
         Assert.DoesNotContain("Error", run.Log.ToString());
     }
 
-    // ---- 2. winning a chapter ----
+    // ---- winning a chapter ----
 
     [Fact]
     public void WinningAChapterContinuesWithTheNextAndKeepsIt()
@@ -113,7 +113,7 @@ public class CampaignTests
         Assert.Contains("CampaignNarrator inactive", run.Show("CampaignNarrator"));
     }
 
-    // ---- 3. the campaign editor page ----
+    // ---- the campaign editor page ----
 
     /// The editor page of the book, then its campaign page.
     static Run CampaignPage(string data = null) => new Run(data).Do("call MenuController.TurnPage 2", "call MenuController.TurnPage 1");

@@ -34,7 +34,7 @@ public class ManageTests
     static Building Keep => Me.myBuildings.Capitol;
     static string At(Tile t) => string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", t.PosX, t.PosY);
 
-    // ---- 8. a building ----
+    // ---- a building ----
 
     [Fact]
     public void TheKeepIsManagedFromItsPanel()
@@ -121,7 +121,7 @@ public class ManageTests
         Assert.Contains("\"Open house\"", Seen(run, "DisableHouseText"));
     }
 
-    // ---- 9. taxes, rations, ware distribution ----
+    // ---- taxes, rations, ware distribution ----
 
     [Fact]
     public void TaxesRationsAndTheWareDistributionAreSetInTheAdministration()
@@ -163,7 +163,7 @@ public class ManageTests
         Assert.Equal(5, Me.taxRate);
     }
 
-    // ---- 10. research ----
+    // ---- research ----
 
     [Fact]
     public void ResearchIsPaidInKnowledgeAndCoinsAndRefusedWhenTheyRunShort()
@@ -187,7 +187,7 @@ public class ManageTests
         Assert.Equal(0, Me.GetResearchLevel(Research.Philosophy));
     }
 
-    // ---- 11. the market ----
+    // ---- the market ----
 
     [Fact]
     public void WaresAreBoughtAndSoldAtTheMarketOnceItIsResearched()
@@ -220,7 +220,7 @@ public class ManageTests
         Assert.DoesNotContain("Exception", run.Log.ToString());
     }
 
-    // ---- 12. diplomacy, events, pings ----
+    // ---- diplomacy, events, pings ----
 
     [Fact]
     public void DiplomaticOffersCostKnowledgeAndTheAiAcceptsThem()
@@ -287,7 +287,7 @@ public class ManageTests
         Assert.Equal(100, Me.GetModifierValue(ModifierType.Refugees));
     }
 
-    // ---- 13. pause, speed, dialogue, leaving; victory and defeat ----
+    // ---- pause, speed, dialogue, leaving; victory and defeat ----
 
     [Fact]
     public void TheGameIsPausedSpedUpLeftAndQuit()
@@ -384,7 +384,7 @@ public class ManageTests
         Assert.NotSame(keep, Keep);
     }
 
-    // ---- 14. chat ----
+    // ---- chat ----
 
     [Fact]
     public void ChatLinesEchoAndTheCheatLinesChangeResources()

@@ -34,7 +34,7 @@ public class NetworkTests : IDisposable
     static NetworkPlayerLOA Me => NetworkManagerLOA.Room.Players.Single();
     static NetworkLobbyController Lobby => UnityEngine.Object.FindObjectOfType<NetworkLobbyController>();
 
-    // ---- 1. hosting ----
+    // ---- hosting ----
 
     [Fact]
     public void HostingASteamLobbyStartsTheHostAndPublishesTheLobby()
@@ -82,7 +82,7 @@ public class NetworkTests : IDisposable
         Assert.DoesNotContain("! click", run.Log.ToString());
     }
 
-    // ---- 2. finding and joining ----
+    // ---- finding and joining ----
 
     /// A lobby that another game's host opened: its data as SteamLobby.OnLobbyCreated writes it.
     static void LobbyElsewhere(string players)
@@ -150,7 +150,7 @@ public class NetworkTests : IDisposable
         Assert.DoesNotContain("Exception", run.Log.ToString());
     }
 
-    // ---- 3. slots, ready, start ----
+    // ---- slots, ready, start ----
 
     [Fact]
     public void TheHostConfiguresSlotsSwapsReadiesAndStarts()
@@ -213,7 +213,7 @@ public class NetworkTests : IDisposable
         Assert.Contains("TeamNumber active (0, 0) \"1\"", run.Show("LobbyFactions"));
     }
 
-    // ---- 4. the game in lockstep ----
+    // ---- the game in lockstep ----
 
     /// The host readies and starts; the Game scene loads and the countdown's lobby is gone.
     static Run Started(Run run) => run.Do("click Ready", "click Forward", "wait 400");
@@ -277,7 +277,7 @@ public class NetworkTests : IDisposable
         Assert.NotEqual(5, Faction.AllFactions[1].taxRate);
     }
 
-    // ---- 5. chat ----
+    // ---- chat ----
 
     [Fact]
     public void LobbyChatGoesThroughTheSteamLobby()
@@ -299,7 +299,7 @@ public class NetworkTests : IDisposable
         Assert.Contains("Player:</color> good luck\"", run.Show("MessageHistory"));
     }
 
-    // ---- 6. map transfer ----
+    // ---- map transfer ----
 
     [Fact]
     public void AMapSentByTheHostIsWhatTheClientReads()
