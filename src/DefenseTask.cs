@@ -130,7 +130,7 @@ public class DefenseTask
 			Vector3 position = new Vector3((float)this.attackers[i].nextTile.PosX, (float)this.attackers[i].nextTile.PosY);
 			// Only attackers outside the 25-tile radius are split candidates. If all are inside,
 			// the group stays as one.
-			if (!Geometry.IsPointInCircle(this.centerOfAttackers, 25f, position))
+			if (!Geometry.IsPointInCircle(this.centerOfAttackers, radius, position))
 			{
 				float distance = Geometry.DistanceBetween(this.centerOfAttackers, position, false);
 				if (farthest == null || distance > maxDistance)
@@ -209,7 +209,7 @@ public class DefenseTask
 	/// </summary>
 	public bool MergeWith(DefenseTask task)
 	{
-		if (task != this && Geometry.DistanceBetween(task.centerOfAttackers, this.centerOfAttackers, false) <= 25f)
+		if (task != this && Geometry.DistanceBetween(task.centerOfAttackers, this.centerOfAttackers, false) <= radius)
 		{
 			Debug.Log(string.Format("Merging task {0} with {1}", task.centerOfAttackers, this.centerOfAttackers));
 			if (this.attackers != null)
