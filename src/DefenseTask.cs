@@ -32,13 +32,13 @@ public class DefenseTask
 		List<Vector3> positions = new List<Vector3>();
 		for (int i = 0; i < attackers.Count; i++)
 		{
-			positions.Add(new Vector3((float)attackers[i].nextTile.PosX, (float)attackers[i].nextTile.PosY));
+			positions.Add(new Vector3(attackers[i].nextTile.PosX, attackers[i].nextTile.PosY));
 			this.attackerStrength += AIGeneral.GetUnitStrength(attackers[i]);
-			this.avgScore += (float)World.me.influenceMap.getInfluenceOf(attackers[i].nextTile, owner);
+			this.avgScore += World.me.influenceMap.getInfluenceOf(attackers[i].nextTile, owner);
 		}
 		// An empty attacker list gives 0/0, so avgScore becomes NaN; callers are expected to pass
 		// at least one unit.
-		this.avgScore /= (float)attackers.Count;
+		this.avgScore /= attackers.Count;
 		this.centerOfAttackers = Geometry.GetCenterOfVectors(positions.ToArray());
 	}
 
@@ -93,8 +93,8 @@ public class DefenseTask
 			}
 			else
 			{
-				positions.Add(new Vector3((float)this.attackers[i].nextTile.PosX, (float)this.attackers[i].nextTile.PosY));
-				this.avgScore += (float)World.me.influenceMap.getInfluenceOf(this.attackers[i].nextTile, owner);
+				positions.Add(new Vector3(this.attackers[i].nextTile.PosX, this.attackers[i].nextTile.PosY));
+				this.avgScore += World.me.influenceMap.getInfluenceOf(this.attackers[i].nextTile, owner);
 				i++;
 			}
 		}
@@ -104,7 +104,7 @@ public class DefenseTask
 			this.Destroy();
 			return false;
 		}
-		this.avgScore /= (float)this.attackers.Count;
+		this.avgScore /= this.attackers.Count;
 		// Low average influence means the attackers are barely in our territory. The task survives
 		// up to two such ticks and is destroyed on the third in a row; any higher reading resets
 		// the count to 2.
@@ -127,7 +127,7 @@ public class DefenseTask
 		i = 0;
 		while (i < this.attackers.Count)
 		{
-			Vector3 position = new Vector3((float)this.attackers[i].nextTile.PosX, (float)this.attackers[i].nextTile.PosY);
+			Vector3 position = new Vector3(this.attackers[i].nextTile.PosX, this.attackers[i].nextTile.PosY);
 			// Only attackers outside the 25-tile radius are split candidates. If all are inside,
 			// the group stays as one.
 			if (!Geometry.IsPointInCircle(this.centerOfAttackers, radius, position))
@@ -148,13 +148,13 @@ public class DefenseTask
 			// group.
 			Unit otherFarthest = null;
 			maxDistance = 0f;
-			Vector3 farthestPosition = new Vector3((float)farthest.nextTile.PosX, (float)farthest.nextTile.PosY);
+			Vector3 farthestPosition = new Vector3(farthest.nextTile.PosX, farthest.nextTile.PosY);
 			i = 0;
 			while (i < this.attackers.Count)
 			{
 				if (this.attackers[i] != farthest)
 				{
-					float distance = Geometry.DistanceBetween(farthestPosition, new Vector3((float)this.attackers[i].nextTile.PosX, (float)this.attackers[i].nextTile.PosY), false);
+					float distance = Geometry.DistanceBetween(farthestPosition, new Vector3(this.attackers[i].nextTile.PosX, this.attackers[i].nextTile.PosY), false);
 					if (otherFarthest == null || distance > maxDistance)
 					{
 						otherFarthest = this.attackers[i];
@@ -169,7 +169,7 @@ public class DefenseTask
 				this.Destroy();
 				return false;
 			}
-			Vector3 otherFarthestPosition = new Vector3((float)otherFarthest.nextTile.PosX, (float)otherFarthest.nextTile.PosY);
+			Vector3 otherFarthestPosition = new Vector3(otherFarthest.nextTile.PosX, otherFarthest.nextTile.PosY);
 			List<Unit> remainingAttackers = new List<Unit>
 			{
 				otherFarthest
@@ -183,7 +183,7 @@ public class DefenseTask
 			{
 				if (this.attackers[i] != farthest && this.attackers[i] != otherFarthest)
 				{
-					Vector3 position = new Vector3((float)this.attackers[i].nextTile.PosX, (float)this.attackers[i].nextTile.PosY);
+					Vector3 position = new Vector3(this.attackers[i].nextTile.PosX, this.attackers[i].nextTile.PosY);
 					if (Geometry.DistanceBetween(position, farthestPosition, false) < Geometry.DistanceBetween(position, otherFarthestPosition, false))
 					{
 						splitAttackers.Add(this.attackers[i]);

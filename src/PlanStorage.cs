@@ -55,10 +55,10 @@ public class PlanStorage
 		if (b.Faction == this.faction && !b.complete)
 		{
 			this.plans.Add(b);
-			this.grid[(int)b.tile.X, (int)b.tile.Y] = b;
+			this.grid[b.tile.X, b.tile.Y] = b;
 			for (int i = 0; i < b.collision.Length; i++)
 			{
-				this.grid[(int)b.collision[i].X, (int)b.collision[i].Y] = b;
+				this.grid[b.collision[i].X, b.collision[i].Y] = b;
 			}
 			// Our own plan clears each tile as it is prepared. Another faction's plan instead
 			// destroys whatever plan of ours sits on that tile.
@@ -79,10 +79,10 @@ public class PlanStorage
 		if (b.Faction == this.faction)
 		{
 			this.plans.Remove(b);
-			this.grid[(int)b.tile.X, (int)b.tile.Y] = null;
+			this.grid[b.tile.X, b.tile.Y] = null;
 			for (int i = 0; i < b.collision.Length; i++)
 			{
-				this.grid[(int)b.collision[i].X, (int)b.collision[i].Y] = null;
+				this.grid[b.collision[i].X, b.collision[i].Y] = null;
 			}
 		}
 		b.cbOnDestroy -= this.RemovePlan;
@@ -104,13 +104,13 @@ public class PlanStorage
 		}
 		if (tw.Faction == this.faction)
 		{
-			this.grid[(int)tw.tile.X, (int)tw.tile.Y] = tw;
+			this.grid[tw.tile.X, tw.tile.Y] = tw;
 			// An orchard covers a 2×2 block, anchored at its tile and extending toward +X and +Y.
 			if (tw.classification == BuildingClass.Orchard)
 			{
-				this.grid[(int)(tw.tile.X + 1), (int)tw.tile.Y] = tw;
-				this.grid[(int)tw.tile.X, (int)(tw.tile.Y + 1)] = tw;
-				this.grid[(int)(tw.tile.X + 1), (int)(tw.tile.Y + 1)] = tw;
+				this.grid[tw.tile.X + 1, tw.tile.Y] = tw;
+				this.grid[tw.tile.X, tw.tile.Y + 1] = tw;
+				this.grid[tw.tile.X + 1, tw.tile.Y + 1] = tw;
 			}
 		}
 		else
@@ -125,12 +125,12 @@ public class PlanStorage
 	{
 		if (tw.Faction == this.faction)
 		{
-			this.grid[(int)tw.tile.X, (int)tw.tile.Y] = null;
+			this.grid[tw.tile.X, tw.tile.Y] = null;
 			if (tw.classification == BuildingClass.Orchard)
 			{
-				this.grid[(int)(tw.tile.X + 1), (int)tw.tile.Y] = null;
-				this.grid[(int)tw.tile.X, (int)(tw.tile.Y + 1)] = null;
-				this.grid[(int)(tw.tile.X + 1), (int)(tw.tile.Y + 1)] = null;
+				this.grid[tw.tile.X + 1, tw.tile.Y] = null;
+				this.grid[tw.tile.X, tw.tile.Y + 1] = null;
+				this.grid[tw.tile.X + 1, tw.tile.Y + 1] = null;
 			}
 		}
 		else
@@ -148,7 +148,7 @@ public class PlanStorage
 		{
 			for (int dy = 0; dy < size; dy++)
 			{
-				Structure s = this.grid[(int)(tw.tile.X + dx), (int)(tw.tile.Y + dy)];
+				Structure s = this.grid[tw.tile.X + dx, tw.tile.Y + dy];
 				if (s != null)
 				{
 					s.Destroy();
@@ -159,14 +159,14 @@ public class PlanStorage
 
 	private void RemovePlanAt(Tile t)
 	{
-		this.grid[(int)t.X, (int)t.Y] = null;
+		this.grid[t.X, t.Y] = null;
 	}
 
 	private void RemoveCollidingPlan(Tile t)
 	{
-		if (this.grid[(int)t.X, (int)t.Y] != null)
+		if (this.grid[t.X, t.Y] != null)
 		{
-			this.grid[(int)t.X, (int)t.Y].Destroy();
+			this.grid[t.X, t.Y].Destroy();
 		}
 	}
 
