@@ -1296,12 +1296,8 @@ public class AIGeneral : MonoBehaviour
             {
                 abortGroups.Add(groups[i]);
                 groups[i].purpose = AIGroupPurpose.Defending;
-                i++;
             }
-            else
-            {
-                i++;
-            }
+            i++;
         }
         currentlyAttacking = null; // attack new player again
         retaliatingAgainstDefenders = false;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 
 /// <summary>
 /// Processes an event on behalf of a player. This is specifically for the player initiated events, meaning you are picking a choice of an event.
@@ -26,9 +25,8 @@ public class Request_TriggerEventChoice : Order
         var currentEvent = Faction.AllFactions[factionId].CurrentEvent;
         return !Faction.AllFactions[factionId].IsDefeated()
             && currentEvent != null
-            && currentEvent.choices != null
             && choice >= 0
-            && choice < currentEvent.choices.Count();
+            && choice < currentEvent.choices.Count;
     }
 
     protected override void Process()

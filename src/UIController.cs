@@ -1585,9 +1585,9 @@ public class UIController : MonoBehaviour
     {
         if (t != null)
         {
-            // This clears at (X, Y), the same position where the highlight and preview methods
+            // IsometricCoordinates is (X, Y), the position where the highlight and preview methods
             // place tiles.
-            Vector3Int vec = new Vector3Int(t.X, t.Y, 0);
+            Vector3Int vec = t.IsometricCoordinates();
             uiTilemap.SetTile(vec, null);
         }
     }

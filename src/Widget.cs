@@ -85,7 +85,6 @@ public class Widget
         lifeTimer--;
         if (lifeTimer == 0)
         {
-            World.me.cbTick -= LifeTick;
             Destroy();
         }
     }
