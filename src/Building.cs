@@ -438,7 +438,7 @@ public class Building : Structure
 			if (collision[i].building == this)
 				collision[i].building = null;
 
-			if (collision[i].unit != null && IsCollisionWalkable(tile) == false)
+			if (collision[i].unit != null && IsCollisionWalkable(collision[i]) == false)
 				collision[i].unit.IsHidden = false;	
 		}
 
@@ -1885,13 +1885,13 @@ public class Building : Structure
 
 		if (wares.TryGetValue(w, out WareInfo info))
 		{
-			// Unlimited (255) wares are set directly. Others are capped so that available plus
-			// reserved plus ordered never exceeds max.
+			// Unlimited (255) wares are set directly. Others are capped so that the new available
+			// plus reserved plus ordered never exceeds max.
 			if (info.max == 255)
 				info.available = amount;
 			else
 			{
-				int result = info.available + info.reserved + info.ordered;
+				int result = info.reserved + info.ordered;
 				info.available = Mathf.Min(amount, Mathf.Max(info.max - result, 0));
 			}
 			

@@ -232,7 +232,7 @@ public class BuildingGraphics : ObjectGraphics {
         if(i == -1) {
             AudioClip[] hit2 = SoundStore.actions["Building-Die"];
             audioSource.PlayOneShot(hit2[Random.Range(0, hit2.Length)]);
-        } else if (SoundStore.actions.TryGetValue(gameObject.name.Split('_')[1], out AudioClip[] hit)) {
+        } else if (SoundStore.actions.TryGetValue(gameObject.name.Split(' ')[1], out AudioClip[] hit)) {
             audioSource.PlayOneShot(hit[i]);
         }
     }

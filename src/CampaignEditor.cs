@@ -179,19 +179,16 @@ public class CampaignEditor : MonoBehaviour {
 				variableGos.Add (go);
 			});
 
-			int i = 0;
-			// The chapter buttons are numbered in iteration order, so chapterGos[i] matches the
-			// campaign's chapter i.
+			// The chapter buttons are made in iteration order, so chapterGos[i] matches the
+			// campaign's chapter i, and a button selects the chapter at its place in chapterGos.
 			Campaign.currCampaign.IterateChapters (delegate (UnifiedData chapter) {
 
 				GameObject go = Instantiate (chapterPrefab, chapterContainer);
 				go.GetComponentInChildren<Text> ().text = chapter.metaData.displayName.getValue ();
 
-				int index = i;
-				go.GetComponent<Button> ().onClick.AddListener (() => { menuCtrl.uiAudioSource.PlayOneShot(menuCtrl.clickSfx); SelectChapter(index); });
+				go.GetComponent<Button> ().onClick.AddListener (() => { menuCtrl.uiAudioSource.PlayOneShot(menuCtrl.clickSfx); SelectChapter(chapterGos.IndexOf(go)); });
 
 				chapterGos.Add (go);
-				i++;
 			});
 
 		} else {
@@ -310,17 +307,14 @@ public class CampaignEditor : MonoBehaviour {
 
 			//create new chapters
 
-			int i = 0;
 			Campaign.currCampaign.IterateChapters (delegate(UnifiedData chapter) {
 
 				GameObject go = Instantiate (chapterPrefab, chapterContainer);
 				go.GetComponentInChildren<Text> ().text = chapter.metaData.displayName.getValue ();
 
-				int index = i;
-				go.GetComponent<Button> ().onClick.AddListener (() => { SelectChapter (index); });
+				go.GetComponent<Button> ().onClick.AddListener (() => { SelectChapter (chapterGos.IndexOf (go)); });
 
 				chapterGos.Add (go);
-				i++;
 			});
 		}
 	}
@@ -344,6 +338,7 @@ public class CampaignEditor : MonoBehaviour {
 			Campaign.currCampaign.RemoveChapter ();
 			Destroy (go);
 			chapterGos.Remove (go);
+			UnselectChapter ();
 		}
 	}
 

@@ -874,7 +874,7 @@ public class EditorController : MonoBehaviour
 				Dropdown variable2 = functionProperties[6].GetComponentInChildren<Dropdown>();
 				variable2.ClearOptions();
 				variable2.AddOptions(names);
-				variable2.value = names.IndexOf(cond.s[1]) + 1;
+				variable2.value = cond.s[1] == null ? 0 : names.IndexOf(cond.s[1]);
 			}
 			break;
 
@@ -1056,7 +1056,7 @@ public class EditorController : MonoBehaviour
 			objectTypes.ClearOptions();
 			objectTypes.AddOptions(new List<string> { TextTable.getValue("AnyObj") });
 			objectTypes.AddOptions(widgetPrototypes);
-			objectTypes.value = widgetPrototypes.IndexOf(act.s[0]);
+			objectTypes.value = widgetPrototypes.IndexOf(act.s[0]) + 1;
 
 			switch (act.function)
 			{
@@ -1129,7 +1129,7 @@ public class EditorController : MonoBehaviour
 			unitTypes3.ClearOptions();
 			unitTypes3.AddOptions(new List<string> { TextTable.getValue("AnyObj") });
 			unitTypes3.AddOptions(widgetPrototypes);
-			unitTypes3.value = widgetPrototypes.IndexOf(act.s[0]);
+			unitTypes3.value = widgetPrototypes.IndexOf(act.s[0]) + 1;
 
 			functionProperties[5].SetActive(true);
 			functionProperties[5].GetComponent<Text>().text = TextTable.getValue("Order");

@@ -109,7 +109,7 @@ public class Effect
 				{
 					if (World.isMultiplayer)
 					{
-						requestDamage?.Invoke(t.unit, 200 + t.unit.Hitpoints * 50);
+						requestDamage?.Invoke(t.unit, 150);
 					}
 					else
 					{

@@ -702,7 +702,7 @@ public class Unit : Widget
 
     /// <summary>
     /// Immediate removal with no corpse: tiles are freed first, then full death handling runs and
-    /// decay finishes at once.
+    /// decay finishes at once. A corpse has had its death handling already and only finishes decay.
     /// </summary>
     public override void Remove()
     {
@@ -710,8 +710,11 @@ public class Unit : Widget
             tile.unit = null;
         if (nextTile.unit == this)
             nextTile.unit = null;
-        Unmake();
-        cbOnDeath?.Invoke(this);
+        if (State != State.Dead)
+        {
+            Unmake();
+            cbOnDeath?.Invoke(this);
+        }
         FinishDecay();
     }
 
@@ -1225,10 +1228,10 @@ public class Unit : Widget
     {
         // Only idle units, or moving units that have not yet claimed their next tile, react to
         // being hit.
-        if (State == State.Idle || (State == State.Moving && nextTile.unit != this && nextTile != tile))
+        if (me.State == State.Idle || (me.State == State.Moving && me.nextTile.unit != me && me.nextTile != me.tile))
         {
-            SetTarget(attacker);
-            attackMode = AttackOrderMode.FollowEnemy;
+            me.SetTarget(attacker);
+            me.attackMode = AttackOrderMode.FollowEnemy;
         }
     }
 
@@ -2545,10 +2548,12 @@ public class Unit : Widget
             var n = tile.GetMegaNeighbours();
             for (int i = 0; i < n.Length; i++)
             {
-                // A stuck unit jumps to the destination once per free walkable mega-neighbour
-                // found.
+                // A stuck unit jumps to the first free walkable mega-neighbour found.
                 if (n[i] != null && n[i].edges != null && n[i].edges.Count > 0 && n[i].unit == null)
-                    SetPosition(destination);
+                {
+                    SetPosition(n[i]);
+                    break;
+                }
             }
             
             for (int i = 0; i < components.Count; i++)

@@ -387,12 +387,9 @@ public class World : MonoBehaviour
 	/// <param name="y">The y coordinate.</param>
 	private int getTileIndex(int x, int y)
 	{
-		// Tiles are stored column by column: x selects a block of `width` entries and y is added
-		// inside it. With width 64, tile (2,5) lands at index 2*64+5 = 133. The index is unique
-		// only while y < width, so a map taller than it is wide would make different tiles
-		// collide; every read and write of `tiles` goes through this method, so they stay
-		// consistent with each other.
-		return x * width + y;
+		// Tiles are stored column by column: x selects a block of `height` entries and y is added
+		// inside it. With height 64, tile (2,5) lands at index 2*64+5 = 133.
+		return x * height + y;
 	}
 
 	#endregion // Data Accessors
@@ -820,11 +817,9 @@ public class World : MonoBehaviour
 
 					for (int i = 0; i < unit_list.Count; i++)
 					{
-						// PostLoad takes od.units[i] with the same index as unit_list[i]. This
-						// pairing holds only while every saved unit loaded; a unit that fails to
-						// load is left out of unit_list and shifts every unit after it onto the
-						// wrong record.
-						unit_list[i].PostLoad(od.units[i], deliveries, widget_list, tilework_list, doodad_list);
+						// PostLoad takes the saved record with the unit's own id, so a unit that
+						// failed to load and is left out of unit_list shifts no other unit.
+						unit_list[i].PostLoad(od.units.Find(d => d.id == unit_list[i].Id), deliveries, widget_list, tilework_list, doodad_list);
 					}
 
 					// The influence map is built only in play mode, after all doodads and
@@ -1125,15 +1120,15 @@ public class World : MonoBehaviour
 	{
 		MetaData md = (data == null) ? null : data.metaData;
 		// Two slots beyond MaxFactionSlots are kept for the neutral passive and neutral hostile
-		// factions. They are initialised with ids Length-2 and Length-1, and nothing here stores
-		// them into AllFactions.
+		// factions. They are initialised with ids Length-2 and Length-1; Faction.Initialize
+		// stores every faction into AllFactions at its id.
 		Faction.AllFactions = new Faction[Faction.MaxFactionSlots + 2];
 		Faction.UsedFactions = new List<Faction>();
 
 		if (md == null)
 		{
 			// With no metadata, slot 0 becomes the human and all other slots become None (unused). These
-			// factions are not stored into AllFactions or UsedFactions in this branch.
+			// factions are not stored into UsedFactions in this branch.
 			for (int i = 0; i < Faction.MaxFactionSlots; i++)
 			{
 				GameObject faction = new GameObject(string.Format("Faction {0}", i));
@@ -2655,12 +2650,11 @@ public class World : MonoBehaviour
 	/// <param name="on">The given Tile.</param>
 	public void DestroyEffect(Tile on)
 	{
-		for (int i = 0; i < effects.Count; i++)
+		// Backwards, since Destroy removes the current entry from the list.
+		for (int i = effects.Count - 1; i >= 0; i--)
 		{
 			if (effects[i].tile == on)
 			{
-				// The loop index advances even when Destroy removes the current entry, so an
-				// adjacent effect on the same tile can be skipped.
 				effects[i].Destroy();
 			}
 		}

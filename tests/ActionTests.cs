@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
+using Valritec.Triggers;
 using Xunit;
 
 /// What the player does in a skirmish on Meadow, as typed lines through the Hand and the game's UI: selecting,
@@ -227,6 +229,19 @@ public class ActionTests
     }
 
     [Fact]
+    public void AHitSoldierAndTheArmedAllyBesideItTurnOnTheAttacker()
+    {
+        var run = Skirmish();
+        Unit hit = World.me.CreateUnit(Me, "HUMAN_T1_Infantry", T(9, 11)), ally = World.me.CreateUnit(Me, "HUMAN_T1_Infantry", T(9, 12));
+        Unit enemy = World.me.CreateUnit(Faction.NeutralHostile, "HUMAN_T1_Infantry", T(30, 40));
+        run.Do("wait 1");
+        hit.TakeDamageFrom(enemy, 1);
+        Assert.True(hit.TryGetTarget(out Widget target) && target == enemy);
+        Assert.True(ally.TryGetTarget(out target) && target == enemy);
+        Assert.Equal(AttackOrderMode.FollowEnemy, ally.attackMode);
+    }
+
+    [Fact]
     public void SelectedSoldiersMoveInTheFormationChosenFacingTheWayDragged()
     {
         var run = Skirmish(SelectFourSoldiers).Do("click SetFormationShape_Line", At(8, 12), "hold Mouse1", At(8, 14), "release Mouse1");
@@ -321,6 +336,49 @@ public class ActionTests
     }
 
     [Fact]
+    public void CorpseExplosionTakesACorpseThatDiedOnceAndHitsWhoStandsNear()
+    {
+        var run = Skirmish();
+        World.me.CreateUnit(Me, "HUMAN_Death Caster", T(11, 14));
+        Me.SetResearchLevel(Research.Magic_Study, 1);
+        Me.Mana = 150;
+        Unit dead = World.me.CreateUnit(Me, "HUMAN_Carrier", T(9, 11)), near = World.me.CreateUnit(Faction.NeutralHostile, "HUMAN_T1_Infantry", T(10, 10));
+        int beds = Me.bedsRq;
+        dead.Destroy();
+        run.Do("wait 60");
+        Assert.Contains(dead, World.me.corpses);
+        Assert.Equal(beds - 1, Me.bedsRq);
+
+        run.Do(At(11, 14), "press left", "click Ability0", At(9, 11), "press left", "wait 60");
+        Assert.Equal(90, Me.Mana);
+        Assert.DoesNotContain(dead, World.me.corpses);
+        Assert.Equal(beds - 1, Me.bedsRq);
+        Assert.InRange(near.MaxHitpoints - near.Hitpoints, 1, 2);
+    }
+
+    [Fact]
+    public void ATriggersDestroyEffectTakesEveryEffectOnItsArea()
+    {
+        Skirmish();
+        var made = new List<Effect>();
+        var gone = new List<Effect>();
+        World.me.cbEffectCreated += e => { made.Add(e); e.cbOnDestroyed += gone.Add; };
+        Action Area(ActFunc function)
+        {
+            var act = new Action();
+            act.ChangeFunction(function);
+            act.i[0] = act.i[1] = act.i[2] = act.i[3] = 5;
+            if (function == ActFunc.Create_effect) (act.i[4], act.s[0]) = (1000, "Thunder");
+            return act;
+        }
+        // Two effects on the one tile of the area, then both destroyed.
+        Assert.True(Area(ActFunc.Create_effect).Invoke() && Area(ActFunc.Create_effect).Invoke());
+        Assert.True(Area(ActFunc.Destroy_effect).Invoke());
+        Assert.Equal(2, made.Count);
+        Assert.Equal(2, made.Intersect(gone).Count());
+    }
+
+    [Fact]
     public void WithoutManaNoSpellIsAimedAndARightClickPutsOneAway()
     {
         var run = Skirmish();
@@ -397,6 +455,20 @@ public class ActionTests
         Assert.Equal(13, trainer.GetQueueCount());
         Assert.Equal(1f, trainer.GetProgress());
         Assert.Equal(500, Me.Coins);
+    }
+
+    [Fact]
+    public void ATriggerOrdersTheBarracksPickedToTrainAUnit()
+    {
+        Skirmish();
+        Building barracks = Barracks();
+        var order = new Action();
+        order.ChangeFunction(ActFunc.Issue_order_to_object);
+        order.i[6] = barracks.Id;
+        order.i[8] = Action.objectOrders.IndexOf("Train unit");
+        order.s[1] = "HUMAN_T1_Infantry";
+        Assert.True(order.Invoke());
+        Assert.Equal(1, barracks.GetComponent<UnitTrainer>().GetQueueCount());
     }
 
     [Fact]

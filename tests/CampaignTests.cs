@@ -207,5 +207,11 @@ public class CampaignTests
         run.Do("click The Rival", "call CampaignEditor.DeleteChapter", "wait 1");
         Assert.Equal(new[] { "First Steps", "First Steps" }, Campaign.currCampaign.chapters.ConvertAll(c => c.metaData.displayName.getValue(0)));
         Assert.DoesNotContain("The Rival", run.Show("ChapterContainer"));
+
+        // A chapter deleted before others: none is selected, and the next button selects the chapter now at its place.
+        run.Do("click First Steps", "call CampaignEditor.CopyChapter", "click First Steps", "call CampaignEditor.DeleteChapter", "wait 1");
+        Assert.Null(World.data);
+        run.Do("click First Steps #2");
+        Assert.Same(Campaign.currCampaign.chapters[1], World.data);
     }
 }

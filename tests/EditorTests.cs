@@ -237,6 +237,22 @@ public class EditorTests
     }
 
     [Fact]
+    public void AFunctionSelectedAgainShowsAndKeepsItsChoices()
+    {
+        // Two variables (the list holds "No variable" and the two map text keys before them); a condition comparing the
+        // first with the second, an action removing objects of a type and an order to objects of a type, each chosen.
+        var run = new Run().Do(NewMap).Do("click TriggerEditorTab", "click NewVariable", "click NewVariable", "click NewTrigger",
+            "click NewCondition", "text FunctionChoice 2", "text PropertyChoice6 4",
+            "click NewAction", "text FunctionChoice 25", "text PropertyChoice4 3",
+            "click NewAction", "text FunctionChoice 21", "text PropertyChoice4 3");
+        foreach (var (entry, row, option) in new[] { ("Condition(Clone)", "Property6", 4), ("Action(Clone)", "Property4", 3), ("Action(Clone) #2", "Property4", 3) })
+            Assert.Contains("option " + option + " ", run.Do("click " + entry, "click SetProperties").Show(row));
+        Trigger trig = World.me.GetTrigger(0);
+        Assert.Equal("New variable 2", trig.conditions[0].s[1]);
+        Assert.All(trig.actions, a => Assert.Equal("Blueberry_Bush", a.s[0]));
+    }
+
+    [Fact]
     public void ANewMapMadeInOneSittingIsListedAndItsTriggerFiresInPlay()
     {
         // Slot 2 to a normal AI; in the trigger editor the title and description (the string list keeps its order: none,

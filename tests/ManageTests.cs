@@ -85,6 +85,18 @@ public class ManageTests
     }
 
     [Fact]
+    public void AShopsStockIsSetWithinItsRoom()
+    {
+        new Run().Do(Skirmish);
+        Building shop = World.me.CreateBuilding(Me, "HUMAN_Food_Shop", World.me.GetTile(19, 14), false, true);
+        shop.AddWare(Ware.Loaves, 5);
+        shop.SetWareCount(Ware.Loaves, 18);
+        Assert.Equal(18, shop.GetWareCount(Ware.Loaves));
+        shop.SetWareCount(Ware.Loaves, 30);
+        Assert.Equal(20, shop.GetWareCount(Ware.Loaves));
+    }
+
+    [Fact]
     public void WorkerSlotsOpenAndCloseAWorkplaceAndClosingItSendsTheWorkersAway()
     {
         // A farm beside the keep, joined to it by a trail; the carriers bring its timber and stones.

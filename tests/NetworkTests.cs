@@ -267,6 +267,16 @@ public class NetworkTests : IDisposable
     }
 
     [Fact]
+    public void ACorpseExplosionsDamageGoesThroughTheHostAndIsThatOfSinglePlayer()
+    {
+        var run = Started(Host());
+        Unit near = World.me.CreateUnit(Faction.NeutralHostile, "HUMAN_T1_Infantry", World.me.GetTile(9, 11));
+        World.me.CreateEffect(World.me.GetTile(9, 11), 10, "CorpseExplosion");
+        run.Do("wait 60");
+        Assert.InRange(near.MaxHitpoints - near.Hitpoints, 1, 2);
+    }
+
+    [Fact]
     public void AHandCannotGiveOrdersForAnotherFaction()
     {
         var run = Started(Host());

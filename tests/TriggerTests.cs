@@ -128,6 +128,25 @@ public class TriggerTests
     }
 
     [Fact]
+    public void ATriggerFiredAgainFromTheActionsOfAnotherItFiredIsRefused()
+    {
+        var seen = new List<string>();
+        world.cbGenericNotification += (text, f, t) => seen.Add(text);
+        // A: Var 2 >= 1 gives Var 1 += 1; B: Var 1 >= 1 gives Var 2 += 1. Both loop, so each would fire the other forever.
+        Trigger first = new Trigger("A") { looping = true }, second = new Trigger("B") { looping = true };
+        first.conditions.Add(Compare("Var 2", 3, 1));
+        first.actions.Add(SetVar("Var 1", 1, 1));
+        second.conditions.Add(Compare("Var 1", 3, 1));
+        second.actions.Add(SetVar("Var 2", 1, 1));
+        first.Subscribe();
+        second.Subscribe();
+
+        world.ChangeVariable("Var 2", 0, 1);
+        Assert.Equal((1, 2), (a.value, b.value));
+        Assert.Equal(new[] { "<color=red>EXCEPTION: Trigger(A)::Infinite loop</color>" }, seen);
+    }
+
+    [Fact]
     public void AMapTextFallsBackToTheFirstLanguage()
     {
         String name = new String("MAP_NAME");

@@ -66,8 +66,8 @@ namespace Valritec.Navmesh {
                         }
                     }
 
-                    // Only edges not yet seen in lines are considered as defensive positions; an
-                    // edge is added to lines only when it also becomes a defence position.
+                    // Only edges not yet seen in lines are considered as defensive positions; every
+                    // new edge is added to lines, so the triangle across it becomes a neighbour.
                     if (!found) {
                         List<Tile> tiles = tilesBetweenVectors(v1, v2);
 
@@ -95,9 +95,9 @@ namespace Valritec.Navmesh {
                             }
 
                             defensePositions.Add(new CellEdge(v1, v2, tiles, direction, edgeVertices));
-
-                            lines.Add(l);
                         }
+
+                        lines.Add(l);
                     }
                 }
             }

@@ -264,11 +264,11 @@ namespace Valritec.Triggers
                         // building instead.
                         if (World.me.idManager.TryGet(i[6], out Unit u) && u.State != State.Dead)
                         {
-                            IssueOrder(order, new List<Unit>() { u }, s[0], i[4], i[5]);
+                            IssueOrder(order, new List<Unit>() { u }, s[1], i[4], i[5]);
                         }
                         else if (World.me.idManager.TryGet(i[6], out Building b))
                         {
-                            IssueOrder(order, b, s[0], i[4], i[5]);
+                            IssueOrder(order, b, s[1], i[4], i[5]);
                         }
                     }
                     else if (i[0] != -1)

@@ -15,10 +15,10 @@ namespace Valritec.Triggers
     public class Trigger
     {
         /// <summary>
-        /// Set while actions run, so a trigger that re-fires itself from its own actions is
-        /// refused.
+        /// The triggers whose actions are running, so a trigger that re-fires itself from its own
+        /// actions, or through other triggers' actions, is refused.
         /// </summary>
-        private static Trigger currentTrigger;
+        private static readonly HashSet<Trigger> currentTriggers = new HashSet<Trigger>();
 
         public string name;
         public string description;
@@ -77,7 +77,7 @@ namespace Valritec.Triggers
         {
             if (isActive)
             {
-                if (this == currentTrigger)
+                if (currentTriggers.Contains(this))
                 {
                     
                     World.me.SendGenericNotification("<color=red>EXCEPTION: Trigger(" + name + ")::" + "Infinite loop</color>");
@@ -110,7 +110,7 @@ namespace Valritec.Triggers
                 }
 
                 // Execute actions
-                currentTrigger = this;
+                currentTriggers.Add(this);
                 // Actions returning false are removed, so they run only once even on looping
                 // triggers.
                 for (int i = 0; i < actions.Count; )
@@ -127,9 +127,9 @@ namespace Valritec.Triggers
                     Deactivate();
                 }
 
-                // Deactivate runs while currentTrigger is still set, so unsubscribing does not
-                // re-enter Fire.
-                currentTrigger = null;
+                // Deactivate runs while this trigger is still in currentTriggers, so unsubscribing
+                // does not re-enter Fire.
+                currentTriggers.Remove(this);
             }
         }
 
